@@ -1,0 +1,73 @@
+/*
+ * Registers every infrastructure service with the dependency-injection container, so the host can
+ * resolve each one by its interface. Everything is a singleton. Each service, repository and the
+ * shared HttpClient therefore lives for the whole process and is shared by all callers, so their
+ * state must cope with concurrent use. The shell implementation is picked once, at registration,
+ * from the running operating system. The license and update services get their collaborators
+ * through constructor injection.
+ */
+using LandeNia.Core.Interfaces;
+using LandeNia.Infrastructure.Database;
+using LandeNia.Infrastructure.Duplicates;
+using LandeNia.Infrastructure.Indexing;
+using LandeNia.Infrastructure.Licensing;
+using LandeNia.Infrastructure.OpenWith;
+using LandeNia.Infrastructure.Platform;
+using LandeNia.Infrastructure.Settings;
+using LandeNia.Infrastructure.Storage;
+using LandeNia.Infrastructure.ThumbnailCache;
+using LandeNia.Infrastructure.Updater;
+using LandeNia.Infrastructure.Watchers;
+using Microsoft.Extensions.DependencyInjection;
+using System.Net.Http;
+
+namespace LandeNia.Infrastructure;
+
+public static class ServiceCollectionExtensions
+{
+    public static IServiceCollection AddLandeNiaInfrastructure(this IServiceCollection services)
+    {
+        // The container can supply no string root, so it builds AppPaths through the parameterless
+        // constructor and always gets the per-user default location.
+        services.AddSingleton<AppPaths>();
+
+        services.AddSingleton<ISqliteConnectionFactory, SqliteConnectionFactory>();
+        services.AddSingleton<MigrationRunner>();
+        services.AddSingleton<ILibraryRepository, LibraryRepository>();
+        services.AddSingleton<IWatchedFolderRepository, WatchedFolderRepository>();
+        services.AddSingleton<IAssetRepository, AssetRepository>();
+        services.AddSingleton<ITagRepository, TagRepository>();
+        services.AddSingleton<ICollectionRepository, CollectionRepository>();
+        services.AddSingleton<ICategoryRepository, CategoryRepository>();
+        services.AddSingleton<IRecipeRepository, RecipeRepository>();
+
+        services.AddSingleton<IAssetIndexer, AssetIndexer>();
+
+        // This is decided once, when the container is built. Every non-Windows system, macOS and
+        // Linux alike, gets the Unix implementation.
+        if (OperatingSystem.IsWindows())
+            services.AddSingleton<IPlatformShellService, WindowsShellService>();
+        else
+            services.AddSingleton<IPlatformShellService, UnixShellService>();
+
+        services.AddSingleton<IThumbnailCache, FileSystemThumbnailCache>();
+        services.AddSingleton<IDuplicateFinder, DuplicateFinder>();
+        services.AddSingleton<IFolderWatcherService, FolderWatcherService>();
+        services.AddSingleton<ISettingsService, SettingsService>();
+        services.AddSingleton<IOpenWithService, OpenWithService>();
+
+        services.AddSingleton<LicenseTokenVerifier>();
+        services.AddSingleton<Ed25519LicenseVerifier>();
+        services.AddSingleton<ILicenseService, LicenseService>();
+
+        // Shared HttpClient for outbound requests (license activation and update checks).
+        services.AddSingleton<HttpClient>();
+        services.AddSingleton<ILicenseActivationClient, SupabaseLicenseClient>();
+        // UpdateService's endpoint and version parameters are optional and not registered, so the
+        // container leaves them at their defaults and the built-in values are used.
+        services.AddSingleton<IUpdateService, UpdateService>();
+
+        // Returns the same collection so registration calls can be chained.
+        return services;
+    }
+}

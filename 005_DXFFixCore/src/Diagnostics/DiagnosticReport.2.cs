@@ -1,0 +1,57 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DXFFix.Core.Diagnostics;
+
+/// <summary>
+/// Verdict reads the worst severity, so the order of Findings does not matter.
+/// </summary>
+public enum Severity { Info, Warning, Error }
+
+public enum CheckId { OpenContours, Duplicates, Units }
+
+/// <summary>Code stable d'un finding, indépendant de la langue.</summary>
+public enum FindingKind
+{
+    Unknown,
+    OpenContours,
+    ClosableGaps,
+    DuplicatePaths,
+    MicroPaths,
+    UnitsMissing,
+    UnitsSuspicious,
+}
+
+/// <summary>
+/// Count is null when a finding carries no number; the analyzer always sets it.
+/// </summary>
+public sealed record Finding(CheckId Check, Severity Severity, string Message, int? Count = null,
+    FindingKind Kind = FindingKind.Unknown);
+
+/// <summary>
+/// Rapport de diagnostic — sortie structurée du vertical-slice DXF.
+/// Porté depuis <c>DiagnosticReport</c> de <c>models.py</c>.
+/// </summary>
+public sealed class DiagnosticReport
+{
+    public IReadOnlyList<Finding> Findings { get; }
+
+    public DiagnosticReport(IEnumerable<Finding> findings)
+    {
+        // Copied once, so later changes to the source sequence do not affect the report.
+        Findings = findings.ToList();
+    }
+
+    /// <summary>Verdict global pour l'atelier (FR).</summary>
+    public string Verdict
+    {
+        get
+        {
+            // Any Error outweighs every Warning; with no findings at all the verdict is
+            // "Conforme".
+            if (Findings.Any(f => f.Severity == Severity.Error)) return "Non conforme";
+            if (Findings.Any(f => f.Severity == Severity.Warning)) return "Conforme avec réserves";
+            return "Conforme";
+        }
+    }
+}
