@@ -21,6 +21,6 @@ public sealed record AssetQuery
     public long? MaxSize { get; init; }
     public int? MinLongestEdgePx { get; init; }
     public int? MaxLongestEdgePx { get; init; }
-    public AssetSort Sort { get; init; } = AssetSort.ModifiedDate;
+    public AssetSort Sort { get; init; } = AssetSort.Modified;
     public bool SortDescending { get; init; }
 }

@@ -34,4 +34,5 @@ public enum LicenseEdition
     Free = 0,
     Trial = 1,
     Full = 2,
+    Nfr = 3,
 }
