@@ -20,7 +20,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DeskSuite.Localization;
 using Microsoft.Extensions.Logging;
 
 namespace LandeNia.App.ViewModels;
@@ -156,6 +155,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool ShowRevalidationBanner => _license.RevalidationRequired;
     public string RevalidationMessage => L("License_RevalidationRequired");
 
+    /// <summary>
+    /// The usage bar shows only while the licence caps the library (the free edition).
+    /// </summary>
+    public bool ShowUsageBar => _license.MaxAssets is not null;
+
     /// Asset count vs the license cap — "847 / 5 000" on Free, "847" on Pro.
     public string UsageText
     {
@@ -210,10 +214,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Thumbnails and PreviewList share the grid layout; Compact and List each have their own flag.
+    /// Grid, Compact and List each have their own flag.
     /// </summary>
-    public bool IsGridView =>
-        ViewMode is AssetViewMode.Thumbnails or AssetViewMode.PreviewList;
+    public bool IsGridView => ViewMode == AssetViewMode.Grid;
     public bool IsCompactView => ViewMode == AssetViewMode.Compact;
     public bool IsListView => ViewMode == AssetViewMode.List;
 
@@ -401,7 +404,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(IsListView))]
     [NotifyPropertyChangedFor(nameof(CardWidth))]
     [NotifyPropertyChangedFor(nameof(CardHeight))]
-    private AssetViewMode _viewMode = AssetViewMode.Thumbnails;
+    private AssetViewMode _viewMode = AssetViewMode.Grid;
 
     /// <summary>
     /// The column sort chosen by the user. CurrentQuery ignores it while the Recent entry is
@@ -453,7 +456,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty] private bool _showImportButton;
 
-    private static readonly AssetType[] ImportableTypes;
+    private static readonly AssetType[] ImportableTypes =
+        [AssetType.Dxf, AssetType.Svg, AssetType.Ai, AssetType.Pdf, AssetType.Eps, AssetType.Image];
 
     /// <summary>
     /// Stores the dependencies and builds the sidebar entries. It also subscribes to language and
@@ -637,6 +641,47 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Fills the fixed sidebar lists once: the library entries, and the formats in their groups
+    /// (the groups wrap the same items as FormatItems). Titles with a key follow language switches.
+    /// </summary>
+    private void BuildSidebar()
+    {
+        foreach (var (key, kind) in new[]
+                 {
+                     ("Lib_AllFiles", SidebarFilterKind.AllFiles), ("Lib_Favorites", SidebarFilterKind.Favorites),
+                     ("Lib_Recent", SidebarFilterKind.Recent), ("Lib_Duplicates", SidebarFilterKind.Duplicates),
+                     ("Lib_Missing", SidebarFilterKind.Missing), ("Lib_Categories", SidebarFilterKind.Categories),
+                 })
+        {
+            // Recent, Categories and Duplicates show no badge until a count is known.
+            LibraryItems.Add(new SidebarItemViewModel(L(key), kind, localizationKey: key)
+            {
+                HasCount = kind is SidebarFilterKind.AllFiles or SidebarFilterKind.Favorites or SidebarFilterKind.Missing,
+            });
+        }
+
+        foreach (var (key, formats) in new (string, (AssetType, string)[])[]
+                 {
+                     ("Group_2D", [(AssetType.Dxf, "DXF"), (AssetType.Svg, "SVG"), (AssetType.Pdf, "PDF"),
+                         (AssetType.Ai, "AI"), (AssetType.Eps, "EPS"), (AssetType.Cdr, "CDR")]),
+                     ("Group_Raster", [(AssetType.Image, "PNG · JPG · TIFF"), (AssetType.Psd, "PSD"),
+                         (AssetType.Heic, "HEIC"), (AssetType.Raw, "RAW")]),
+                     ("Group_3D", [(AssetType.Stl, "STL"), (AssetType.Obj, "OBJ"), (AssetType.ThreeMf, "3MF"),
+                         (AssetType.Step, "STEP")]),
+                     ("Group_Workshop", [(AssetType.Gcode, "G-code"), (AssetType.Lightburn, "LightBurn"),
+                         (AssetType.Ezd, "EZD"), (AssetType.Xcs, "XCS"), (AssetType.Embroidery, "PES · DST · JEF · EXP")]),
+                     ("Group_Other", [(AssetType.Font, "TTF · OTF"), (AssetType.Archive, "ZIP")]),
+                 })
+        {
+            var items = formats.Select(f => new SidebarItemViewModel(f.Item2, SidebarFilterKind.Format, f.Item1)).ToList();
+            foreach (var item in items) FormatItems.Add(item);
+            FormatGroups.Add(new SidebarGroupViewModel(L(key), items, key));
+        }
+
+        SelectedLibraryItem = LibraryItems[0];
+    }
+
+    /// <summary>
     /// A null command parameter is ignored.
     /// </summary>
     [RelayCommand]
@@ -658,9 +703,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var isLibraryItem = item.Kind is not (SidebarFilterKind.Format
             or SidebarFilterKind.Collection or SidebarFilterKind.Tag);
         // Each clear sets a list's selection to null. Its change handler ignores null, so clearing
-        // never activates anything.
-        if (!isLibraryItem)
-            SelectedLibraryItem = null;
+        // never activates anything. A library entry chosen by command becomes the library
+        // selection too (the guard stops the re-entry), so Clear all can go back to the first.
+        SelectedLibraryItem = isLibraryItem ? item : null;
         if (item.Kind != SidebarFilterKind.Format)
             SelectedFormatItem = null;
         if (item.Kind != SidebarFilterKind.Collection)
@@ -784,10 +829,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private static readonly (string Title, string Body)[] TipPages =
     [
-        ("Tips_IdxTitle", "Tips_IdxBody"),
-        ("Tips_UsageTitle", "Tips_UsageBody"),
-        ("Tips_RetouchTitle", "Tips_RetouchBody"),
-        ("Tips_ShareTitle", "Tips_ShareBody"),
+        ("Tips_ThumbTitle", "Tips_ThumbBody"),
+        ("Tips_OpenTitle", "Tips_OpenBody"),
+        ("Tips_OrganizeTitle", "Tips_OrganizeBody"),
+        ("Tips_SearchTitle", "Tips_SearchBody"),
+        ("Tips_OfflineTitle", "Tips_OfflineBody"),
     ];
 
     [ObservableProperty] private bool _showTips;
@@ -800,11 +846,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public string CurrentTipTitle => L(TipPages[Math.Clamp(TipIndex, 0, TipPages.Length - 1)].Title);
     /// <summary>
     /// The clamp keeps an out-of-range index on a real page. For example, TipIndex 9 shows the last
-    /// page, index 3.
+    /// page, index 4.
     /// </summary>
     public string CurrentTipBody => L(TipPages[Math.Clamp(TipIndex, 0, TipPages.Length - 1)].Body);
     /// <summary>
-    /// One-based for display: TipIndex 1 of four pages reads "2 / 4".
+    /// One-based for display: TipIndex 1 of five pages reads "2 / 5".
     /// </summary>
     public string TipProgress => $"{TipIndex + 1} / {TipPages.Length}";
     public bool IsFirstTip => TipIndex <= 0;
@@ -843,7 +889,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void DismissTips() => ShowTips = false;
 
     /// <summary>
-    /// On page 4 of 4 the card closes without advancing. TipIndex stays at 3 until OpenTips resets
+    /// On page 5 of 5 the card closes without advancing. TipIndex stays at 4 until OpenTips resets
     /// it.
     /// </summary>
     [RelayCommand]
@@ -941,13 +987,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Reloads collections and tags, re-applies the watch list, then re-runs the query, in that
-    /// order.
+    /// Reloads collections and tags, re-applies the watch list, scans the folders (so ones added
+    /// in onboarding or Settings get indexed), then re-runs the query, in that order.
     /// </summary>
     public async Task ReloadAfterSettingsAsync()
     {
         await ReloadSidebarDataAsync();
         await StartWatchingAsync();
+        await RescanAllAsync();
         await RefreshAsync();
     }
 
@@ -1541,7 +1588,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // New card view models replace the old ones, so the selection is dropped first.
         ClearSelection();
         Assets.Clear();
-        foreach (var asset in list) Assets.Add(new AssetItemViewModel(asset));
+        foreach (var asset in list) Assets.Add(new AssetItemViewModel(asset) { RowIndex = Assets.Count });
 
         TotalAssetCount = count;
         SetLibraryCount(SidebarFilterKind.AllFiles, count);
@@ -1920,7 +1967,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// five.
     /// </summary>
     public string SortHeaderName => Header(L("Col_Name"), AssetSort.Name);
-    public string SortHeaderFormat => Header(L("Col_Format"), AssetSort.Type);
+    public string SortHeaderFormat => Header(L("Col_Format"), AssetSort.Format);
     public string SortHeaderSize => Header(L("Col_Size"), AssetSort.Size);
     public string SortHeaderFolder => Header(L("Col_Folder"), AssetSort.Folder);
     public string SortHeaderModified => Header(L("Col_Modified"), AssetSort.Modified);
