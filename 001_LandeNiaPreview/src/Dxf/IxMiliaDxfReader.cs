@@ -1,9 +1,16 @@
+using DXFFix.Core.Dxf;
 using IxMilia.Dxf;
 using IxMilia.Dxf.Blocks;
 using IxMilia.Dxf.Entities;
 using Microsoft.Extensions.Logging;
 
 namespace LandeNia.Preview.Dxf;
+
+/// <summary>Reads a DXF file into a <see cref="DxfModel"/>.</summary>
+public interface IDxfReader
+{
+    DxfModel Read(string path);
+}
 
 /// <summary>
 /// Reads a DXF file into a <see cref="DxfModel"/> using the IxMilia.Dxf parser.
@@ -81,7 +88,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
                 Emit(model, LwPolyline(lw), closed: lw.IsClosed, t);
                 break;
 
-            case DxfPolyline pl:
+            case IxMilia.Dxf.Entities.DxfPolyline pl:
                 Emit(model, [.. pl.Vertices.Select(v => P(v.Location))], closed: pl.IsClosed, t);
                 break;
 

@@ -3,6 +3,12 @@ using System.IO;
 
 namespace LandeNia.Preview.Embroidery;
 
+/// <summary>Reads an embroidery stitch file.</summary>
+public interface IEmbroideryReader
+{
+    EmbroideryModel Read(string path);
+}
+
 /// <summary>
 /// Decodes DST (the dominant exchange format), EXP, JEF and PES stitch files into an
 /// <see cref="EmbroideryModel"/>. Bounded by a hard stitch cap for robustness against
@@ -75,8 +81,8 @@ public sealed class EmbroideryReader : IEmbroideryReader
         if ((b1 & 0x40) != 0) dy -= 3;
         if ((b1 & 0x20) != 0) dy += 27;
         if ((b1 & 0x10) != 0) dy -= 27;
-        if ((b2 & 0x80) != 0) dy += 81;
-        if ((b2 & 0x40) != 0) dy -= 81;
+        if ((b2 & 0x20) != 0) dy += 81;
+        if ((b2 & 0x10) != 0) dy -= 81;
         return (dx, dy);
     }
 
@@ -168,12 +174,13 @@ public sealed class EmbroideryReader : IEmbroideryReader
     {
         if (b.Length < 12) return;
         int pec = (int)BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(8, 4));
-        if (pec <= 0 || pec + 512 >= b.Length) return;
+        if (pec <= 0 || pec + 532 >= b.Length) return;
 
         // Colour count byte at offset 48 of the PEC section.
         byte colorCountByte = b[pec + 48];
         model.ColorCount = colorCountByte + 1;
-        DecodePec(b, pec + 512, model);
+        // The stitch stream starts 20 bytes into the graphics block that follows the 512-byte header.
+        DecodePec(b, pec + 532, model);
     }
 
     /// <summary>Decodes the PEC stitch stream from <paramref name="start"/> until the end marker.</summary>
@@ -203,7 +210,7 @@ public sealed class EmbroideryReader : IEmbroideryReader
             {
                 dx = ((b0 & 0x0F) << 8) | b1;
                 if ((dx & 0x800) != 0) dx -= 0x1000;
-                if ((b0 & 0x20) != 0) jump = true;
+                if ((b0 & 0x30) != 0) jump = true;    // 0x10 jump, 0x20 trim
                 p += 2;
                 if (p >= b.Length) break;
                 b1 = b[p];                             // dy is the next byte either way
@@ -224,7 +231,7 @@ public sealed class EmbroideryReader : IEmbroideryReader
                 p += 1;
                 dy = ((b1 & 0x0F) << 8) | b2;
                 if ((dy & 0x800) != 0) dy -= 0x1000;
-                if ((b1 & 0x20) != 0) jump = true;
+                if ((b1 & 0x30) != 0) jump = true;
             }
             else
             {

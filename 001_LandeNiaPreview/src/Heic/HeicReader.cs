@@ -11,6 +11,12 @@ public sealed class HeicModel
     public string? Brand { get; set; }
 }
 
+/// <summary>Reads a HEIF container's brand and dimensions.</summary>
+public interface IHeicReader
+{
+    HeicModel Read(string path);
+}
+
 /// Walks the HEIF box tree to metadata only: ftyp brand + ispe dimensions.
 public sealed class HeicReader : IHeicReader
 {

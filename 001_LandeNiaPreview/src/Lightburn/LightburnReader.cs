@@ -10,6 +10,12 @@ public sealed class LightburnProject
     public string? MaterialName { get; set; }
 }
 
+/// <summary>Reads a LightBurn project.</summary>
+public interface ILightburnReader
+{
+    LightburnProject Read(string path);
+}
+
 public sealed class LightburnReader : ILightburnReader
 {
     public LightburnProject Read(string path)

@@ -8,6 +8,12 @@ public sealed class ObjModel : MeshModel
     public string? MaterialLibrary { get; set; }
 }
 
+/// <summary>Reads a Wavefront OBJ file.</summary>
+public interface IObjReader
+{
+    ObjModel Read(string path);
+}
+
 /// Minimal Wavefront OBJ reader: v x y z, f with ≥3 vertices (fan triangulation).
 public sealed class ObjReader : IObjReader
 {

@@ -11,6 +11,12 @@ public sealed class ThreeMfModel : MeshModel
     public byte[]? Thumbnail { get; set; }
 }
 
+/// <summary>Reads a 3MF package.</summary>
+public interface IThreeMfReader
+{
+    ThreeMfModel Read(string path);
+}
+
 /// 3MF is an OPC zip: 3D/3dmodel.model holds meshes; Metadata/thumbnail.png is the embedded preview.
 public sealed class ThreeMfReader : IThreeMfReader
 {

@@ -38,7 +38,7 @@ public sealed class ArchiveMetadataProvider : IMetadataProvider
                 if (model.TopLevel.Count > 0)
                     entries.Add(new("Contains", string.Join(", ", model.TopLevel.Take(8))));
 
-                return new AssetMetadataResult(EntryCount: model.FileCount, Items: entries);
+                return new AssetMetadataResult(EntityCount: model.FileCount, Extra: entries);
             }
             catch (Exception ex)
             {

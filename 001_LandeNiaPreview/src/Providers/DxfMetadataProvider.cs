@@ -64,16 +64,15 @@ public sealed class DxfMetadataProvider : IMetadataProvider
                 }
 
                 return new AssetMetadataResult(
-                    Width: null,
-                    Height: null,
-                    GabaritWidthMm: model.HasBounds ? Round(model.Width) : null,
-                    GabaritHeightMm: model.HasBounds ? Round(model.Height) : null,
+                    WidthPx: null,
+                    HeightPx: null,
+                    WidthUnits: model.HasBounds ? Round(model.Width) : null,
+                    HeightUnits: model.HasBounds ? Round(model.Height) : null,
                     Units: model.Units,
                     EntityCount: model.EntityCount,
                     LayerCount: model.Layers.Count,
-                    BlockCount: null,
-                    DocumentProperties: docProps,
-                    IsHealthy: isHealthy);
+                    Extra: docProps,
+                    DxfNeedsCleaning: !isHealthy);
             }
             catch (Exception ex)
             {

@@ -30,7 +30,7 @@ public sealed class HeicMetadataProvider : IMetadataProvider
                 var model = _reader.Read(filePath);
                 var items = new List<KeyValuePair<string, string>>();
                 if (!string.IsNullOrWhiteSpace(model.Brand)) items.Add(new("Brand", model.Brand!));
-                return new AssetMetadataResult(model.Width, model.Height, Items: items);
+                return new AssetMetadataResult(model.Width, model.Height, Extra: items);
             }
             catch (Exception ex)
             {

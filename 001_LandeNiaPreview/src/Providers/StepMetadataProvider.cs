@@ -39,7 +39,7 @@ public sealed class StepMetadataProvider : IMetadataProvider
                     model.EntityCount.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) +
                     (model.CountApproximate ? "+" : "")));
 
-                return new AssetMetadataResult(EntryCount: model.EntityCount, Items: items);
+                return new AssetMetadataResult(EntityCount: model.EntityCount, Extra: items);
             }
             catch (Exception ex)
             {

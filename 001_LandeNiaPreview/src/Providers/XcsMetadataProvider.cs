@@ -36,7 +36,7 @@ public sealed class XcsMetadataProvider : IMetadataProvider
                 if (model.Preview is null && CompanionPreviewResolver.FindCompanion(filePath) is { } companion)
                     items.Add(new("Companion", Path.GetFileName(companion)));
 
-                return new AssetMetadataResult(Items: items);
+                return new AssetMetadataResult(Extra: items);
             }
             catch (Exception ex)
             {

@@ -2,6 +2,12 @@ using SkiaSharp;
 
 namespace LandeNia.Preview.Psd;
 
+/// <summary>Decodes a PSD's merged composite, its longer edge at most <c>maxEdge</c>.</summary>
+public interface IPsdCompositeReader
+{
+    SKBitmap? Read(string path, int maxEdge);
+}
+
 /// <summary>
 /// Produces a bitmap of a PSD's flattened composite.
 ///

@@ -2,6 +2,12 @@ using System.Buffers.Binary;
 
 namespace LandeNia.Preview.Psd;
 
+/// <summary>Reads a PSD's header, thumbnail and layer count.</summary>
+public interface IPsdReader
+{
+    PsdInfo Read(string path);
+}
+
 /// <summary>
 /// Reads the PSD header, the embedded thumbnail, and the layer count.
 ///

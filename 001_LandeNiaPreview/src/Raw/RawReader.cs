@@ -3,6 +3,12 @@ using System.Text;
 
 namespace LandeNia.Preview.Raw;
 
+/// <summary>Reads a camera RAW file's embedded preview and tags.</summary>
+public interface IRawReader
+{
+    RawModel Read(string path);
+}
+
 /// <summary>
 /// Reads the metadata and embedded preview out of camera RAW files.
 ///
@@ -82,7 +88,7 @@ public sealed class RawReader : IRawReader
         else return false;
 
         var magic = ReadU16(b, 2, little);
-        if (magic is not (42 or 0x4F52 or 0x5352)) return false;   // TIFF, ORF
+        if (magic is not (42 or 0x4F52 or 0x5352 or 0x55)) return false;   // TIFF, ORF, RW2
 
         int best = 0, bestOffset = 0;
         var visited = new HashSet<uint>();

@@ -67,10 +67,10 @@ internal static class MeshRenderer
             }
         }
 
-        // Back-to-front by summed centroid depth. A simple sort key; interpenetrating or
-        // extremely large triangles can overdraw, an accepted limitation bounded by the
-        // decimation above.
-        order.Sort((i, j) => Depth(tris[i]).CompareTo(Depth(tris[j])));
+        // Back-to-front by summed centroid depth, farthest first. A simple sort key;
+        // interpenetrating or extremely large triangles can overdraw, an accepted limitation
+        // bounded by the decimation above.
+        order.Sort((i, j) => Depth(tris[j]).CompareTo(Depth(tris[i])));
 
         double rangeX = System.Math.Max(maxX - minX, 1e-9);
         double rangeY = System.Math.Max(maxY - minY, 1e-9);
@@ -158,8 +158,9 @@ internal static class MeshRenderer
 
     /// <summary>A ranking for the painter's sort, not a geometric depth.</summary>
     /// <remarks>
-    /// The summed coordinates order faces for this fixed camera.
+    /// The projection puts +x+y and +z up-screen, so the camera looks along (1, 1, -1):
+    /// the summed x + y - z of the corners grows with distance from it.
     /// </remarks>
     private static double Depth(Triangle t) =>
-        t.A.X + t.A.Y + t.A.Z + t.B.X + t.B.Y + t.B.Z + t.C.X + t.C.Y + t.C.Z;
+        t.A.X + t.A.Y - t.A.Z + t.B.X + t.B.Y - t.B.Z + t.C.X + t.C.Y - t.C.Z;
 }

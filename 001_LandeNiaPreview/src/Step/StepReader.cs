@@ -6,6 +6,12 @@ using System.Text.RegularExpressions;
 
 namespace LandeNia.Preview.Step;
 
+/// <summary>Reads a STEP file's header and entity count.</summary>
+public interface IStepReader
+{
+    StepModel Read(string path);
+}
+
 /// <summary>
 /// Header metadata plus a cheap entity count for an ISO 10303-21 file, without
 /// attempting geometry.

@@ -6,6 +6,18 @@ using LandeNia.Preview.Mesh;
 
 namespace LandeNia.Preview.Stl;
 
+/// <summary>An STL triangle soup; <see cref="IsBinary"/> tells which encoding was read.</summary>
+public sealed class StlModel : MeshModel
+{
+    public bool IsBinary { get; set; }
+}
+
+/// <summary>Reads an STL file.</summary>
+public interface IStlReader
+{
+    StlModel Read(string path);
+}
+
 /// <summary>
 /// Reads an STL file into a triangle soup, accepting both the binary and ASCII
 /// encodings.
