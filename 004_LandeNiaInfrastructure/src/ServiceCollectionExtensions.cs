@@ -4,8 +4,10 @@
  * shared HttpClient therefore lives for the whole process and is shared by all callers, so their
  * state must cope with concurrent use. The shell implementation is picked once, at registration,
  * from the running operating system. The license and update services get their collaborators
- * through constructor injection.
+ * through constructor injection. The environment variables LANDENIA_LICENSE_URL and
+ * LANDENIA_UPDATE_URL, when set, replace the licence server and update endpoint addresses.
  */
+using LandeNia.Core;
 using LandeNia.Core.Interfaces;
 using LandeNia.Infrastructure.Database;
 using LandeNia.Infrastructure.Duplicates;
@@ -19,6 +21,7 @@ using LandeNia.Infrastructure.ThumbnailCache;
 using LandeNia.Infrastructure.Updater;
 using LandeNia.Infrastructure.Watchers;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using System.Net.Http;
 
 namespace LandeNia.Infrastructure;
@@ -62,12 +65,18 @@ public static class ServiceCollectionExtensions
 
         // Shared HttpClient for outbound requests (license activation and update checks).
         services.AddSingleton<HttpClient>();
-        services.AddSingleton<ILicenseActivationClient, SupabaseLicenseClient>();
-        // UpdateService's endpoint and version parameters are optional and not registered, so the
-        // container leaves them at their defaults and the built-in values are used.
-        services.AddSingleton<IUpdateService, UpdateService>();
+        services.AddSingleton<ILicenseActivationClient>(sp => new SupabaseLicenseClient(
+            sp.GetRequiredService<HttpClient>(), sp.GetRequiredService<ILogger<SupabaseLicenseClient>>(),
+            FromEnvironment("LANDENIA_LICENSE_URL") ?? LicenseConfig.FunctionUrl));
+        // The update check asks AppInfo's endpoint with AppInfo's version.
+        services.AddSingleton<IUpdateService>(sp => new UpdateService(
+            sp.GetRequiredService<HttpClient>(), sp.GetRequiredService<ILogger<UpdateService>>(),
+            FromEnvironment("LANDENIA_UPDATE_URL") ?? AppInfo.UpdateEndpoint, AppInfo.Version));
 
         // Returns the same collection so registration calls can be chained.
         return services;
     }
+
+    private static string? FromEnvironment(string name) =>
+        Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : null;
 }

@@ -19,5 +19,5 @@ public interface IDuplicateFinder
     /// read again at all. The cached hash is only reused when its recorded size
     /// still matches the asset's current stored size.
     /// </summary>
-    Task<IReadOnlyList<DuplicateGroup>> FindAsync(long libraryId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<DuplicateGroup>> FindAsync(long libraryId, CancellationToken cancellationToken = default);
 }

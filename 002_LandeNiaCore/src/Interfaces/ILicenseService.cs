@@ -21,6 +21,12 @@ public interface ILicenseService
 
     void Deactivate();
 
+    /// <summary>True when the licence has gone unvalidated past the offline grace period.</summary>
+    bool RevalidationRequired { get; }
+
+    /// <summary>Asks the licence server whether the stored token is still valid; offline keeps the grace window.</summary>
+    Task RevalidateAsync(ILicenseActivationClient client, CancellationToken cancellationToken = default);
+
     /// <summary>
     /// A stable, hashed device identifier embedded in every activation token, so a
     /// token copied from one machine is rejected on another.

@@ -8,7 +8,7 @@ public interface IWatchedFolderRepository
 {
     Task<IReadOnlyList<WatchedFolder>> GetAllAsync(long libraryId, CancellationToken ct = default);
 
-    Task<WatchedFolder> AddAsync(long libraryId, string path, bool recursive, CancellationToken ct = default);
+    Task<WatchedFolder> AddAsync(long libraryId, string path, bool recursive = true, CancellationToken ct = default);
 
     Task<WatchedFolder?> GetByPathAsync(string path, CancellationToken ct = default);
 

@@ -17,6 +17,8 @@ public enum AssetSort
     Size = 2,
     Modified = 3,
     Folder = 4,
+    /// <summary>By when the asset was last opened (<c>last_opened_at</c>), for the Recent view.</summary>
+    LastOpened = 5,
 }
 
 /// <summary>Persistence for assets. No method ever deletes a file from disk.</summary>

@@ -24,8 +24,9 @@ public sealed class AssetRepository : IAssetRepository
 
     /// <summary>
     /// Re-indexing a known path (the full_path conflict) refreshes only the file-system facts.
-    /// Hashes, dimensions, preview key, favourite, rating, open count, custom thumbnail and
-    /// dxf_needs_cleaning keep their stored values. A re-seen file is always un-marked missing.
+    /// Dimensions, preview key, favourite, rating, open count, custom thumbnail and
+    /// dxf_needs_cleaning keep their stored values; the hashes are cleared when size or
+    /// modified_at_fs changed. A re-seen file is always un-marked missing.
     /// Metadata and preview go back to 'Pending' only when modified_at_fs changed. IS NOT treats
     /// NULL as a value, so a change from NULL to a timestamp also counts.
     /// </summary>
@@ -46,6 +47,8 @@ public sealed class AssetRepository : IAssetRepository
         "created_at_fs=excluded.created_at_fs, modified_at_fs=excluded.modified_at_fs, " +
         "indexed_at=excluded.indexed_at, mime_type=excluded.mime_type, asset_type=excluded.asset_type, " +
         "is_missing=0, " +
+        "quick_hash = CASE WHEN assets.file_size IS NOT excluded.file_size OR assets.modified_at_fs IS NOT excluded.modified_at_fs THEN NULL ELSE assets.quick_hash END, " +
+        "content_hash = CASE WHEN assets.file_size IS NOT excluded.file_size OR assets.modified_at_fs IS NOT excluded.modified_at_fs THEN NULL ELSE assets.content_hash END, " +
         "metadata_status = CASE WHEN assets.modified_at_fs IS NOT excluded.modified_at_fs THEN 'Pending' ELSE assets.metadata_status END, " +
         "preview_status = CASE WHEN assets.modified_at_fs IS NOT excluded.modified_at_fs THEN 'Pending' ELSE assets.preview_status END;";
 
@@ -57,10 +60,11 @@ public sealed class AssetRepository : IAssetRepository
     {
         string column = query.Sort switch
         {
-            AssetSort.Type => "asset_type",
+            AssetSort.Format => "asset_type",
             AssetSort.Size => "file_size",
             AssetSort.Modified => "modified_at_fs",
-            AssetSort.Path => "directory_path",
+            AssetSort.Folder => "directory_path",
+            AssetSort.LastOpened => "last_opened_at",
             _ => "file_name",
         };
         string direction = query.SortDescending ? "DESC" : "ASC";
@@ -272,12 +276,10 @@ public sealed class AssetRepository : IAssetRepository
     {
         using SqliteConnection conn = _factory.Create();
         using SqliteCommand cmd = conn.CreateCommand();
-        cmd.CommandText = UpsertSql;
+        cmd.CommandText = UpsertSql + " SELECT id FROM assets WHERE full_path = $full_path;";
         BindUpsert(cmd, asset);
-        cmd.ExecuteNonQuery();
-        // Returns the Id already on the passed asset. The row id assigned by the insert is not
-        // read back here.
-        return Task.FromResult(asset.Id);
+        // Returns the row id, for a new row as for an updated one.
+        return Task.FromResult(Convert.ToInt64(cmd.ExecuteScalar()));
     }
 
     /// <summary>

@@ -51,9 +51,9 @@ public sealed class Ed25519LicenseVerifier
             // A correctly signed token for another product code is rejected.
             if (!string.Equals(payload.ProductCode, _productCode, StringComparison.OrdinalIgnoreCase)) return null;
 
-            // Every accepted token maps to Professional; expiry and device checks are left to the
+            // Every accepted token maps to Full; expiry and device checks are left to the
             // caller.
-            return new LicenseInfo(LicenseEdition.Professional, payload.Email, payload.ExpiresAt, payload.DeviceHash);
+            return new LicenseInfo(LicenseEdition.Full, payload.Email, payload.ExpiresAt, payload.DeviceHash);
         }
         catch { return null; }
     }
