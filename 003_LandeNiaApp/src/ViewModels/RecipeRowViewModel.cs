@@ -63,7 +63,7 @@ public sealed class RecipeRowViewModel
             using var stream = File.OpenRead(path);
             // Decodes the image at 220 pixels wide to keep memory low. The stream is disposed when
             // the method returns, and any read or decode error yields null.
-            return Bitmap.DecodeToWidth(stream, 220);
+            return Bitmap.DecodeToWidth(stream, 220, BitmapInterpolationMode.HighQuality);
         }
         catch
         {

@@ -5,6 +5,11 @@ namespace LandeNia.App.Views;
 
 public partial class PreviewWindow : Window
 {
+    public PreviewWindow()
+    {
+      InitializeComponent();
+    }
+
     public void Show(Avalonia.Media.IImage image, string caption)
     {
       Big.Source = image;
