@@ -65,7 +65,7 @@ public sealed class ThumbnailService : IDisposable
         _engine.Invalidate(item.Asset, Size);
         item.Thumbnail = null;
         item.ThumbnailRequested = false;
-        item.Asset.PreviewStatus = ProcessingStatus.NotProcessed;
+        item.Asset.PreviewStatus = ProcessingStatus.Pending;
 
         // The failure is persisted, so the rescan has to forget it too or the row comes straight
         // back unresolved.
@@ -91,7 +91,7 @@ public sealed class ThumbnailService : IDisposable
             await foreach (AssetItemViewModel item in _queue.Reader.ReadAllAsync(ct))
             {
                 // Failed and Unsupported rows are never retried on scroll-back. Only Refresh
-                // resets the status to NotProcessed.
+                // resets the status to Pending.
                 if (item.Thumbnail != null
                     || item.Asset.PreviewStatus is ProcessingStatus.Failed or ProcessingStatus.Unsupported)
                 {

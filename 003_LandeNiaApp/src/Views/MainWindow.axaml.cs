@@ -599,12 +599,8 @@ public partial class MainWindow : Window
         // class follows the item's IsSelected.
         button.BindClass("selected", new Binding("IsSelected"), null!);
         // Each item's DataContext is its SidebarItemViewModel, so the command is looked up on the
-        // AssetGrid element's DataContext, found by name in this window's name scope.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectSidebarCommand")
-        {
-            ElementName = "AssetGrid",
-            NameScope = new WeakReference<INameScope?>(Avalonia.Controls.NameScope.GetNameScope(this)),
-        });
+        // AssetGrid element's DataContext.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectSidebarCommand") { Source = AssetGrid });
         // An empty binding passes the item's own view model as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
 
