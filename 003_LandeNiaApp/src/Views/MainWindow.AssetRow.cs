@@ -172,7 +172,7 @@ public partial class MainWindow
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(nameText, 1);
-        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
         // The name and location cells both show the full path as a tooltip, because both are
         // ellipsis-trimmed.
         nameText.Bind(ToolTip.TipProperty, new Binding("FullPath"));
