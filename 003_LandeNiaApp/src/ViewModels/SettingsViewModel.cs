@@ -209,7 +209,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         // Picking a folder that is already stored adds nothing, but the list is still reloaded and
         // flagged as changed.
         if (await _folders.GetByPathAsync(path) is null)
-            await _folders.AddAsync(_libraryId, path, addAutomaticScan: true);
+            await _folders.AddAsync(_libraryId, path, recursive: true);
 
         // Set even when nothing new was stored; the caller treats it only as a hint to re-scan.
         FoldersChanged = true;
