@@ -33,6 +33,7 @@ public class IndexingTests
         var assets = lib.Get<IAssetRepository>();
         var chair = Assert.Single(await assets.QueryAsync(new AssetQuery { SearchText = "chair" }));
         Assert.Equal((".svg", AssetType.Svg), (chair.Extension, chair.AssetType));
+        Assert.Equal(chair.Id, await assets.UpsertAsync(chair));
         Assert.Equal("plate.dxf", Assert.Single(await assets.QueryAsync(new AssetQuery { AssetType = AssetType.Dxf })).FileName);
         Assert.True(Assert.Single(await assets.QueryAsync(new AssetQuery { MissingOnly = true })).IsMissing);
 
@@ -44,5 +45,47 @@ public class IndexingTests
         var offline = await folders.AddAsync(library.Id, Path.Combine(lib.Root, "unplugged"));
         var none = await indexer.ScanFolderAsync(offline, null, CancellationToken.None);
         Assert.Equal(0, none.Scanned + none.MarkedMissing);
+    }
+
+    [Fact]
+    public async Task Free_edition_stops_adding_at_the_cap_but_keeps_updating()
+    {
+        using var lib = new TempLibrary();
+        var cap = lib.Get<ILicenseService>().MaxAssets!.Value;
+        for (var i = 0; i <= cap; i++) lib.Write($"f{i:D4}.svg", "<svg/>");
+        var library = await lib.Get<ILibraryRepository>().GetOrCreateDefaultAsync();
+        var folder = await lib.Get<IWatchedFolderRepository>().AddAsync(library.Id, lib.Files);
+        var indexer = lib.Get<IAssetIndexer>();
+
+        var first = await indexer.ScanFolderAsync(folder, null, CancellationToken.None);
+        Assert.True(first.LimitReached);
+        Assert.Equal(cap, first.Added);
+
+        File.AppendAllText(Path.Combine(lib.Files, "f0000.svg"), " ");
+        var second = await indexer.ScanFolderAsync(folder, null, CancellationToken.None);
+        Assert.Equal((0, 1, true), (second.Added, second.Updated, second.LimitReached));
+        Assert.Equal(cap, await lib.Get<IAssetRepository>().CountAsync(new AssetQuery()));
+    }
+
+    [Fact]
+    public async Task Duplicate_finder_forgets_a_twin_once_it_is_edited()
+    {
+        using var lib = new TempLibrary();
+        lib.Write("a.svg", "<svg>same</svg>");
+        var b = lib.Write("b.svg", "<svg>same</svg>");
+        lib.Write("c.svg", "<svg>other!</svg>");
+        var library = await lib.Get<ILibraryRepository>().GetOrCreateDefaultAsync();
+        var folder = await lib.Get<IWatchedFolderRepository>().AddAsync(library.Id, lib.Files);
+        var indexer = lib.Get<IAssetIndexer>();
+        var finder = lib.Get<IDuplicateFinder>();
+        await indexer.ScanFolderAsync(folder, null, CancellationToken.None);
+
+        var group = Assert.Single(await finder.FindAsync(library.Id));
+        Assert.Equal(["a.svg", "b.svg"], group.Assets.Select(a => a.FileName).Order());
+
+        File.WriteAllText(b, "<svg>edit</svg>");
+        File.SetLastWriteTimeUtc(b, DateTime.UtcNow.AddMinutes(1));
+        await indexer.ScanFolderAsync(folder, null, CancellationToken.None);
+        Assert.Empty(await finder.FindAsync(library.Id));
     }
 }
