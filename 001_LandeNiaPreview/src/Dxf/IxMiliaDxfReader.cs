@@ -23,7 +23,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
         var model = new DxfModel
         {
             Version = file.Header.Version.ToString(),
-            Units = MapUnits(file.Header.DrawingUnits.ToString()),
+            Units = MapUnits(file.Header.DefaultDrawingUnits.ToString()),
         };
 
         foreach (var layer in file.Layers)

@@ -54,9 +54,8 @@ public sealed class DxfMetadataProvider : IMetadataProvider
                     var dxf = DxfDocument.Load(filePath);
                     // tolerances: null — use the analyzer's own defaults.
                     var report = new DxfAnalyzer().Analyze(dxf, tolerances: null);
-                    isHealthy = !report.Findings.Any(f => f.Kind is FindingKind.OverlappingGeometry
-                        or FindingKind.ClosedPolylineStartEndDuplicate
-                        or FindingKind.ZeroLengthOrCollapsedSegments);
+                    isHealthy = !report.Findings.Any(f => f.Kind is FindingKind.DuplicatePaths
+                        or FindingKind.MicroPaths);
                 }
                 catch (Exception healthCheck)
                 {

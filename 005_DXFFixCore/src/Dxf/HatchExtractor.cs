@@ -1,4 +1,3 @@
-using DXFFix.Core.Geometry;
 using IxMilia.Dxf.Entities;
 
 namespace DXFFix.Core.Dxf;

@@ -5,9 +5,6 @@ using IxMilia.Dxf.Entities;
 
 namespace DXFFix.Core.Explode;
 
-/// <summary>Resultado de la descomposición de inserts.</summary>
-public sealed record ExplodeResult(int InsertsExploded, int EntitiesTransformed, int MovedAsIs, int Skipped, int Unresolved);
-
 /// <summary>
 /// Descompone recursivamente las <c>INSERT</c> (bloques anidados, a menudo rotados) en
 /// entidades absolutas que se reescriben a los tipos estándar.
