@@ -54,9 +54,8 @@ public sealed class DxfMetadataProvider : IMetadataProvider
                     var dxf = DxfDocument.Load(filePath);
                     // tolerances: null — use the analyzer's own defaults.
                     var report = new DxfAnalyzer().Analyze(dxf, tolerances: null);
-                    isHealthy = !report.Findings.Any(f => f.Kind is FindingKind.OverlappingGeometry
-                        or FindingKind.ClosedPolylineStartEndDuplicate
-                        or FindingKind.ZeroLengthOrCollapsedSegments);
+                    isHealthy = !report.Findings.Any(f => f.Kind is FindingKind.DuplicatePaths
+                        or FindingKind.MicroPaths);
                 }
                 catch (Exception healthCheck)
                 {
@@ -64,16 +63,15 @@ public sealed class DxfMetadataProvider : IMetadataProvider
                 }
 
                 return new AssetMetadataResult(
-                    Width: null,
-                    Height: null,
-                    GabaritWidthMm: model.HasBounds ? Round(model.Width) : null,
-                    GabaritHeightMm: model.HasBounds ? Round(model.Height) : null,
+                    WidthPx: null,
+                    HeightPx: null,
+                    WidthUnits: model.HasBounds ? Round(model.Width) : null,
+                    HeightUnits: model.HasBounds ? Round(model.Height) : null,
                     Units: model.Units,
                     EntityCount: model.EntityCount,
                     LayerCount: model.Layers.Count,
-                    BlockCount: null,
-                    DocumentProperties: docProps,
-                    IsHealthy: isHealthy);
+                    Extra: docProps,
+                    DxfNeedsCleaning: !isHealthy);
             }
             catch (Exception ex)
             {
