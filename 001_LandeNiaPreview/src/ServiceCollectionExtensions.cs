@@ -26,7 +26,7 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddLandeNiaPreview(this IServiceCollection services)
     {
-        // TEMP until the DXF stub lands: services.AddSingleton<IDxfReader, IxMiliaDxfReader>();
+        services.AddSingleton<IDxfReader, IxMiliaDxfReader>();
         services.AddSingleton<IGcodeReader, GcodeReader>();
         services.AddSingleton<ILightburnReader, LightburnReader>();
         services.AddSingleton<IStlReader, StlReader>();
@@ -50,7 +50,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IPreviewProvider, EpsPreviewProvider>();
         services.AddSingleton<IPreviewProvider, CdrPreviewProvider>();
         services.AddSingleton<IPreviewProvider, EzdPreviewProvider>();
-        // TEMP until the DXF stub lands: services.AddSingleton<IPreviewProvider, DxfPreviewProvider>();
+        services.AddSingleton<IPreviewProvider, DxfPreviewProvider>();
         services.AddSingleton<IPreviewProvider, LightburnPreviewProvider>();
         services.AddSingleton<IPreviewProvider, XcsPreviewProvider>();
         services.AddSingleton<IPreviewProvider, GcodePreviewProvider>();
@@ -65,7 +65,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IPreviewProvider, FontPreviewProvider>();
         services.AddSingleton<IPreviewProvider, ArchivePreviewProvider>();
 
-        // TEMP until the DXF stub lands: services.AddSingleton<IMetadataProvider, DxfMetadataProvider>();
+        services.AddSingleton<IMetadataProvider, DxfMetadataProvider>();
         services.AddSingleton<IMetadataProvider, StepMetadataProvider>();
         services.AddSingleton<IMetadataProvider, XcsMetadataProvider>();
         services.AddSingleton<IMetadataProvider, HeicMetadataProvider>();

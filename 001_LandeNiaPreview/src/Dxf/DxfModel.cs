@@ -1,11 +1,8 @@
+// A point in the drawing's native units: the one DXFFix.Core's Transform2D maps.
+global using Pt = DXFFix.Core.Pt;
 using System.Collections.Generic;
 
 namespace LandeNia.Preview.Dxf;
-
-/// <summary>
-/// A point in the drawing's native units.
-/// </summary>
-public readonly record struct Pt(double X, double Y);
 
 /// <summary>
 /// One planar curve as a point list, with a flag for closed curves.

@@ -17,8 +17,15 @@ public class PreviewEngineTests
         "FILE_SCHEMA(('AUTOMOTIVE_DESIGN'));\nENDSEC;\nDATA;\n#1=CARTESIAN_POINT('',(0.,0.,0.));\n" +
         "#2=CARTESIAN_POINT('',(1.,0.,0.));\nENDSEC;\nEND-ISO-10303-21;\n";
 
+    private static string Line(double x1, double y1, double x2, double y2) =>
+        $"0\nLINE\n8\n0\n10\n{x1}\n20\n{y1}\n30\n0\n11\n{x2}\n21\n{y2}\n31\n0\n";
+
+    private static string Dxf(params string[] entities) =>
+        "0\nSECTION\n2\nENTITIES\n" + string.Concat(entities) + "0\nENDSEC\n0\nEOF\n";
+
     private static byte[] Make(string name) => Path.GetExtension(name) switch
     {
+        ".dxf" => System.Text.Encoding.ASCII.GetBytes(Dxf(Line(0, 0, 10, 0), Line(10, 0, 10, 5))),
         ".svg" => "<svg xmlns='http://www.w3.org/2000/svg' width='20' height='10'><rect width='20' height='10' fill='red'/></svg>"u8.ToArray(),
         ".png" => PreviewHost.Png(40, 20, SKColors.Red),
         ".pdf" => Pdf(),
@@ -27,6 +34,7 @@ public class PreviewEngineTests
     };
 
     [Theory]
+    [InlineData("plate.dxf")]
     [InlineData("drawing.svg")]
     [InlineData("page.pdf")]
     [InlineData("photo.png")]
@@ -125,6 +133,18 @@ public class PreviewEngineTests
         Assert.Contains(new KeyValuePair<string, string>("Schema", "AUTOMOTIVE_DESIGN"), meta.Extra!);
         Assert.Contains(new KeyValuePair<string, string>("Author", "Ann"), meta.Extra!);
         Assert.Contains(new KeyValuePair<string, string>("Created with", "CadTool 1"), meta.Extra!);
+    }
+
+    [Fact]
+    public async Task Dxf_metadata_gives_extents_counts_and_the_cleaning_flag()
+    {
+        using var host = new PreviewHost();
+        var clean = await host.MetaAsync(host.Write("clean.dxf", Make("clean.dxf")));
+        var doubled = await host.MetaAsync(host.Write("doubled.dxf", Dxf(Line(0, 0, 10, 0), Line(0, 0, 10, 0), Line(10, 0, 10, 5))));
+
+        Assert.Equal((10.0, 5.0, 2, false), (clean.WidthUnits, clean.HeightUnits, clean.EntityCount, clean.DxfNeedsCleaning));
+        Assert.Contains(new KeyValuePair<string, string>("LINE", "2"), clean.Extra!);
+        Assert.Equal((3, true), (doubled.EntityCount, doubled.DxfNeedsCleaning));
     }
 
     [Fact]
