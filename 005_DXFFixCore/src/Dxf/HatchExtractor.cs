@@ -29,7 +29,7 @@ public static class HatchExtractor
         var pts = new List<Pt>();
         if (path is DxfHatch.PolylineBoundaryPath poly)
         {
-            pts.AddRange(poly.Vertices.Select(v => Pt.From(v.Location)));
+            pts.AddRange(PrimitiveFactory.Bulged(poly.Vertices.Select(v => (Pt.From(v.Location), v.Bulge)).ToList(), true, Transform2D.Identity));
             return pts;
         }
         // Path types other than the two handled here yield an empty list, which the caller then

@@ -32,9 +32,9 @@ public static class PrimitiveFactory
                 // The circle's final sample falls back on the first, and it is marked closed.
                 return Build(ArcSamples(circle.Center.X, circle.Center.Y, circle.Radius, 0, 2 * Math.PI, t), true, "CIRCLE", entity);
             case DxfLwPolyline lw:
-                return Build(lw.Vertices.Select(v => t.Apply(new Pt(v.X, v.Y))).ToList(), lw.IsClosed, "LWPOLYLINE", entity);
+                return Build(Bulged(lw.Vertices.Select(v => (new Pt(v.X, v.Y), v.Bulge)).ToList(), lw.IsClosed, t), lw.IsClosed, "LWPOLYLINE", entity);
             case DxfPolyline pl:
-                return Build(pl.Vertices.Select(v => t.Apply(Pt.From(v.Location))).ToList(), pl.IsClosed, "POLYLINE", entity);
+                return Build(Bulged(pl.Vertices.Select(v => (Pt.From(v.Location), v.Bulge)).ToList(), pl.IsClosed, t), pl.IsClosed, "POLYLINE", entity);
             case DxfSpline spline:
             {
                 var samples = SplineTessellator.Tessellate(spline).Select(t.Apply).ToList();
@@ -49,12 +49,13 @@ public static class PrimitiveFactory
     }
 
     /// <summary>
-    /// Length is the polyline sum over the samples; for closed shapes the closing segment is not
-    /// added, but End is set equal to Start.
+    /// Length is the polyline sum over the samples; a closed shape whose samples stop short of
+    /// Start gets its closing segment back to Start, and End is set equal to Start.
     /// </summary>
     private static Primitive? Build(IReadOnlyList<Pt> samples, bool closed, string kind, DxfEntity source)
     {
         if (samples.Count < 2) return null;
+        if (closed && samples[^1].DistanceTo(samples[0]) > 1e-9) samples = [.. samples, samples[0]];
         double length = 0;
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         for (int i = 0; i < samples.Count; i++)
@@ -79,6 +80,32 @@ public static class PrimitiveFactory
             Max = new Pt(maxX, maxY),
             Source = source
         };
+    }
+
+    /// <summary>
+    /// Polyline vertices with each bulge resolved into arc samples (bulge = tan of a quarter of the
+    /// included angle, positive counter-clockwise); a closed polyline's last bulge bends the
+    /// closing edge.
+    /// </summary>
+    internal static List<Pt> Bulged(IReadOnlyList<(Pt P, double Bulge)> v, bool closed, Transform2D t)
+    {
+        var pts = new List<Pt>();
+        for (int i = 0; i < v.Count; i++)
+        {
+            pts.Add(t.Apply(v[i].P));
+            if (Math.Abs(v[i].Bulge) < 1e-9 || (i == v.Count - 1 && !closed)) continue;
+            var (a, b) = (v[i].P, v[(i + 1) % v.Count].P);
+            double chord = a.DistanceTo(b);
+            if (chord < 1e-12) continue;
+            double sweep = 4 * Math.Atan(v[i].Bulge);
+            // Centre lies off the chord's midpoint, along its left normal, by chord·(1-b²)/(4b).
+            double off = chord * (1 - v[i].Bulge * v[i].Bulge) / (4 * v[i].Bulge);
+            double cx = (a.X + b.X) / 2 - (b.Y - a.Y) / chord * off;
+            double cy = (a.Y + b.Y) / 2 + (b.X - a.X) / chord * off;
+            var arc = ArcSamples(cx, cy, a.DistanceTo(new Pt(cx, cy)), Math.Atan2(a.Y - cy, a.X - cx), sweep, t);
+            pts.AddRange(arc.Skip(1).Take(arc.Count - 2));
+        }
+        return pts;
     }
 
     private static List<Pt> ArcSamples(double cx, double cy, double r, double startRad, double sweepRad, Transform2D t)
