@@ -1063,7 +1063,7 @@ public partial class MainWindow : Window
         BindResource(card, TemplatedControl.BackgroundProperty, "CardBrush");
         // The card's own DataContext is the category, so the command is taken from CategoryGrid's
         // DataContext.
-        card.Bind(Button.CommandProperty, new Binding("DataContext.OpenCategoryCommand") { ElementName = "CategoryGrid" });
+        card.Bind(Button.CommandProperty, new Binding("DataContext.OpenCategoryCommand") { Source = CategoryGrid });
         // An empty Binding passes the card's category object itself as the command parameter.
         card.Bind(Button.CommandParameterProperty, new Binding());
 
