@@ -567,6 +567,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         foreach (var category in Categories)
             category.RefreshLabels();
         OnPropertyChanged(nameof(UsageText));
+        // The tip card's texts are computed too; re-raising them relabels the open page.
+        OnTipIndexChanged(TipIndex);
 
         // Metadata rows and import targets hold text captured when they were loaded. They are
         // rebuilt for the asset on show.

@@ -15,6 +15,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LandeNia.App.Converters;
 using LandeNia.App.Localization;
@@ -51,6 +52,17 @@ public partial class MainWindow : Window
         // listen on the way down.
         AssetGrid.AddHandler(PointerPressedEvent, OnAssetGridPointerPressed, RoutingStrategies.Tunnel);
         AssetList.AddHandler(PointerPressedEvent, OnAssetGridPointerPressed, RoutingStrategies.Tunnel);
+
+        // A language switch hands the filter dropdowns new option arrays, which clears their
+        // selection, and a binding doesn't push an unchanged index again: it is set back here,
+        // once the view model has relabelled.
+        Localizer.Instance.LanguageChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+        {
+            if (DataContext is not MainWindowViewModel vm) return;
+            ModifiedCombo.SelectedIndex = vm.ModifiedFilterIndex;
+            SizeCombo.SelectedIndex = vm.SizeFilterIndex;
+            DimensionCombo.SelectedIndex = vm.DimensionFilterIndex;
+        });
     }
 
     /// <summary>

@@ -6,6 +6,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
+using LandeNia.App.Localization;
 using LandeNia.App.ViewModels;
 using LandeNia.App.Views;
 using LandeNia.Core.Enums;
@@ -224,6 +225,32 @@ public sealed class MainWindowTests
         });
     }
 
+    [Fact]
+    public void The_language_picker_relabels_the_window_and_keeps_the_filters_and_tip_page()
+    {
+        _app.RunAsync(async () =>
+        {
+            var window = await OpenAsync();
+            var start = Localizer.Instance.Language;
+            Vm.SizeFilterIndex = 1;
+            Vm.OpenTipsCommand.Execute(null);
+            Vm.NextTipCommand.Execute(null);
+
+            var picker = window.FindControl<ComboBox>("LanguagePicker")!;
+            picker.SelectedItem = Vm.LanguageOptions.First(l => l.Code != start);
+            Assert.NotEqual(start, Localizer.Instance.Language);
+            Assert.Equal(Localizer.Instance["Lib_AllFiles"], Vm.LibraryItems[0].Title);
+            Assert.Equal(Localizer.Instance["Tips_OpenTitle"], Vm.CurrentTipTitle);
+            await Until(() => window.FindControl<ComboBox>("SizeCombo")!.SelectedIndex == 1);
+            Assert.Equal(SizeFilter.Under1Mb, Vm.SizeFilter);
+
+            picker.SelectedItem = Vm.LanguageOptions.First(l => l.Code == start);
+            Vm.DismissTipsCommand.Execute(null);
+            window.FindControl<Button>("ClearAllButton")!.Command!.Execute(null);
+            await Until(() => window.FindControl<ComboBox>("SizeCombo")!.SelectedIndex == 0);
+        });
+    }
+
     /// <summary>Opens the window once; onboarding and tips are marked done so nothing else pops up.</summary>
     private async Task<MainWindow> OpenAsync()
     {
@@ -262,6 +289,9 @@ public sealed class MainWindowTests
         await Until(() => !Vm.IsScanning);
         await Vm.AddAndScanFolderAsync(dir);
         _window!.FindControl<TextBox>("SearchBox")!.Text = name;
+        await Until(() => Vm.Assets.Count == files.Length && Vm.Assets.All(a => a.FullPath.StartsWith(dir)));
+        // Lets the search debounce and any refresh still under way finish (a refresh drops the selection).
+        await Task.Delay(400);
         await Until(() => Vm.Assets.Count == files.Length && Vm.Assets.All(a => a.FullPath.StartsWith(dir)));
     }
 
