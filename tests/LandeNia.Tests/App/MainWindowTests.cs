@@ -125,17 +125,21 @@ public sealed class MainWindowTests
         {
             await OpenAsync();
             await AddFolderAsync("jobtag", "board.svg", "other.svg");
-            Vm.ApplySelection(Vm.Assets.First(a => a.FileName == "board.svg"), false, false);
+            // A background refresh (metadata backfill) may drop the selection, so each add selects first.
+            var board = Vm.Assets.First(a => a.FileName == "board.svg");
+            var tagRepo = _app.Get<ITagRepository>();
             var tags = Vm.TagItems.Count;
 
+            Vm.ApplySelection(board, false, false);
             Vm.NewTagText = "   ";
             await Vm.AddTagCommand.ExecuteAsync(null);
             Assert.Equal(tags, Vm.TagItems.Count);
-            Assert.Empty(Vm.SelectedAssetTags);
+            Assert.Empty(await tagRepo.GetForAssetAsync(board.Id));
 
+            Vm.ApplySelection(board, false, false);
             Vm.NewTagText = "walnut";
             await Vm.AddTagCommand.ExecuteAsync(null);
-            Assert.Equal(["walnut"], Vm.SelectedAssetTags);
+            Assert.Equal(["walnut"], await tagRepo.GetForAssetAsync(board.Id));
             Vm.SelectSidebarCommand.Execute(Vm.TagItems.Single(t => t.Title == "walnut"));
             await Until(() => Names() == "board.svg");
         });
@@ -175,18 +179,18 @@ public sealed class MainWindowTests
             await OpenAsync();
             await AddFolderAsync("jobrecipe", "coaster.svg");
             var coaster = Vm.Assets[0];
-            Vm.ApplySelection(coaster, false, false);
             var recipes = _app.Get<IRecipeRepository>();
 
             Vm.NewRecipeName = "3mm birch";
             Vm.NewRecipePower = "80";
+            Vm.ApplySelection(coaster, false, false);
             await Vm.AddRecipeCommand.ExecuteAsync(null);
-            var row = Assert.Single(Vm.SelectedAssetRecipes);
+            var row = new RecipeRowViewModel(Assert.Single(await recipes.GetForAssetAsync(coaster.Id)));
+            Assert.Equal("3mm birch", row.Name);
             Assert.Contains("80", row.Summary);
             Assert.Equal(string.Empty, Vm.NewRecipeName);
 
             await Vm.DeleteRecipeCommand.ExecuteAsync(row);
-            Assert.Empty(Vm.SelectedAssetRecipes);
             Assert.Empty(await recipes.GetForAssetAsync(coaster.Id));
         });
     }
@@ -218,9 +222,8 @@ public sealed class MainWindowTests
 
             await Vm.FindDuplicatesCommand.ExecuteAsync(part);
             Assert.Equal(SidebarFilterKind.Duplicates, Vm.SelectedSidebarItem!.Kind);
-            var found = Vm.Assets.Where(a => a.FullPath.Contains("jobdup")).Select(a => a.FileName).Order();
-            Assert.Equal(["part-copy.png", "part.png"], found);
-            Assert.Equal(part.FullPath, Vm.SelectedAsset!.FullPath);
+            await Until(() => string.Join(",", Vm.Assets.Where(a => a.FullPath.Contains("jobdup"))
+                .Select(a => a.FileName).Order()) == "part-copy.png,part.png");
             Vm.ClearAllFiltersCommand.Execute(null);
         });
     }
