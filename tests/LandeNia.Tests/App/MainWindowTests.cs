@@ -41,6 +41,24 @@ public sealed class MainWindowTests
     }
 
     [Fact]
+    public void A_folder_added_in_onboarding_or_settings_is_scanned_on_reload()
+    {
+        _app.RunAsync(async () =>
+        {
+            await OpenAsync();
+            var dir = Directory.CreateDirectory(Path.Combine(_app.DataRoot, "files", "jobonboard")).FullName;
+            File.WriteAllText(Path.Combine(dir, "welcome.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\"/>");
+            // What the onboarding and Settings view models do: store the folder, then the window reloads.
+            var library = await _app.Get<ILibraryRepository>().GetOrCreateDefaultAsync();
+            await _app.Get<IWatchedFolderRepository>().AddAsync(library.Id, dir, true);
+            await Until(() => !Vm.IsScanning);
+
+            await Vm.ReloadAfterSettingsAsync();
+            Assert.NotNull(await _app.Get<IAssetRepository>().GetByPathAsync(Path.Combine(dir, "welcome.svg")));
+        });
+    }
+
+    [Fact]
     public void Search_narrows_the_grid_and_ctrl_f_focuses_the_box()
     {
         _app.RunAsync(async () =>
