@@ -481,6 +481,15 @@ public partial class MainWindow : Window
 
         // First run: show onboarding, then reload with the new settings.
         if (!vm.NeedsOnboarding) return;
+        // The App's licence gate opens its welcome dialog over this window at the same time:
+        // onboarding waits for it, and is skipped when the licence is still not full (the app quits).
+        if (OwnedWindows.OfType<LicenseWelcomeWindow>().FirstOrDefault() is { } welcome)
+        {
+            var closed = new TaskCompletionSource();
+            welcome.Closed += (_, _) => closed.TrySetResult();
+            await closed.Task;
+            if (!Services.GetRequiredService<LandeNia.Core.Interfaces.ILicenseService>().Current.IsFull) return;
+        }
         var wizard = new OnboardingWindow
         {
             DataContext = Services.GetRequiredService<OnboardingViewModel>(),
