@@ -24,7 +24,7 @@ public sealed class MainWindowTests
 
     public MainWindowTests(HeadlessApp app) => _app = app;
 
-    private MainWindowViewModel Vm => _app.Get<MainWindowViewModel>();
+    internal MainWindowViewModel Vm => _app.Get<MainWindowViewModel>();
 
     [Fact]
     public void Adding_a_folder_shows_its_files_as_cards_with_thumbnails()
@@ -273,7 +273,7 @@ public sealed class MainWindowTests
     }
 
     /// <summary>Opens the window once; onboarding and tips are marked done so nothing else pops up.</summary>
-    private async Task<MainWindow> OpenAsync()
+    internal async Task<MainWindow> OpenAsync()
     {
         if (_window is null)
         {
@@ -292,12 +292,13 @@ public sealed class MainWindowTests
     /// its own path, "mid" and "large" ones are padded), scans the folder, then searches its name so
     /// only it shows.
     /// </summary>
-    private async Task AddFolderAsync(string name, params string[] files)
+    internal async Task AddFolderAsync(string name, params string[] files)
     {
         var dir = Directory.CreateDirectory(Path.Combine(_app.DataRoot, "files", name)).FullName;
         foreach (var file in files)
         {
             var path = Path.Combine(dir, file);
+            if (File.Exists(path)) continue; // written by the caller
             if (file.EndsWith(".png"))
                 File.WriteAllBytes(path, Png(file.StartsWith("part") ? SKColors.Teal : new SKColor((uint)file.GetHashCode() | 0xFF000000)));
             else
@@ -316,7 +317,7 @@ public sealed class MainWindowTests
         await Until(() => Vm.Assets.Count == files.Length && Vm.Assets.All(a => a.FullPath.StartsWith(dir)));
     }
 
-    private static byte[] Png(SKColor color)
+    internal static byte[] Png(SKColor color)
     {
         using var bitmap = new SKBitmap(64, 48);
         bitmap.Erase(color);
@@ -326,24 +327,24 @@ public sealed class MainWindowTests
 
     private SidebarItemViewModel Library(SidebarFilterKind kind) => Vm.LibraryItems.First(i => i.Kind == kind);
 
-    private string Names() => string.Join(",", Vm.Assets.Select(a => a.FileName));
+    internal string Names() => string.Join(",", Vm.Assets.Select(a => a.FileName));
 
-    private static IEnumerable<Button> Buttons(Control list) => list.GetVisualDescendants().OfType<Button>();
+    internal static IEnumerable<Button> Buttons(Control list) => list.GetVisualDescendants().OfType<Button>();
 
-    private static IEnumerable<Button> Cards(Control grid) => Buttons(grid).Where(b => b.Classes.Contains("card"));
+    internal static IEnumerable<Button> Cards(Control grid) => Buttons(grid).Where(b => b.Classes.Contains("card"));
 
     /// <summary>Runs the command of the button built for the item, as a click would.</summary>
-    private static void Click(Control list, object item)
+    internal static void Click(Control list, object item)
     {
         var button = Buttons(list).First(b => b.DataContext == item && b.Command is not null);
         button.Command!.Execute(button.CommandParameter);
     }
 
-    private static bool HasThumbnail(Button card) =>
+    internal static bool HasThumbnail(Button card) =>
         card.GetVisualDescendants().OfType<Image>().Any(i => i.Source is not null && i.IsVisible);
 
     /// <summary>Lets the UI thread run (loads, scans, renders) until the condition holds, at most 20 s.</summary>
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 800 && !condition(); i++)
             await Task.Delay(25);
