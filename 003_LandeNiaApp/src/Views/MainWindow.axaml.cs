@@ -340,8 +340,10 @@ public partial class MainWindow : Window
             if (current is CheckBox ||
                 (current is Button cardButton && cardButton.Classes.Contains("cardAction")))
                 return null;
-            // The nearest ancestor whose data context is an asset decides which item is selected.
-            if (current is Control control && control.DataContext is AssetItemViewModel item)
+            // The card or row holding the source decides which item is selected (the parts inside
+            // a check box share its data context, so they can't decide it).
+            if (current is Button { DataContext: AssetItemViewModel item } card
+                && (card.Classes.Contains("card") || card.Classes.Contains("row")))
                 return item;
         }
         return null;

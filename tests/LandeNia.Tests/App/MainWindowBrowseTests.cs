@@ -1,10 +1,9 @@
 /*
- * Browsing jobs of the main window behind the licence gate: view modes and zoom, selection, the
- * details panel, collections, categories, custom thumbnails, relinking a missing file, and the
- * tips card, Help menu, About and licence card. They share MainWindowTests' window and helpers.
- * The two pickers the view model asks for have no desktop here; a view model made from the App's
- * container with answering pickers runs those commands. Shell opens are seen through an xdg-open
- * put first on PATH that writes down what it was asked to open.
+ * Main-window jobs behind the licence gate, on MainWindowTests' window and helpers: view modes and
+ * zoom, selection, details panel, collections, categories, custom thumbnail, relinking, tips, Help,
+ * About and licence card. The pickers have no desktop here, so a view model from the App's
+ * container with answering pickers runs those commands; shell opens are seen through an xdg-open
+ * first on PATH that writes down its argument.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -21,6 +20,7 @@ using LandeNia.Core.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 using Xunit;
+using static LandeNia.Tests.App.MainWindowTests;
 
 namespace LandeNia.Tests.App;
 
@@ -44,26 +44,25 @@ public sealed class MainWindowBrowseTests
             var window = await _main.OpenAsync();
             await _main.AddFolderAsync("jobview", "tile.png", "leaf.svg");
             var grid = window.FindControl<ItemsRepeater>("AssetGrid")!;
+            int Shown(Control list, Func<Button, bool> test) => Buttons(list).Count(b => Vm.Assets.Contains(b.DataContext) && test(b));
 
             Press(window, Key.D2);
-            Assert.True(Vm.IsListView);
-            await MainWindowTests.Until(() => window.FindControl<ItemsRepeater>("AssetList")!.IsEffectivelyVisible
-                && !grid.IsEffectivelyVisible);
+            await Until(() => Shown(window.FindControl<ItemsRepeater>("AssetList")!, b => b.Classes.Contains("row") && b.IsEffectivelyVisible) == 2);
             Press(window, Key.D3);
-            await MainWindowTests.Until(() => MainWindowTests.Cards(grid).Count(c => c.Bounds.Width == 120 && Vm.Assets.Contains(c.DataContext)) == 2);
+            await Until(() => Shown(grid, c => c.Classes.Contains("card") && c.Bounds.Width == 120) == 2);
             Press(window, Key.D1);
             Assert.Equal("Grid", _app.Get<ISettingsService>().ViewMode);
 
             var cached = Directory.GetFiles(_app.Paths.ThumbnailCacheDirectory, "*", SearchOption.AllDirectories).Length;
-            Vm.ThumbnailZoomIndex = 2;
+            var slider = window.GetVisualDescendants().OfType<Slider>().Single();
+            slider.Value = 2;
             try
             {
                 Assert.Equal((512, 236d), (_app.Get<ISettingsService>().ThumbnailSize, Vm.CardWidth));
-                await MainWindowTests.Until(() => MainWindowTests.Cards(grid).Count(c => MainWindowTests.HasThumbnail(c) && Vm.Assets.Contains(c.DataContext)) == 2
-                    && Vm.Assets.All(a => a.Thumbnail!.PixelSize.Width > 256));
+                await Until(() => Shown(grid, HasThumbnail) == 2 && Vm.Assets.All(a => a.Thumbnail!.PixelSize.Width > 256));
                 Assert.True(Directory.GetFiles(_app.Paths.ThumbnailCacheDirectory, "*", SearchOption.AllDirectories).Length >= cached + 2);
             }
-            finally { Vm.ThumbnailZoomIndex = 1; }
+            finally { slider.Value = 1; }
         });
     }
 
@@ -74,29 +73,20 @@ public sealed class MainWindowBrowseTests
         {
             var window = await _main.OpenAsync();
             await _main.AddFolderAsync("jobselect", "one.svg", "two.svg", "three.svg");
-            var cards = MainWindowTests.Cards(window.FindControl<ItemsRepeater>("AssetGrid")!).ToList();
-            var first = cards.First(c => c.DataContext is AssetItemViewModel { FileName: "one.svg" });
+            var cards = Cards(window.FindControl<ItemsRepeater>("AssetGrid")!).ToList();
 
-            var at = first.TranslatePoint(new Point(first.Bounds.Width / 2, first.Bounds.Height / 2), window)!.Value;
-            window.MouseDown(at, MouseButton.Left);
-            window.MouseUp(at, MouseButton.Left);
-            Assert.Equal("one.svg", Vm.SelectedAsset?.FileName);
-            Assert.False(Vm.HasMultiSelection);
-
+            Tap(window, cards.First(c => c.DataContext is AssetItemViewModel { FileName: "one.svg" }));
+            Assert.Equal(("one.svg", false), (Vm.SelectedAsset?.FileName, Vm.HasMultiSelection));
             var box = cards.Select(c => c.GetVisualDescendants().OfType<CheckBox>().Single())
                 .First(b => b.DataContext is AssetItemViewModel { FileName: "two.svg" });
-            box.Command!.Execute(box.CommandParameter);
-            Assert.Equal(string.Format(L("Selection_Count"), 2), Vm.SelectionSummary);
-            Assert.True(box.IsChecked);
+            Tap(window, box);
+            Assert.Equal((string.Format(L("Selection_Count"), 2), true), (Vm.SelectionSummary, box.IsChecked));
 
             window.FindControl<ComboBox>("LanguagePicker")!.Focus();
             Press(window, Key.A);
-            Assert.Equal(3, Vm.SelectedAssets.Count);
             Assert.Equal(string.Format(L("Selection_Count"), 3), Vm.SelectionSummary);
             Press(window, Key.Escape, KeyModifiers.None);
-            Assert.Empty(Vm.SelectedAssets);
-            Assert.Null(Vm.SelectedAsset);
-            Assert.Equal(string.Empty, Vm.SelectionSummary);
+            Assert.Equal((0, null, ""), (Vm.SelectedAssets.Count, Vm.SelectedAsset, Vm.SelectionSummary));
         });
     }
 
@@ -112,18 +102,17 @@ public sealed class MainWindowBrowseTests
             await _main.AddFolderAsync("jobdetails", "doubled.dxf");
 
             // The metadata backfill after the scan stores the health flag, then the grid reloads.
-            await MainWindowTests.Until(() => Vm.Assets.Count == 1 && Vm.Assets[0].IsDxfDirty);
-            await MainWindowTests.Until(() =>
+            await Until(() => Vm.Assets.Count == 1 && Vm.Assets[0].IsDxfDirty);
+            await Until(() =>
             {
                 if (Vm.SelectedAsset is null) Vm.ApplySelection(Vm.Assets[0], false, false);
                 return Vm.TechnicalMetadata.Count > 0;
             });
             var rows = Vm.TechnicalMetadata.ToDictionary(r => r.Key, r => r.Value);
-            Assert.Equal("2", rows[L("Meta_Entities")]);
-            Assert.Equal("2", rows["LINE"]);
+            Assert.Equal(("2", "2"), (rows[L("Meta_Entities")], rows["LINE"]));
             var badge = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == L("Badge_DxfDirty"));
-            await MainWindowTests.Until(() => badge.IsEffectivelyVisible
-                && window.FindControl<ItemsControl>("MetadataRows")!.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "LINE"));
+            await Until(() => badge.IsEffectivelyVisible && window.FindControl<ItemsControl>("MetadataRows")!
+                .GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "LINE"));
         });
     }
 
@@ -134,28 +123,25 @@ public sealed class MainWindowBrowseTests
         {
             var window = await _main.OpenAsync();
             await _main.AddFolderAsync("jobcoll", "a.svg", "b.svg");
-            var (a, b) = (Vm.Assets.First(x => x.FileName == "a.svg"), Vm.Assets.First(x => x.FileName == "b.svg"));
-
-            Assert.Equal(1, await Vm.AddTargetsToCollectionAsync(a, "Jigs"));
-            Vm.ApplySelection(b, false, false);
+            Assert.Equal(1, await Vm.AddTargetsToCollectionAsync(Vm.Assets.First(x => x.FileName == "a.svg"), "Jigs"));
+            Vm.ApplySelection(Vm.Assets.First(x => x.FileName == "b.svg"), false, false);
             Vm.NewCollectionText = "Jigs";
             await Vm.AddToCollectionCommand.ExecuteAsync(null);
             var jigs = Vm.CollectionItems.Single(c => c.Title == "Jigs");
             Assert.Equal(2, jigs.Count);
 
-            window.FindControl<ListBox>("CollectionList")!.SelectedItem = jigs;
-            await MainWindowTests.Until(() => _main.Names() == "a.svg,b.svg" && Vm.IsViewingCollection);
+            var list = window.FindControl<ListBox>("CollectionList")!;
+            list.SelectedItem = jigs;
+            await Until(() => _main.Names() == "a.svg,b.svg" && Vm.IsViewingCollection);
             await Vm.RemoveFromCollectionCommand.ExecuteAsync(Vm.Assets.First(x => x.FileName == "a.svg"));
-            await MainWindowTests.Until(() => _main.Names() == "b.svg");
-            Assert.Equal(1, Vm.CollectionItems.Single(c => c.Title == "Jigs").Count);
+            await Until(() => _main.Names() == "b.svg" && Vm.CollectionItems.Single(c => c.Title == "Jigs").Count == 1);
 
-            await Vm.RenameCollectionAsync(Vm.CollectionItems.Single(c => c.Title == "Jigs"), " Fixtures ");
+            await Menu(window, list, "Jigs", "Collection_Rename", " Fixtures ");
             var fixtures = Vm.CollectionItems.Single(c => c.Title == "Fixtures");
             Assert.Equal((jigs.CollectionId, 1), (fixtures.CollectionId, fixtures.Count));
-
-            await Vm.DeleteCollectionAsync(fixtures);
+            await Menu(window, list, "Fixtures", "Collection_Delete", null);
             Assert.DoesNotContain(Vm.CollectionItems, c => c.CollectionId == jigs.CollectionId);
-            await MainWindowTests.Until(() => !Vm.IsViewingCollection && _main.Names() == "a.svg,b.svg");
+            await Until(() => !Vm.IsViewingCollection && _main.Names() == "a.svg,b.svg");
         });
     }
 
@@ -169,20 +155,22 @@ public sealed class MainWindowBrowseTests
             var cover = Vm.Assets.First(x => x.FileName == "cover.png");
 
             await Vm.ShowCategoriesCommand.ExecuteAsync(null);
-            await Vm.CreateCategoryAsync("Boxes");
+            window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == L("Category_Create"))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Answer(window, "Boxes");
             Assert.Equal(1, await Vm.AddTargetsToCategoryAsync(cover, "Boxes"));
             var grid = window.FindControl<ItemsRepeater>("CategoryGrid")!;
-            await MainWindowTests.Until(() => MainWindowTests.Buttons(grid).Any(c => c.DataContext is CategoryItemViewModel { Name: "Boxes" } card
-                && card.Cover?.Id == cover.Id && MainWindowTests.HasThumbnail(c)));
+            await Until(() => Buttons(grid).Any(c => c.DataContext is CategoryItemViewModel { Name: "Boxes" } card
+                && card.Cover?.Id == cover.Id && HasThumbnail(c)));
 
-            MainWindowTests.Click(grid, Vm.Categories.Single(c => c.Name == "Boxes"));
-            await MainWindowTests.Until(() => _main.Names() == "cover.png" && Vm.IsFilesView);
-
-            await Vm.RenameCategoryAsync(Vm.Categories.Single(c => c.Name == "Boxes"), "Crates");
+            Click(grid, Vm.Categories.Single(c => c.Name == "Boxes"));
+            await Until(() => _main.Names() == "cover.png" && Vm.IsFilesView);
+            await Vm.ShowCategoriesCommand.ExecuteAsync(null);
+            await Menu(window, grid, "Boxes", "Category_Rename", "Crates");
             await Vm.ClearFilterCommand.ExecuteAsync(Vm.ActiveFilters.First(f => f.Kind == FilterKind.Search));
-            await MainWindowTests.Until(() => Vm.ActiveFilters.Any(f => f.Kind == FilterKind.Category && f.Label == "Crates"));
+            await Until(() => Vm.ActiveFilters.Any(f => f.Kind == FilterKind.Category && f.Label == "Crates"));
 
-            await Vm.DeleteCategoryAsync(Vm.Categories.Single(c => c.Name == "Crates"));
+            await Menu(window, grid, "Crates", "Category_Delete", null);
             Assert.DoesNotContain(Vm.Categories, c => c.Name is "Boxes" or "Crates");
             Vm.ClearAllFiltersCommand.Execute(null);
         });
@@ -196,23 +184,21 @@ public sealed class MainWindowBrowseTests
             await _main.OpenAsync();
             await _main.AddFolderAsync("jobthumb", "round.svg");
             var item = Vm.Assets[0];
-            await MainWindowTests.Until(() => item.Thumbnail is not null);
-            var image = Path.Combine(_app.DataRoot, "files", "wide.png");
-            File.WriteAllBytes(image, MainWindowTests.Png(SKColors.Orange));
+            var image = Path.Combine(_app.DataRoot, "files", "orange.png");
+            File.WriteAllBytes(image, Png(SKColors.Orange));
+            await Until(() => Centre(item) == SKColors.Teal);
 
             await Picking(image).SetCustomThumbnailCommand.ExecuteAsync(item);
-            Assert.True(item.HasCustomThumbnail);
-            Assert.Equal(image, (await _app.Get<IAssetRepository>().GetByIdAsync(item.Id))!.CustomThumbnailPath);
-            await MainWindowTests.Until(() => Centre(item) == SKColors.Orange);
+            Assert.Equal((true, image), (item.HasCustomThumbnail, (await _app.Get<IAssetRepository>().GetByIdAsync(item.Id))!.CustomThumbnailPath));
+            await Until(() => Centre(item) == SKColors.Orange);
 
             await Vm.ClearCustomThumbnailCommand.ExecuteAsync(item);
-            Assert.False(item.HasCustomThumbnail);
-            Assert.Null((await _app.Get<IAssetRepository>().GetByIdAsync(item.Id))!.CustomThumbnailPath);
-            await MainWindowTests.Until(() => Centre(item) == SKColors.Teal);
+            Assert.Equal((false, null), (item.HasCustomThumbnail, (await _app.Get<IAssetRepository>().GetByIdAsync(item.Id))!.CustomThumbnailPath));
+            await Until(() => Centre(item) == SKColors.Teal);
 
             Vm.RefreshPreviewCommand.Execute(item);
             Assert.Equal(string.Format(L("Status_PreviewRefreshed"), 1), Vm.StatusText);
-            await MainWindowTests.Until(() => item.Thumbnail is not null);
+            await Until(() => Centre(item) == SKColors.Teal);
         });
     }
 
@@ -226,15 +212,14 @@ public sealed class MainWindowBrowseTests
             var dir = Path.GetDirectoryName(Vm.Assets[0].FullPath)!;
             var moved = Directory.CreateDirectory(Path.Combine(_app.DataRoot, "moved", "deep")).FullName;
             File.Move(Path.Combine(dir, "lost.svg"), Path.Combine(moved, "lost.svg"));
-            await MainWindowTests.Until(() => !Vm.IsScanning);
+            await Until(() => !Vm.IsScanning);
             await Vm.AddAndScanFolderAsync(dir);
 
             Vm.SelectSidebarCommand.Execute(Vm.LibraryItems.First(i => i.Kind == SidebarFilterKind.Missing));
-            await MainWindowTests.Until(() => _main.Names() == "lost.svg" && Vm.Assets[0].IsMissing);
+            await Until(() => _main.Names() == "lost.svg" && Vm.Assets[0].IsMissing);
             var picker = Picking(Path.GetDirectoryName(moved)!);
             await picker.LocateCommand.ExecuteAsync(Vm.Assets[0]);
             Assert.Equal(L("Status_Relocated"), picker.StatusText);
-
             var asset = (await _app.Get<IAssetRepository>().GetByIdAsync(Vm.Assets[0].Id))!;
             Assert.Equal((Path.Combine(moved, "lost.svg"), false), (asset.FullPath, asset.IsMissing));
             Vm.ClearAllFiltersCommand.Execute(null);
@@ -249,7 +234,7 @@ public sealed class MainWindowBrowseTests
             var window = await _main.OpenAsync();
             Vm.OpenTipsCommand.Execute(null);
             var title = window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == L("Tips_ThumbTitle"));
-            await MainWindowTests.Until(() => title.IsEffectivelyVisible);
+            await Until(() => title.IsEffectivelyVisible);
             Vm.PrevTipCommand.Execute(null);
             Vm.NextTipCommand.Execute(null);
             Assert.Equal(("2 / 5", L("Tips_OpenTitle")), (Vm.TipProgress, title.Text));
@@ -267,31 +252,64 @@ public sealed class MainWindowBrowseTests
             try
             {
                 var menu = ((MenuFlyout)window.FindControl<Button>("HelpButton")!.Flyout!).Items.OfType<MenuItem>().ToList();
-                foreach (var key in new[] { "Help_Tips", "Help_UserGuide", "Help_Tutorials", "Help_Blog", "Help_Faq",
-                             "Help_VideoFr", "Help_VideoEn", "Help_Report", "Help_About" })
-                    menu.Single(m => (string?)m.Header == L(key)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-                Assert.True(Vm.ShowTips);
-                Assert.Equal(L("Status_ReportOpened"), Vm.StatusText);
-                var about = Assert.Single(window.OwnedWindows.OfType<AboutWindow>());
-                about.Close();
-                await MainWindowTests.Until(() => File.Exists(log) && File.ReadAllLines(log).Length == 8);
+                foreach (var key in new[] { "Tips", "UserGuide", "Tutorials", "Blog", "Faq", "VideoFr", "VideoEn", "Report", "About" })
+                    menu.Single(m => (string?)m.Header == L("Help_" + key)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                Assert.Equal((true, L("Status_ReportOpened")), (Vm.ShowTips, Vm.StatusText));
+                Assert.Single(window.OwnedWindows.OfType<AboutWindow>()).Close();
+                await Until(() => File.Exists(log) && File.ReadAllLines(log).Length == 8);
                 Assert.Contains(_app.Paths.LogsDirectory, File.ReadAllLines(log));
             }
             finally { Environment.SetEnvironmentVariable("PATH", path); }
             Vm.DismissTipsCommand.Execute(null);
             Assert.False(Vm.ShowTips);
 
-            Assert.Equal(("Free", true), (Vm.LicenseTierLabel, Vm.ShowUsageBar));
             var cap = _app.Get<ILicenseService>().MaxAssets!.Value;
-            Assert.Equal($"{Vm.TotalAssetCount:N0} / {cap:N0}", Vm.UsageText);
+            Assert.Equal(("Free", $"{Vm.TotalAssetCount:N0} / {cap:N0}"), (Vm.LicenseTierLabel, Vm.UsageText));
             var bar = window.GetVisualDescendants().OfType<ProgressBar>().First(p => p.Maximum == 1);
             Assert.True(bar.IsEffectivelyVisible);
             Assert.Equal((double)Vm.TotalAssetCount / cap, bar.Value, 3);
         });
     }
 
-    private static void Press(Window window, Key key, KeyModifiers modifiers = KeyModifiers.Control) =>
-        window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
+    private static void Press(Interactive target, Key key, KeyModifiers modifiers = KeyModifiers.Control) =>
+        target.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
+
+    /// <summary>Presses and releases the left button over the middle of the control.</summary>
+    private static void Tap(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+    }
+
+    /// <summary>Clicks an entry of the context menu of the named item's row or card, then answers its dialog.</summary>
+    private static async Task Menu(Window window, Control list, string name, string key, string? answer)
+    {
+        Control? Target() => list.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => c.ContextFlyout is MenuFlyout
+            && ((c.DataContext as SidebarItemViewModel)?.Title ?? (c.DataContext as CategoryItemViewModel)?.Name) == name);
+        await Until(() => Target() is not null);
+        var target = Target()!;
+        target.ContextFlyout!.ShowAt(target);
+        ((MenuFlyout)target.ContextFlyout).Items.OfType<MenuItem>().Single(m => (string?)m.Header == L(key))
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        target.ContextFlyout.Hide();
+        await Answer(window, answer);
+    }
+
+    /// <summary>Types the name into the open name picker, or confirms the open confirm dialog when null.</summary>
+    private static async Task Answer(Window window, string? name)
+    {
+        await Until(() => window.OwnedWindows.Any(w => w is NamePickerWindow or ConfirmWindow));
+        var dialog = window.OwnedWindows.Single(w => w is NamePickerWindow or ConfirmWindow);
+        if (dialog.FindControl<TextBox>("NewNameBox") is { } box)
+        {
+            box.Text = name;
+            Press(box, Key.Enter, KeyModifiers.None);
+        }
+        else dialog.FindControl<Button>("ConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => !dialog.IsVisible);
+        await Task.Delay(200);
+    }
 
     /// <summary>The colour in the middle of the card's thumbnail, or transparent while there is none.</summary>
     private static SKColor Centre(AssetItemViewModel item)
