@@ -17,7 +17,7 @@ using Xunit;
 namespace LandeNia.Tests.App;
 
 [Collection("App")]
-public sealed class MainWindowTests
+public sealed partial class MainWindowTests
 {
     private static MainWindow? _window;
     private readonly HeadlessApp _app;
