@@ -17,7 +17,7 @@ public interface IHeicReader
     HeicModel Read(string path);
 }
 
-/// Walks the HEIF box tree to metadata only: ftyp brand + ispe dimensions.
+/// Walks the HEIF box tree to metadata only: ftyp brand + the largest ispe's dimensions.
 public sealed class HeicReader : IHeicReader
 {
     private const int MaxDepth = 6;
@@ -70,7 +70,6 @@ public sealed class HeicReader : IHeicReader
             else if (type == "ispe")
             {
                 ReadIspe(stream, boxStart, boxEnd, model);
-                if (model.Width is > 0 && model.Height is > 0) return; // done
             }
             else if (Containers.Contains(type))
             {
@@ -100,7 +99,8 @@ public sealed class HeicReader : IHeicReader
         if (!ReadExactly(stream, buf, 12)) return;
         var w = (int)BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(4, 4));
         var h = (int)BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(8, 4));
-        if (w > 0 && h > 0) { model.Width = w; model.Height = h; }
+        // Tiles and thumbnails carry their own ispe; the primary image is the largest.
+        if (w > 0 && h > 0 && (long)w * h > (long)(model.Width ?? 0) * (model.Height ?? 0)) { model.Width = w; model.Height = h; }
     }
 
     private static bool ReadExactly(Stream stream, byte[] buffer, int count)

@@ -260,18 +260,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         CacheSizeText = FormatSize(size);
     }
 
-    private static string FormatSize(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB"];
-        double v = bytes;
-        int i = 0;
-        // Divides until below 1024 or the last unit is reached, so sizes of a terabyte and more
-        // are still shown in GB.
-        while (v >= 1024 && i < units.Length - 1) { v /= 1024; i++; }
-        // Whole bytes get no decimals; larger units get at most one, e.g. 1536 bytes gives "1.5
-        // KB" and 1048576 gives "1 MB".
-        return i == 0 ? $"{v:0} {units[i]}" : $"{v:0.#} {units[i]}";
-    }
+    private static string FormatSize(long bytes) => LandeNia.Preview.Providers.MetadataFormat.Size(bytes);
 
     partial void OnLanguageIndexChanged(int value)
     {

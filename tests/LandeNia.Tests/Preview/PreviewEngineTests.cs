@@ -174,7 +174,7 @@ public class PreviewEngineTests
         Assert.False((await host.ThumbAsync(asset)).Success);
     }
 
-    private static byte[] Pdf()
+    internal static byte[] Pdf()
     {
         using var stream = new MemoryStream();
         using (var document = SKDocument.CreatePdf(stream))
