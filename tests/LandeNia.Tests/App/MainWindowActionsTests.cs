@@ -87,20 +87,25 @@ public sealed partial class MainWindowTests
             await OpenAsync();
             await AddFolderAsync("jobopen", "cut.svg");
             var cut = Vm.Assets[0];
-            Vm.ApplySelection(cut, false, false);
+            var (burner, inkpad) = (shell.App("burner"), shell.App("inkpad"));
+            // A background refresh may drop the selection the open-with commands act on, so each
+            // step selects first.
+            void Select() => Vm.ApplySelection(Vm.Assets.First(a => a.FullPath == cut.FullPath), false, false);
 
             await Vm.OpenAssetCommand.ExecuteAsync(cut);
-            await Vm.AddApplicationByPathAsync(shell.App("burner"));
-            await Vm.AddApplicationByPathAsync(shell.App("inkpad"));
+            Select();
+            await Vm.AddApplicationByPathAsync(burner);
+            await Vm.AddApplicationByPathAsync(inkpad);
             Assert.True(Vm.OpenWithApps.Single(a => a.App.Name == "burner").IsDefault);
             Vm.SetDefaultAppCommand.Execute(Vm.OpenWithApps.Single(a => a.App.Name == "inkpad"));
             await Vm.OpenAssetCommand.ExecuteAsync(cut);
+            Select();
             Vm.RemoveOpenWithAppCommand.Execute(Vm.OpenWithApps.Single(a => a.App.Name == "inkpad"));
             Assert.True(Assert.Single(Vm.OpenWithApps).IsDefault);
             await Vm.ImportToSoftwareCommand.ExecuteAsync(new ExternalApp("LightBurn", shell.App("lightburn")));
 
             await shell.Until("xdg-open " + cut.FullPath, "inkpad " + cut.FullPath, "lightburn " + cut.FullPath);
-            Vm.RemoveOpenWithAppCommand.Execute(Vm.OpenWithApps[0]);
+            _app.Get<IOpenWithService>().RemoveApp(".svg", burner);
         });
     }
 
