@@ -22,12 +22,10 @@ using static LandeNia.Tests.App.MainWindowTests;
 namespace LandeNia.Tests.App;
 
 [Collection("App")]
-public sealed class MainWindowBrowseTests
+public sealed class MainWindowBrowseTests(HeadlessApp app)
 {
-    private readonly HeadlessApp _app;
-    private readonly MainWindowTests _main;
-
-    public MainWindowBrowseTests(HeadlessApp app) => (_app, _main) = (app, new MainWindowTests(app));
+    private readonly HeadlessApp _app = app;
+    private readonly MainWindowTests _main = new(app);
 
     private MainWindowViewModel Vm => _main.Vm;
 
@@ -52,13 +50,10 @@ public sealed class MainWindowBrowseTests
 
         var slider = window.GetVisualDescendants().OfType<Slider>().Single();
         slider.Value = 2;
-        try
-        {
-            Assert.Equal((512, 236d), (_app.Get<ISettingsService>().ThumbnailSize, Vm.CardWidth));
-            await Until(() => Shown(grid, HasThumbnail) == 2 && Vm.Assets.All(a => a.Thumbnail!.PixelSize.Width > 256));
-            Assert.NotEmpty(Directory.GetFiles(_app.Paths.ThumbnailCacheDirectory, "*.png", SearchOption.AllDirectories));
-        }
-        finally { slider.Value = 1; }
+        Assert.Equal((512, 236d), (_app.Get<ISettingsService>().ThumbnailSize, Vm.CardWidth));
+        await Until(() => Shown(grid, HasThumbnail) == 2 && Vm.Assets.All(a => a.Thumbnail!.PixelSize.Width > 256));
+        Assert.NotEmpty(Directory.GetFiles(_app.Paths.ThumbnailCacheDirectory, "*.png", SearchOption.AllDirectories));
+        slider.Value = 1;
     });
 
     [Fact]
@@ -244,7 +239,6 @@ public sealed class MainWindowBrowseTests
         await Answer(window, answer);
     }
 
-    /// <summary>Types the name into the open name picker, or confirms the confirm dialog.</summary>
     private static async Task Answer(Window window, string? name)
     {
         await Until(() => window.OwnedWindows.Count == 1);
