@@ -12,6 +12,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using LandeNia.App.Localization;
@@ -93,8 +94,14 @@ public sealed partial class MainWindowTests
             void Select() => Vm.ApplySelection(Vm.Assets.First(a => a.FullPath == cut.FullPath), false, false);
 
             await Vm.OpenAssetCommand.ExecuteAsync(cut);
+            // The picker the details panel's Add opens, with the app chosen in its list.
+            var picker = new AppPickerWindow([new AppChoice("burner", burner, null)], _app.Get<IExecutablePickerService>());
+            var picked = picker.ShowDialog<string?>(await OpenAsync());
+            picker.FindControl<ListBox>("AppList")!.SelectedIndex = 0;
+            picker.GetVisualDescendants().OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var path = await picked;
             Select();
-            await Vm.AddApplicationByPathAsync(burner);
+            await Vm.AddApplicationByPathAsync(path!);
             await Vm.AddApplicationByPathAsync(inkpad);
             Assert.True(Vm.OpenWithApps.Single(a => a.App.Name == "burner").IsDefault);
             Vm.SetDefaultAppCommand.Execute(Vm.OpenWithApps.Single(a => a.App.Name == "inkpad"));
