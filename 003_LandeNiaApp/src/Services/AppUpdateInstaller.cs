@@ -1,7 +1,8 @@
 /*
  * Installs an advertised update: the update service downloads the file to a temp folder and checks
  * its SHA-256; only a verified file is launched, after which the app exits so the installer can
- * replace it. A failed download or verification launches nothing and returns false.
+ * replace it. A failed download or verification launches nothing and returns false, as does a
+ * file the system can't open.
  */
 using System.Diagnostics;
 using Avalonia;
@@ -26,7 +27,9 @@ public sealed class AppUpdateInstaller
         if (!await update.DownloadAndVerifyAsync(manifest, path, cancellationToken))
             return false;
 
-        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        // A system that can't open the file (no handler for it) leaves the app running, as a failure.
+        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
+        catch (System.ComponentModel.Win32Exception) { return false; }
         (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
         return true;
     }
