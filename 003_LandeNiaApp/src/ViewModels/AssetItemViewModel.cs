@@ -34,21 +34,7 @@ public sealed partial class AssetItemViewModel : ViewModelBase
     public string TypeGlyph => Extension;
 
     /// <summary>1536 bytes give "1.5 KB"; sizes below 1 KB stay in bytes.</summary>
-    public string SizeText
-    {
-        get
-        {
-            double size = Asset.FileSize;
-            string[] units = ["B", "KB", "MB", "GB"];
-            var unit = 0;
-            while (size >= 1024 && unit < units.Length - 1)
-            {
-                size /= 1024;
-                unit++;
-            }
-            return unit == 0 ? $"{Asset.FileSize} B" : $"{size:0.#} {units[unit]}";
-        }
-    }
+    public string SizeText => LandeNia.Preview.Providers.MetadataFormat.Size(Asset.FileSize);
 
     /// <summary>The folder that holds the file.</summary>
     public string Location => Asset.DirectoryPath;
