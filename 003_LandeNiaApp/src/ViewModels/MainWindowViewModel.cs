@@ -68,6 +68,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// sets it back to null. When no scan is running, CancelScan finds null and does nothing.
     /// </summary>
     private CancellationTokenSource? _scanCts;
+    /// <summary>Counts RefreshAsync calls, so a slower earlier query never replaces a newer grid.</summary>
+    private int _refreshGeneration;
 
     /// <summary>
     /// RebuildOpenWith sets this after refilling OpenWithApps, so the panel hides the list when the
@@ -1566,6 +1568,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task RefreshAsync()
     {
         if (_libraryId == 0) return;
+        var generation = ++_refreshGeneration;
         RebuildFilterChips();
 
         if (SelectedSidebarItem?.Kind == SidebarFilterKind.Duplicates)
@@ -1586,6 +1589,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             var m = await _assets.CountAsync(new AssetQuery { LibraryId = _libraryId, MissingOnly = true });
             return (l, c, t, f, m);
         });
+        if (generation != _refreshGeneration) return;
 
         // New card view models replace the old ones, so the selection is dropped first.
         ClearSelection();

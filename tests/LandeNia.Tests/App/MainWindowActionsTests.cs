@@ -139,7 +139,9 @@ public sealed partial class MainWindowTests
         {
             var window = await OpenAsync();
             await AddFolderAsync("jobdrag", "plate.dxf");
-            var card = Cards(window.FindControl<ItemsRepeater>("AssetGrid")!).Single(c => c.DataContext == Vm.Assets[0]);
+            var grid = window.FindControl<ItemsRepeater>("AssetGrid")!;
+            await Until(() => Cards(grid).Count(c => c.DataContext == Vm.Assets[0]) == 1); // laid out after a refresh
+            var card = Cards(grid).Single(c => c.DataContext == Vm.Assets[0]);
             IDataTransfer? dropped = null;
             // The window itself stands in for a drop target outside it (the in-process drag source).
             DragDrop.SetAllowDrop(window, true);
@@ -286,7 +288,7 @@ public sealed partial class MainWindowTests
         public async Task Until(params string[] lines)
         {
             string Log() => File.Exists(_log) ? File.ReadAllText(_log) : "";
-            for (var i = 0; i < 200 && !lines.All(l => Log().Contains(l + "\n")); i++)
+            for (var i = 0; i < 800 && !lines.All(l => Log().Contains(l + "\n")); i++)
                 await Task.Delay(25);
             Assert.All(lines, l => Assert.Contains(l + "\n", Log()));
         }

@@ -170,14 +170,17 @@ public sealed class MainWindowBrowseTests(HeadlessApp app)
         await _main.AddFolderAsync("jobmissing", "lost.svg", "stays.svg");
         var dir = Path.GetDirectoryName(Vm.Assets[0].FullPath)!;
         var moved = Directory.CreateDirectory(_app.DataRoot + "/moved/deep").FullName;
+        // Unwatched while moving (the scan re-watches), so no late rescan marks the relinked file missing again.
+        _app.Get<IFolderWatcherService>().Stop();
         File.Move(dir + "/lost.svg", moved + "/lost.svg");
         await Until(() => !Vm.IsScanning);
         await Vm.AddAndScanFolderAsync(dir);
 
         Vm.SelectSidebarCommand.Execute(Vm.LibraryItems.First(i => i.Kind == SidebarFilterKind.Missing));
         await Until(() => _main.Names() == "lost.svg" && Vm.Assets[0].IsMissing);
-        await Picking(Path.GetDirectoryName(moved)!).LocateCommand.ExecuteAsync(Vm.Assets[0]);
-        var asset = (await _app.Get<IAssetRepository>().GetByIdAsync(Vm.Assets[0].Id))!;
+        var lost = Vm.Assets[0];
+        await Picking(Path.GetDirectoryName(moved)!).LocateCommand.ExecuteAsync(lost);
+        var asset = (await _app.Get<IAssetRepository>().GetByIdAsync(lost.Id))!;
         Assert.Equal((moved + "/lost.svg", false), (asset.FullPath, asset.IsMissing));
     });
 
