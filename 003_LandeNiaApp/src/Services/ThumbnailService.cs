@@ -100,12 +100,14 @@ public sealed class ThumbnailService : IDisposable
 
                 try
                 {
-                    var result = await _engine.GetOrCreateAsync(item.Asset, Size, ct);
+                    var size = Size;
+                    var result = await _engine.GetOrCreateAsync(item.Asset, size, ct);
                     if (result != null && result.Success && result.CachePath != null && File.Exists(result.CachePath))
                     {
                         var bitmap = new Bitmap(result.CachePath);
-                        // Thumbnail is bound in the UI, so it is set on the UI thread.
-                        await Dispatcher.UIThread.InvokeAsync(() => item.Thumbnail = bitmap);
+                        // Thumbnail is bound in the UI, so it is set on the UI thread. A zoom change
+                        // during the render re-queues the row instead of showing the old size.
+                        await Dispatcher.UIThread.InvokeAsync(() => { if (size == Size) item.Thumbnail = bitmap; else Enqueue(item); });
                     }
                     else if (!result.Success)
                     {

@@ -50,10 +50,13 @@ public sealed class MainWindowBrowseTests(HeadlessApp app)
 
         var slider = window.GetVisualDescendants().OfType<Slider>().Single();
         slider.Value = 2;
-        Assert.Equal((512, 236d), (_app.Get<ISettingsService>().ThumbnailSize, Vm.CardWidth));
-        await Until(() => Shown(grid, HasThumbnail) == 2 && Vm.Assets.All(a => a.Thumbnail!.PixelSize.Width > 256));
-        Assert.NotEmpty(Directory.GetFiles(_app.Paths.ThumbnailCacheDirectory, "*.png", SearchOption.AllDirectories));
-        slider.Value = 1;
+        try
+        {
+            Assert.Equal((512, 236d), (_app.Get<ISettingsService>().ThumbnailSize, Vm.CardWidth));
+            await Until(() => Shown(grid, HasThumbnail) == 2 && Vm.Assets.All(a => a.Thumbnail?.PixelSize.Width > 256));
+            Assert.NotEmpty(Directory.GetFiles(_app.Paths.ThumbnailCacheDirectory, "*.png", SearchOption.AllDirectories));
+        }
+        finally { slider.Value = 1; } // the size is a shared setting
     });
 
     [Fact]
