@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Microsoft.Extensions.DependencyInjection;
 using LandeNia.App.Localization;
+using LandeNia.Core;
 using LandeNia.Core.Interfaces;
 
 namespace LandeNia.App.Views;
@@ -21,8 +22,8 @@ public partial class AboutWindow : Window
     {
         InitializeComponent();
 
-        // The version is a fixed literal placed into the localized template.
-        VersionText.Text = string.Format(L("About_Version"), "0.9.5");
+        // The version is the program's own, placed into the localized template.
+        VersionText.Text = string.Format(L("About_Version"), AppInfo.Version);
 
         // GetService gives null when no licence service is registered. The edition then shows the
         // free text and the device line stays empty.

@@ -2,7 +2,8 @@
  * Walks one watched folder, turns every supported file into an Asset row and writes the rows in
  * batches. A file not yet indexed is added, one whose size or modified time changed is updated,
  * the rest are unchanged. The free edition's cap stops new files at MaxAssets while known files
- * keep updating. Only after a completed walk are indexed paths that were not seen marked missing.
+ * keep updating. Only after a completed walk are indexed paths that were not seen, and are not on
+ * disk elsewhere (a relocated file keeps its folder id), marked missing.
  */
 using LandeNia.Core.Common;
 using LandeNia.Core.Interfaces;
@@ -109,7 +110,7 @@ public sealed class AssetIndexer : IAssetIndexer
         progress?.Report(new ScanProgress(processed, processed, folder.Path));
 
         var missing = (await _assets.GetPathsUnderFolderAsync(folder.Id, cancellationToken))
-            .Where(p => !seen.Contains(p))
+            .Where(p => !seen.Contains(p) && !File.Exists(p))
             .ToList();
         if (missing.Count > 0) await _assets.MarkMissingAsync(missing, cancellationToken);
         result.MarkedMissing = missing.Count;

@@ -1,7 +1,8 @@
 /*
  * Derives every per-user path from one root folder. By default that root is the local application
- * data folder plus "LandeNia"; any directory can be passed in instead. The constructors only
- * build strings, and nothing touches the disk until EnsureCreated creates the folders.
+ * data folder plus "LandeNia"; any directory can be passed in instead. The default constructor
+ * creates that data folder when it is missing (so the root is never relative); otherwise
+ * nothing touches the disk until EnsureCreated creates the folders.
  * EnsureCreated can run repeatedly, because CreateDirectory leaves existing folders alone.
  */
 namespace LandeNia.Infrastructure.Storage;
@@ -14,7 +15,8 @@ public sealed class AppPaths
 {
     public AppPaths()
         : this(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                Environment.SpecialFolderOption.Create),
             "LandeNia"))
     {
     }

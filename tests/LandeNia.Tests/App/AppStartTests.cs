@@ -52,7 +52,7 @@ public sealed class AppStartTests
             Assert.NotSame(_app.Get<SettingsViewModel>(), _app.Get<SettingsViewModel>());
             Assert.Same(_app.Get<MainWindowViewModel>(), _app.Get<MainWindowViewModel>());
         });
-        Assert.StartsWith(_app.DataRoot, _app.Paths.DatabasePath);
+        Assert.StartsWith(_app.DataRoot + "/xdg/LandeNia/", _app.Paths.DatabasePath);
         Assert.True(File.Exists(_app.Paths.DatabasePath));
     }
 

@@ -1,6 +1,7 @@
 /*
  * Shared fixture for the App's tests: runs the real App class headless, rendering with Skia, on a
- * temporary data root (XDG_DATA_HOME, which the container's default AppPaths reads), with the
+ * temporary data root (XDG_DATA_HOME, which the container's default AppPaths reads, set to a
+ * folder that does not exist yet so AppPaths must create it), with the
  * licence and update addresses on a closed 127.0.0.1 port. With no desktop lifetime the App builds
  * its services, migrates and loads the licence, but opens no window; tests open their own. Run and
  * RunAsync dispatch test code onto the UI thread. Test classes join with [Collection("App")].
@@ -20,7 +21,7 @@ public sealed class HeadlessApp : IDisposable
     public HeadlessApp()
     {
         DataRoot = Directory.CreateTempSubdirectory("landenia-app-").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataRoot);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataRoot + "/xdg");
         Environment.SetEnvironmentVariable("LANDENIA_LICENSE_URL", ClosedUrl + "/license");
         Environment.SetEnvironmentVariable("LANDENIA_UPDATE_URL", ClosedUrl + "/update/latest");
         _session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp), AvaloniaTestIsolationLevel.PerAssembly);

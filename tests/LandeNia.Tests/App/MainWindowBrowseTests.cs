@@ -12,6 +12,7 @@ using LandeNia.App.Localization;
 using LandeNia.App.Services;
 using LandeNia.App.ViewModels;
 using LandeNia.App.Views;
+using LandeNia.Core;
 using LandeNia.Core.Enums;
 using LandeNia.Core.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
@@ -173,8 +174,6 @@ public sealed class MainWindowBrowseTests(HeadlessApp app)
         await _main.AddFolderAsync("jobmissing", "lost.svg", "stays.svg");
         var dir = Path.GetDirectoryName(Vm.Assets[0].FullPath)!;
         var moved = Directory.CreateDirectory(_app.DataRoot + "/moved/deep").FullName;
-        // Unwatched while moving (the scan re-watches), so no late rescan marks the relinked file missing again.
-        _app.Get<IFolderWatcherService>().Stop();
         File.Move(dir + "/lost.svg", moved + "/lost.svg");
         await Until(() => !Vm.IsScanning);
         await Vm.AddAndScanFolderAsync(dir);
@@ -183,6 +182,10 @@ public sealed class MainWindowBrowseTests(HeadlessApp app)
         await Until(() => _main.Names() == "lost.svg" && Vm.Assets[0].IsMissing);
         var lost = Vm.Assets[0];
         await Picking(Path.GetDirectoryName(moved)!).LocateCommand.ExecuteAsync(lost);
+        // A rescan of its old folder, which still lists it, leaves the relinked file present.
+        await Until(() => !Vm.IsScanning);
+        await Vm.RescanAllCommand.ExecuteAsync(null);
+        await Until(() => !Vm.IsScanning);
         var asset = (await _app.Get<IAssetRepository>().GetByIdAsync(lost.Id))!;
         Assert.Equal((moved + "/lost.svg", false), (asset.FullPath, asset.IsMissing));
     });
@@ -208,7 +211,9 @@ public sealed class MainWindowBrowseTests(HeadlessApp app)
             foreach (var key in new[] { "Tips", "UserGuide", "Tutorials", "Blog", "Faq", "VideoFr", "VideoEn", "Report", "About" })
                 menu.Single(m => (string?)m.Header == L("Help_" + key)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             Assert.Equal((true, L("Status_ReportOpened")), (Vm.ShowTips, Vm.StatusText));
-            Assert.Single(window.OwnedWindows.OfType<AboutWindow>()).Close();
+            var about = Assert.Single(window.OwnedWindows.OfType<AboutWindow>());
+            Assert.Equal(string.Format(L("About_Version"), AppInfo.Version), about.FindControl<TextBlock>("VersionText")!.Text);
+            about.Close();
             await Until(() => File.Exists(log) && File.ReadAllLines(log).Length == 8);
             Assert.Contains(_app.Paths.LogsDirectory, File.ReadAllLines(log));
         }
