@@ -89,7 +89,8 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
                 break;
 
             case IxMilia.Dxf.Entities.DxfPolyline pl:
-                Emit(model, [.. pl.Vertices.Select(v => P(v.Location))], closed: pl.IsClosed, t);
+                Emit(model, PrimitiveFactory.Bulged([.. pl.Vertices.Select(v => (P(v.Location), v.Bulge))], pl.IsClosed,
+                    Transform2D.Identity), closed: pl.IsClosed, t);
                 break;
 
             case DxfSpline spline:
@@ -127,7 +128,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
     private static List<Pt>? BoundaryLoop(DxfHatch.BoundaryPathBase path)
     {
         if (path is DxfHatch.PolylineBoundaryPath poly)
-            return [.. poly.Vertices.Select(v => P(v.Location))];
+            return PrimitiveFactory.Bulged([.. poly.Vertices.Select(v => (P(v.Location), v.Bulge))], true, Transform2D.Identity);
 
         if (path is DxfHatch.NonPolylineBoundaryPath edges)
         {
@@ -141,8 +142,10 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
                         loop.Add(P(line.EndPoint));
                         break;
                     case DxfHatch.CircularArcBoundaryPathEdge arc:
+                        // A clockwise edge gives its angles mirrored: negated, they sweep clockwise.
+                        var turn = arc.IsCounterClockwise ? 1 : -1;
                         loop.AddRange(Arc(arc.Center.X, arc.Center.Y, arc.Radius,
-                            Deg(arc.StartAngle), Sweep(arc.StartAngle, arc.EndAngle)));
+                            turn * Deg(arc.StartAngle), turn * Sweep(arc.StartAngle, arc.EndAngle)));
                         break;
                     case DxfHatch.EllipticArcBoundaryPathEdge e:
                         loop.AddRange(EllipticArcEdge(e));
@@ -167,8 +170,9 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
         var rotation = Math.Atan2(e.MajorAxis.Y, e.MajorAxis.X);
         var cos = Math.Cos(rotation);
         var sin = Math.Sin(rotation);
-        var start = Deg(e.StartAngle);
-        var sweep = Sweep(e.StartAngle, e.EndAngle);
+        var turn = e.IsCounterClockwise ? 1 : -1;
+        var start = turn * Deg(e.StartAngle);
+        var sweep = turn * Sweep(e.StartAngle, e.EndAngle);
         var segments = Math.Max(8, (int)Math.Ceiling(Math.Abs(sweep) / CurveTolerance));
 
         for (var i = 0; i <= segments; i++)
@@ -201,7 +205,9 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
         for (var r = 0; r < rows; r++)
             for (var c = 0; c < cols; c++)
             {
-                var offset = Transform2D.Translate(c * insert.ColumnSpacing, r * insert.RowSpacing);
+                // The array runs along the insert's rotated axes.
+                var step = Transform2D.Rotate(Deg(insert.Rotation)).Apply(new Pt(c * insert.ColumnSpacing, r * insert.RowSpacing));
+                var offset = Transform2D.Translate(step.X, step.Y);
                 var instance = parent.Compose(offset).Compose(t);
 
                 foreach (var e in block.Entities)

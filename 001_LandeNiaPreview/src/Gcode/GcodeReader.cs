@@ -57,7 +57,8 @@ public sealed class GcodeReader : IGcodeReader
             }
 
             if (motion < 0) continue;
-            if (nx is null && ny is null && nz is null) continue;
+            // An arc with only its centre offsets is a full circle back to the current point.
+            if (nx is null && ny is null && nz is null && (motion < 2 || i is null && j is null)) continue;
 
             double x = nx is null ? cx : (absolute ? nx.Value : cx + nx.Value);
             double y = ny is null ? cy : (absolute ? ny.Value : cy + ny.Value);

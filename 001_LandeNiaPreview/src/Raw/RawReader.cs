@@ -143,7 +143,7 @@ public sealed class RawReader : IRawReader
             }
 
             if (jpegOffset > 0 && jpegLength > 0)
-                Consider(null, jpegOffset, jpegLength, ref bestOffset, ref best);
+                Consider(Slice(b, jpegOffset, jpegLength), jpegOffset, jpegLength, ref bestOffset, ref best);
 
             queue.Enqueue(ReadU32(b, tableStart + entries * 12, little));
         }
@@ -154,7 +154,8 @@ public sealed class RawReader : IRawReader
 
     private static void Consider(byte[]? already, int offset, int length, ref int bestOffset, ref int bestLength)
     {
-        if (length <= bestLength || offset <= 0) return;
+        // A candidate that is no JPEG inside the buffer never displaces a valid one.
+        if (already is null || length <= bestLength || offset <= 0) return;
         bestOffset = offset;
         bestLength = length;
     }
@@ -210,9 +211,11 @@ public sealed class RawReader : IRawReader
         for (var i = 0; i + 1 < b.Length; i++)
         {
             if (b[i] != 0xFF || b[i + 1] != 0xD8) continue;
-            for (var j = i + 2; j + 1 < b.Length; j++)
+            // A thumbnail embedded in the image opens and closes inside it, so markers are counted.
+            for (int j = i + 2, depth = 1; j + 1 < b.Length; j++)
             {
-                if (b[j] != 0xFF || b[j + 1] != 0xD9) continue;
+                if (b[j] == 0xFF && b[j + 1] == 0xD8) depth++;
+                if (b[j] != 0xFF || b[j + 1] != 0xD9 || --depth > 0) continue;
                 var length = j + 2 - i;
                 if (length > bestLength) { bestLength = length; bestOffset = i; }
                 i = j;

@@ -56,7 +56,8 @@ internal static class ArchiveContentsRenderer
             int drawn = 0;
             foreach (string name in model.FileNames)
             {
-                if (y > size - margin) break;
+                // The last line that fits is kept for the marker below.
+                if (y + lineHeight > size - margin) break;
                 canvas.DrawText(Ellipsise(name, entryFont, entryMaxWidth),
                     margin, y, SKTextAlign.Left, entryFont, muted);
                 y += lineHeight;

@@ -60,15 +60,18 @@ internal static class SkiaThumbnailer
     /// Matters when two renderers draw the same item at once: creating the file in place would let one
     /// reader see the other's partial write. The rename is atomic on common filesystems, so a reader sees
     /// either the old file or the new one. If the rename fails because the other renderer finished first,
-    /// both files hold the same render and losing the race is harmless.
+    /// both files hold the same render and losing the race is harmless; a failed write of the temp file
+    /// is a real failure even when an older render is in place.
     /// </remarks>
     private static void WriteAtomically(SKData data, string outputPath)
     {
         string temp = $"{outputPath}.{Guid.NewGuid():N}.tmp";
+        bool written = false;
         try
         {
             using (var stream = File.Create(temp))
                 data.SaveTo(stream);
+            written = true;
 
             File.Move(temp, outputPath, overwrite: true);
         }
@@ -77,7 +80,7 @@ internal static class SkiaThumbnailer
             TryDelete(temp);
             // The loser of a cross-process race lands here and is fine: a file is there, and both renderers
             // wrote the same render. Anything else is a real failure and is left to propagate.
-            if (!File.Exists(outputPath)) throw;
+            if (!written || !File.Exists(outputPath)) throw;
         }
         catch
         {

@@ -104,6 +104,8 @@ public sealed class StepReader : IStepReader
         if (key < 0) return;
         int open = header.IndexOf('(', key);
         int close = header.IndexOf(';', key);
+        // A semicolon inside a quoted string leaves an odd number of quotes before it.
+        while (open >= 0 && close > open && header[open..close].Count(c => c == '\'') % 2 == 1) close = header.IndexOf(';', close + 1);
         if (open < 0 || close < 0 || close <= open) return;
 
         string body = header[(open + 1)..close];

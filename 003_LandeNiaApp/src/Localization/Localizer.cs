@@ -6,7 +6,7 @@ namespace LandeNia.App.Localization;
 /// <summary>
 /// Resolves string keys for the active language. Bound through the indexer
 /// (<c>{Binding [header.add], Source={x:Static l:Localizer.Instance}}</c>); switching the language
-/// raises PropertyChanged for <see cref="Language"/> and the <see cref="LanguageChanged"/> event.
+/// raises PropertyChanged for <see cref="Language"/> and the indexer, and the <see cref="LanguageChanged"/> event.
 /// </summary>
 public sealed class Localizer : INotifyPropertyChanged
 {
@@ -31,6 +31,8 @@ public sealed class Localizer : INotifyPropertyChanged
 
         _language = language;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Language"));
+        // Indexer bindings listen for "Item[]".
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
         // Subscribers receive the new language code.
         LanguageChanged?.Invoke(this, language);
     }

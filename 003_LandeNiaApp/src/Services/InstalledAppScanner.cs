@@ -247,7 +247,7 @@ public sealed class InstalledAppScanner : IInstalledAppScanner
         IEnumerable<string> shortcuts;
         try
         {
-            shortcuts = Directory.EnumerateFiles(root, "*.lnk", SearchOption.AllDirectories);
+            shortcuts = Directory.EnumerateFiles(root, "*.lnk", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true });
         }
         catch
         {
@@ -428,7 +428,10 @@ public sealed class InstalledAppScanner : IInstalledAppScanner
             end++;
         }
 
-        return System.Text.Encoding.Default.GetString(b, offset, end - offset);
+        // The ANSI code page, which .NET serves only through the code-pages provider.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        return System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage)
+            .GetString(b, offset, end - offset);
     }
 
     // ---------------------------------------------------------------- Shell COM interop

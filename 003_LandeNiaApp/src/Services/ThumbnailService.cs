@@ -68,9 +68,12 @@ public sealed class ThumbnailService : IDisposable
         item.Asset.PreviewStatus = ProcessingStatus.Pending;
 
         // The failure is persisted, so the rescan has to forget it too or the row comes straight
-        // back unresolved.
-        _ = _assets.ResetPreviewStatusAsync(item.Id);
-        Enqueue(item);
+        // back unresolved. The row is queued once the reset is stored, so a new failure is not undone.
+        _ = _assets.ResetPreviewStatusAsync(item.Id).ContinueWith(t =>
+        {
+            if (t.Exception is { } ex) _logger.LogWarning(ex, "Could not reset preview status for {Path}", item.FullPath);
+            Enqueue(item);
+        }, TaskScheduler.Default);
     }
 
     /// <summary>Clears and re-queues the given rows.</summary>
@@ -109,9 +112,9 @@ public sealed class ThumbnailService : IDisposable
                         // during the render re-queues the row instead of showing the old size.
                         await Dispatcher.UIThread.InvokeAsync(() => { if (size == Size) item.Thumbnail = bitmap; else Enqueue(item); });
                     }
-                    else if (!result.Success)
+                    else if (result is null || !result.Success)
                     {
-                        await RememberFailureAsync(item, result.ErrorCode, ct);
+                        await RememberFailureAsync(item, result?.ErrorCode, ct);
                     }
                 }
                 catch (OperationCanceledException)

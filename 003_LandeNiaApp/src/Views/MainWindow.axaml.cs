@@ -567,7 +567,7 @@ public partial class MainWindow : Window
             Stretch = Stretch.Uniform,
             Margin = new Thickness(2, 0, 9, 0),
             VerticalAlignment = VerticalAlignment.Center,
-            RenderTransformOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Absolute),
+            RenderTransformOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative),
         };
         chevron.Classes.Add("chev");
         // A dynamic resource so the chevron follows theme changes at runtime.

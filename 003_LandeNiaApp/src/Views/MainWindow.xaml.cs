@@ -97,17 +97,19 @@ public partial class MainWindow
     {
         if (DataContext is not MainWindowViewModel vm || vm.SelectedAsset is null) return;
         IImage? thumb = vm.SelectedAsset.Thumbnail;
+        Bitmap? full = null;
         if (vm.SelectedAsset.Asset.AssetType == AssetType.Image &&
             System.IO.File.Exists(vm.SelectedAsset.FullPath))
         {
             // A file that cannot be decoded leaves the cached thumbnail in use, so the preview
             // still opens with the smaller image.
-            try { thumb = new Bitmap(vm.SelectedAsset.FullPath); } catch { }
+            try { thumb = full = new Bitmap(vm.SelectedAsset.FullPath); } catch { }
         }
         if (thumb is null) return;
         var win = new PreviewWindow();
         win.Show(thumb, vm.SelectedAsset.FileName);
         await win.ShowDialog(this);
+        full?.Dispose();
     }
 
     /// <summary>

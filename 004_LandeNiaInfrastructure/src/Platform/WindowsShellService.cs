@@ -25,7 +25,7 @@ public sealed class WindowsShellService : IPlatformShellService
         }
         // UseShellExecute makes Windows pick the registered handler for the file type; without it
         // Process.Start would try to run the document as an executable.
-        try { Process.Start(new ProcessStartInfo(filePath) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(filePath) { UseShellExecute = true })?.Dispose(); }
         catch (Exception ex) { _logger.LogWarning(ex, "OpenFile failed for {Path}", filePath); }
         return Task.CompletedTask;
     }
@@ -38,9 +38,9 @@ public sealed class WindowsShellService : IPlatformShellService
             // A file is shown selected in its folder; a directory is opened itself; any other path
             // does nothing and logs nothing.
             if (File.Exists(filePath))
-                Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{filePath}\"") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{filePath}\"") { UseShellExecute = true })?.Dispose();
             else if (Directory.Exists(filePath))
-                Process.Start(new ProcessStartInfo("explorer.exe", $"\"{filePath}\"") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo("explorer.exe", $"\"{filePath}\"") { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) { _logger.LogWarning(ex, "Reveal failed for {Path}", filePath); }
         return Task.CompletedTask;
@@ -57,7 +57,7 @@ public sealed class WindowsShellService : IPlatformShellService
         {
             // The argument-list overload quotes the file path for the target app, so spaces in it
             // survive; shell execution is off because exePath is the program to run.
-            Process.Start(new ProcessStartInfo(exePath, new[] { filePath }) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(exePath, new[] { filePath }) { UseShellExecute = false })?.Dispose();
         }
         catch (Exception ex) { _logger.LogWarning(ex, "LaunchWith failed for {Exe} {Path}", exePath, filePath); }
         return Task.CompletedTask;
@@ -69,7 +69,7 @@ public sealed class WindowsShellService : IPlatformShellService
     {
         // Shell execution lets the OS route the URL to its registered handler, such as the default
         // browser.
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
         catch (Exception ex) { _logger.LogWarning(ex, "OpenUrl failed for {Url}", url); }
         return Task.CompletedTask;
     }
@@ -83,7 +83,7 @@ public sealed class WindowsShellService : IPlatformShellService
             // A path that is not an existing directory is silently skipped, without a log entry.
             if (Directory.Exists(folderPath))
             {
-                Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folderPath}\"") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folderPath}\"") { UseShellExecute = true })?.Dispose();
             }
         }
         catch (Exception ex) { _logger.LogWarning(ex, "OpenFolder failed for {Path}", folderPath); }

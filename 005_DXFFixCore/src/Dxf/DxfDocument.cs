@@ -254,7 +254,9 @@ public sealed class DxfDocument
             {
                 for (var col = 0; col < cols; col++)
                 {
-                    var arrayPos = Transform2D.Translate(col * insert.ColumnSpacing, r * insert.RowSpacing);
+                    // The array runs along the insert's rotated axes.
+                    var step = Transform2D.Rotate(insert.Rotation * Math.PI / 180.0).Apply(new Pt(col * insert.ColumnSpacing, r * insert.RowSpacing));
+                    var arrayPos = Transform2D.Translate(step.X, step.Y);
                     var accumulated = parent.Compose(arrayPos);          // posición acumulada → se pasa a anidados
                     var total = accumulated.Compose(local);              // punto de la entidad → marco raíz
                     foreach (var e in block.Entities)

@@ -47,8 +47,10 @@ public static class HatchExtractor
                     pts.Add(Pt.From(l.EndPoint));
                     break;
                 case DxfHatch.CircularArcBoundaryPathEdge a:
+                    // A clockwise edge gives its angles mirrored: negated, they sweep clockwise.
+                    int turn = a.IsCounterClockwise ? 1 : -1;
                     pts.AddRange(Arc(a.Center.X, a.Center.Y, a.Radius,
-                        a.StartAngle * Math.PI / 180, Sweep(a.StartAngle, a.EndAngle)));
+                        turn * a.StartAngle * Math.PI / 180, turn * Sweep(a.StartAngle, a.EndAngle)));
                     break;
                 case DxfHatch.EllipticArcBoundaryPathEdge e:
                     pts.AddRange(Ellipse(e));
@@ -96,8 +98,9 @@ public static class HatchExtractor
         double semiMinor = semiMajor * e.MinorAxisRatio;
         double rot = Math.Atan2(e.MajorAxis.Y, e.MajorAxis.X);
         double cosR = Math.Cos(rot), sinR = Math.Sin(rot);
-        double start = e.StartAngle * Math.PI / 180.0;
-        double sweep = Sweep(e.StartAngle, e.EndAngle);
+        int turn = e.IsCounterClockwise ? 1 : -1;
+        double start = turn * e.StartAngle * Math.PI / 180.0;
+        double sweep = turn * Sweep(e.StartAngle, e.EndAngle);
         // Uses a floor of eight segments instead of two, so short elliptic arcs still keep their
         // curvature.
         int segments = Math.Max(8, (int)Math.Ceiling(Math.Abs(sweep) / CurveTolerance));

@@ -87,7 +87,7 @@ public static class PrimitiveFactory
     /// included angle, positive counter-clockwise); a closed polyline's last bulge bends the
     /// closing edge.
     /// </summary>
-    internal static List<Pt> Bulged(IReadOnlyList<(Pt P, double Bulge)> v, bool closed, Transform2D t)
+    public static List<Pt> Bulged(IReadOnlyList<(Pt P, double Bulge)> v, bool closed, Transform2D t)
     {
         var pts = new List<Pt>();
         for (int i = 0; i < v.Count; i++)

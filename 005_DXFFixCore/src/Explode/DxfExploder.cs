@@ -101,9 +101,9 @@ public static class DxfExploder
         {
             for (var col = 0; col < cols; col++)
             {
-                // Array offsets are applied in the parent frame, before the insert's own rotation,
-                // so a rotated array is laid out along the unrotated axes.
-                var arrayPos = Transform2D.Translate(col * insert.ColumnSpacing, r * insert.RowSpacing);
+                // Array offsets are applied in the parent frame along the insert's rotated axes.
+                var step = Transform2D.Rotate(insert.Rotation * Math.PI / 180.0).Apply(new Pt(col * insert.ColumnSpacing, r * insert.RowSpacing));
+                var arrayPos = Transform2D.Translate(step.X, step.Y);
                 var accumulated = parent.Compose(arrayPos);            // posición acumulada → se pasa al anidado
                 var total = accumulated.Compose(local);                // punto de la entidad → marco raíz
 

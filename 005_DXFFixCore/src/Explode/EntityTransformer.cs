@@ -16,9 +16,10 @@ internal static class EntityTransformer
         // Square root of the absolute determinant; for non-uniform scale this is the geometric
         // mean, e.g. sx=2, sy=8 gives 4, so circles and arcs do not become ellipses.
         var s = Math.Sqrt(Math.Abs(t.A * t.D - t.B * t.C));        // escala uniforme (2D)
-        // Angle of the transformed X axis; with a reflection the arc direction is not reversed,
-        // only rotated.
+        // Angle of the transformed X axis; a reflection (negative determinant) maps an angle a to
+        // theta - a, which reverses arcs and flips the sign of bulges.
         var theta = Math.Atan2(t.B, t.A) * 180.0 / Math.PI;        // rotación del transform (grados)
+        var mirrored = t.A * t.D - t.B * t.C < 0;
 
         // Z is carried through untouched because the transform is purely 2D.
         DxfPoint P(DxfPoint p) { var q = t.Apply(new Pt(p.X, p.Y)); return new DxfPoint(q.X, q.Y, p.Z); }
@@ -32,7 +33,8 @@ internal static class EntityTransformer
             case DxfArc arc:
                 // DxfArc derives from DxfCircle, so this case must come before the circle case or
                 // arcs would become full circles.
-                return Style(new DxfArc(P(((DxfCircle)arc).Center), ((DxfCircle)arc).Radius * s, arc.StartAngle + theta, arc.EndAngle + theta), arc);
+                return Style(new DxfArc(P(((DxfCircle)arc).Center), ((DxfCircle)arc).Radius * s,
+                    mirrored ? theta - arc.EndAngle : arc.StartAngle + theta, mirrored ? theta - arc.StartAngle : arc.EndAngle + theta), arc);
             case DxfCircle cir:
                 return Style(new DxfCircle(P(cir.Center), cir.Radius * s), cir);
 
@@ -40,16 +42,15 @@ internal static class EntityTransformer
                 return Style(new DxfLwPolyline(lw.Vertices.Select(v =>
                     {
                         var q = t.Apply(new Pt(v.X, v.Y));
-                        // Bulge and widths are copied unchanged, so widths are not scaled and a
-                        // reflected bulge keeps its sign.
-                        return new DxfLwPolylineVertex { X = q.X, Y = q.Y, Bulge = v.Bulge, StartingWidth = v.StartingWidth, EndingWidth = v.EndingWidth };
+                        // Widths are copied unchanged, so they are not scaled; a reflection flips the bulge.
+                        return new DxfLwPolylineVertex { X = q.X, Y = q.Y, Bulge = mirrored ? -v.Bulge : v.Bulge, StartingWidth = v.StartingWidth, EndingWidth = v.EndingWidth };
                     })) { IsClosed = lw.IsClosed }, lw);
 
             case DxfPolyline pl:
                 return Style(new DxfPolyline(pl.Vertices.Select(v =>
                     {
                         var q = t.Apply(Pt.From(v.Location));
-                        return new DxfVertex(new DxfPoint(q.X, q.Y, v.Location.Z)) { Bulge = v.Bulge };
+                        return new DxfVertex(new DxfPoint(q.X, q.Y, v.Location.Z)) { Bulge = mirrored ? -v.Bulge : v.Bulge };
                     })) { IsClosed = pl.IsClosed }, pl);
 
             case DxfSpline sp:

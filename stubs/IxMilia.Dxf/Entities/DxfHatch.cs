@@ -60,17 +60,15 @@ public sealed class DxfHatch : DxfEntity
                     2 => new CircularArcBoundaryPathEdge
                     {
                         Center = r.Point(10), Radius = r.Num(40), StartAngle = r.Num(50), EndAngle = r.Num(51),
+                        IsCounterClockwise = r.Num(73, 1) != 0,
                     },
                     3 => new EllipticArcBoundaryPathEdge
                     {
                         Center = r.Point(10), MajorAxis = r.Point(11), MinorAxisRatio = r.Num(40), StartAngle = r.Num(50), EndAngle = r.Num(51),
+                        IsCounterClockwise = r.Num(73, 1) != 0,
                     },
                     _ => ReadSpline(r),
                 });
-                if (type is 2 or 3)
-                {
-                    r.Take(73);
-                }
             }
 
             path = edges;
@@ -140,7 +138,7 @@ public sealed class DxfHatch : DxfEntity
         public DxfPoint EndPoint { get; set; }
     }
 
-    /// <summary>Angles in degrees.</summary>
+    /// <summary>Angles in degrees; a clockwise edge (group 73 = 0) gives them mirrored, measured clockwise.</summary>
     public sealed class CircularArcBoundaryPathEdge : BoundaryPathEdgeBase
     {
         public DxfPoint Center { get; set; }
@@ -150,9 +148,11 @@ public sealed class DxfHatch : DxfEntity
         public double StartAngle { get; set; }
 
         public double EndAngle { get; set; }
+
+        public bool IsCounterClockwise { get; set; } = true;
     }
 
-    /// <summary>MajorAxis is relative to Center; angles in degrees.</summary>
+    /// <summary>MajorAxis is relative to Center; angles in degrees, mirrored as for a circular arc when clockwise.</summary>
     public sealed class EllipticArcBoundaryPathEdge : BoundaryPathEdgeBase
     {
         public DxfPoint Center { get; set; }
@@ -164,6 +164,8 @@ public sealed class DxfHatch : DxfEntity
         public double StartAngle { get; set; }
 
         public double EndAngle { get; set; }
+
+        public bool IsCounterClockwise { get; set; } = true;
     }
 
     public sealed class SplineBoundaryPathEdge : BoundaryPathEdgeBase

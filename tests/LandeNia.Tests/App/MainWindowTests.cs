@@ -4,6 +4,7 @@
  * folder and searches for the folder's name, so it sees only its own files in the shared library.
  */
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using LandeNia.App.Localization;
@@ -256,10 +257,13 @@ public sealed partial class MainWindowTests
             Vm.SizeFilterIndex = 1;
             Vm.OpenTipsCommand.Execute(null);
             Vm.NextTipCommand.Execute(null);
+            // A text bound through the Localizer's indexer, as its summary shows.
+            var indexed = new TextBlock { [!TextBlock.TextProperty] = new Binding("[Lib_AllFiles]") { Source = Localizer.Instance } };
 
             var picker = window.FindControl<ComboBox>("LanguagePicker")!;
             picker.SelectedItem = Vm.LanguageOptions.First(l => l.Code != start);
             Assert.NotEqual(start, Localizer.Instance.Language);
+            Assert.Equal(Localizer.Instance["Lib_AllFiles"], indexed.Text);
             Assert.Equal(Localizer.Instance["Lib_AllFiles"], Vm.LibraryItems[0].Title);
             Assert.Equal(Localizer.Instance["Tips_OpenTitle"], Vm.CurrentTipTitle);
             await Until(() => window.FindControl<ComboBox>("SizeCombo")!.SelectedIndex == 1);

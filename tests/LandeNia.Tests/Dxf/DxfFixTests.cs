@@ -104,6 +104,40 @@ public sealed class DxfFixTests : IDisposable
         Assert.Equal("TEXT", file.Entities[1].EntityType.ToString());
     }
 
+    /// <summary>A quarter arc (0 to 90 degrees, radius 1) and a half-circle bulge from (0,0) to (2,0) below it.</summary>
+    private const string Curves = "0\nBLOCK\n2\nCURVES\n10\n0\n20\n0\n30\n0\n0\nARC\n8\nCUT\n10\n0\n20\n0\n40\n1\n50\n0\n51\n90\n"
+        + "0\nLWPOLYLINE\n8\nCUT\n90\n2\n70\n0\n10\n0\n20\n0\n42\n1\n10\n2\n20\n0\n0\nENDBLK\n";
+
+    /// <summary>Two rows 10 apart, turned 90 degrees, so the second row lies 10 to the left.</summary>
+    private const string RotatedArray = "0\nINSERT\n8\nCUT\n2\nCURVES\n10\n100\n20\n0\n50\n90\n71\n2\n45\n10\n";
+
+    [Fact]
+    public void Explode_lays_a_rotated_array_along_its_axes_and_mirrors_arcs_and_bulges()
+    {
+        var mirrored = "0\nINSERT\n8\nCUT\n2\nCURVES\n10\n50\n20\n50\n41\n-1\n";
+        var output = Path.Combine(_dir, "exploded.dxf");
+
+        DxfExploder.Explode(DxfDocument.Load(Write(mirrored + RotatedArray, Curves)), output);
+
+        var arcs = DxfFile.Load(output).Entities.OfType<DxfArc>().ToList();
+        Assert.Equal([(50, 50), (100, 0), (90, 0)], arcs.Select(a => (Math.Round(a.Center.X, 9), Math.Round(a.Center.Y, 9))));
+        // Mirrored left to right, the quarter from 0 to 90 degrees becomes the quarter from 90 to 180.
+        Assert.Equal((90, 180), (Math.Round(arcs[0].StartAngle, 9), Math.Round(arcs[0].EndAngle, 9)));
+        Assert.Equal(-1, DxfFile.Load(output).Entities.OfType<DxfLwPolyline>().First().Vertices[0].Bulge);
+    }
+
+    [Fact]
+    public void Rotated_array_and_clockwise_hatch_arc_are_measured_where_drawn()
+    {
+        // A clockwise arc edge (group 73 = 0) from 0 to 180 degrees closes the hatch below its chord.
+        var hatch = "0\nHATCH\n8\nCUT\n91\n1\n92\n0\n93\n2\n72\n1\n10\n-10\n20\n0\n11\n10\n21\n0\n"
+            + "72\n2\n10\n0\n20\n0\n40\n10\n50\n0\n51\n180\n73\n0\n97\n0\n";
+        var doc = DxfDocument.Load(Write(RotatedArray + hatch, Curves));
+
+        Assert.Equal([100, 100, 90, 90], doc.Primitives.Select(p => Math.Round(p.Start.X, 9)));
+        Assert.Equal((-10, 2), (Math.Round(doc.Min.Y, 9), Math.Round(doc.Max.Y, 9)));
+    }
+
     [Fact]
     public void Unknown_entity_keeps_its_place_through_save_and_load()
     {

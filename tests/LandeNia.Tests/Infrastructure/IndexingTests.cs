@@ -3,6 +3,7 @@
  */
 using LandeNia.Core.Enums;
 using LandeNia.Core.Interfaces;
+using LandeNia.Core.Models;
 using Xunit;
 
 namespace LandeNia.Tests.Infrastructure;
@@ -34,6 +35,8 @@ public class IndexingTests
         var chair = Assert.Single(await assets.QueryAsync(new AssetQuery { SearchText = "chair" }));
         Assert.Equal((".svg", AssetType.Svg), (chair.Extension, chair.AssetType));
         Assert.Equal(chair.Id, await assets.UpsertAsync(chair));
+        var stool = new Asset { LibraryId = library.Id, FullPath = Path.Combine(lib.Files, "stool.svg"), FileName = "stool.svg" };
+        Assert.Equal("stool.svg", (await assets.GetByIdAsync(await assets.UpsertAsync(stool)))?.FileName);
         Assert.Equal("plate.dxf", Assert.Single(await assets.QueryAsync(new AssetQuery { AssetType = AssetType.Dxf })).FileName);
         Assert.True(Assert.Single(await assets.QueryAsync(new AssetQuery { MissingOnly = true })).IsMissing);
 

@@ -57,8 +57,11 @@ public class LicensingTests
         settings.Language = "fr";
         settings.SortDescending = true;
         settings.Set("custom", "value");
+        settings.Theme = "Dark";
+        settings.Theme = null;   // cleared: the default comes back
 
         var reopened = new SettingsService(lib.Get<ISqliteConnectionFactory>());
         Assert.Equal(("fr", true, "value"), (reopened.Language, reopened.SortDescending, reopened.Get("custom")));
+        Assert.Equal(("Light", "Light"), (settings.Theme, reopened.Theme));
     }
 }

@@ -159,5 +159,14 @@ public class FormatTests
         Assert.Equal("[Container, Package (zip)], [Preview, Embedded]", string.Join(", ", pack.Extra!));
         Assert.Equal((4032, 3024, "[Brand, heic]"), (heic.WidthPx, heic.HeightPx, string.Join(", ", heic.Extra!)));
         Assert.Equal(("Panasonic", "DMC-GH4"), (raw.Make, raw.Model));
+
+        // With no TIFF structure the largest JPEG is found by its markers, its own thumbnail inside it.
+        using var noise = new SKBitmap(64, 64);
+        noise.Pixels = Enumerable.Range(0, 64 * 64).Select(n => new SKColor((uint)(n * 2654435761u) | 0xFF000000)).ToArray();
+        var outer = noise.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
+        var inner = Encoded(SKEncodedImageFormat.Jpeg);
+        var jpeg = Cat(outer[..2], [0xFF, 0xE1, (byte)((inner.Length + 2) >> 8), (byte)(inner.Length + 2)], inner, outer[2..]);
+        var scanned = host.Get<IRawReader>().Read(host.Write("shot.cr3", Cat(new byte[16], jpeg)));
+        Assert.Equal(jpeg, scanned.Preview);
     }
 }

@@ -115,6 +115,14 @@ public class PreviewEngineTests
         Assert.Equal(2, meta.EntityCount);
         Assert.Contains(new KeyValuePair<string, string>("Cover", "Embedded"), meta.Extra!);
         Assert.Contains(new KeyValuePair<string, string>("Contains", "cover.png, parts"), meta.Extra!);
+
+        // With no cover the names are listed, and those that do not fit are counted in blue below them.
+        var many = Path.Combine(host.Files, "many.zip");
+        using (var zip = ZipFile.Open(many, ZipArchiveMode.Create))
+            for (var i = 0; i < 30; i++) zip.CreateEntry($"part{i}.svg");
+        using var listing = SKBitmap.Decode((await host.ThumbAsync(PreviewHost.AssetFor(many))).CachePath);
+        Assert.Contains(Enumerable.Range(0, listing.Width * listing.Height / 2), n =>
+            listing.Pixels[listing.Width * listing.Height / 2 + n] is { Blue: > 200, Red: < 120 });
     }
 
     [Fact]
@@ -145,6 +153,12 @@ public class PreviewEngineTests
         Assert.Equal((10.0, 5.0, 2, false), (clean.WidthUnits, clean.HeightUnits, clean.EntityCount, clean.DxfNeedsCleaning));
         Assert.Contains(new KeyValuePair<string, string>("LINE", "2"), clean.Extra!);
         Assert.Equal((3, true), (doubled.EntityCount, doubled.DxfNeedsCleaning));
+
+        // A clockwise arc edge (group 73 = 0) from 0 to 180 degrees bounds the hatch below its chord.
+        var hatch = "0\nHATCH\n8\n0\n91\n1\n92\n0\n93\n2\n72\n1\n10\n-10\n20\n0\n11\n10\n21\n0\n" +
+            "72\n2\n10\n0\n20\n0\n40\n10\n50\n0\n51\n180\n73\n0\n97\n0\n";
+        var hatched = await host.MetaAsync(host.Write("hatched.dxf", Dxf(hatch, Line(0, 0, 0, 5))));
+        Assert.Equal((20.0, 15.0), (Math.Round(hatched.WidthUnits!.Value, 6), Math.Round(hatched.HeightUnits!.Value, 6)));
     }
 
     [Fact]
