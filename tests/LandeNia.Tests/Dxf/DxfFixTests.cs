@@ -127,15 +127,17 @@ public sealed class DxfFixTests : IDisposable
     }
 
     [Fact]
-    public void Rotated_array_and_clockwise_hatch_arc_are_measured_where_drawn()
+    public void Rotated_array_and_hatch_arcs_are_measured_where_drawn()
     {
-        // A clockwise arc edge (group 73 = 0) from 0 to 180 degrees closes the hatch below its chord.
-        var hatch = "0\nHATCH\n8\nCUT\n91\n1\n92\n0\n93\n2\n72\n1\n10\n-10\n20\n0\n11\n10\n21\n0\n"
-            + "72\n2\n10\n0\n20\n0\n40\n10\n50\n0\n51\n180\n73\n0\n97\n0\n";
+        // A clockwise arc edge (group 73 = 0) from 0 to 180 degrees closes the hatch below its chord;
+        // a polyline boundary's bulge from (200,-5) to (200,1) swings out to x = 203.
+        var hatch = "0\nHATCH\n8\nCUT\n91\n2\n92\n0\n93\n2\n72\n1\n10\n-10\n20\n0\n11\n10\n21\n0\n"
+            + "72\n2\n10\n0\n20\n0\n40\n10\n50\n0\n51\n180\n73\n0\n97\n0\n"
+            + "92\n2\n72\n1\n73\n1\n93\n2\n10\n200\n20\n-5\n42\n1\n10\n200\n20\n1\n97\n0\n";
         var doc = DxfDocument.Load(Write(RotatedArray + hatch, Curves));
 
         Assert.Equal([100, 100, 90, 90], doc.Primitives.Select(p => Math.Round(p.Start.X, 9)));
-        Assert.Equal((-10, 2), (Math.Round(doc.Min.Y, 9), Math.Round(doc.Max.Y, 9)));
+        Assert.Equal((-10, 2, 203), (Math.Round(doc.Min.Y, 9), Math.Round(doc.Max.Y, 9), Math.Round(doc.Max.X, 9)));
     }
 
     [Fact]
