@@ -339,7 +339,8 @@ public sealed class AssetRepository : IAssetRepository
         if (q.ModifiedAfter is { } since)
         {
             sql.Append(" AND modified_at_fs >= $since");
-            cmd.Parameters.AddWithValue("$since", DbValue.Text(since));
+            // Stored times are UTC text, so the cutoff is compared in UTC too.
+            cmd.Parameters.AddWithValue("$since", DbValue.Text(since.ToUniversalTime()));
         }
 
         if (q.MinSize is { } minSize)
@@ -436,7 +437,8 @@ public sealed class AssetRepository : IAssetRepository
             {
                 // The trailing * makes each term a prefix match, so typing "cha" already finds
                 // "chair".
-                terms.Add(token + "*");
+                // Quoted, so a token such as AND, OR or NOT is a word, not an operator.
+                terms.Add("\"" + token + "\"*");
             }
 
             token.Clear();
@@ -600,7 +602,8 @@ public sealed class AssetRepository : IAssetRepository
     {
         using SqliteConnection conn = _factory.Create();
         using SqliteCommand cmd = conn.CreateCommand();
-        cmd.CommandText =
+        // A row the scan already made for the found path gives way, so the located record takes it over.
+        cmd.CommandText = "DELETE FROM assets WHERE full_path = $p AND id <> $id; " +
             "UPDATE assets SET full_path = $p, directory_path = $d, file_name = $f, is_missing = 0 WHERE id = $id;";
         cmd.Parameters.AddWithValue("$p", newFullPath);
         // GetDirectoryName returns null for a root path, and directory_path is read back with

@@ -171,23 +171,28 @@ public sealed class MainWindowBrowseTests(HeadlessApp app)
     [Fact]
     public void A_missing_file_is_located_and_relinked() => Run(async _ =>
     {
-        await _main.AddFolderAsync("jobmissing", "lost.svg", "stays.svg");
+        await _main.AddFolderAsync("jobmissing", "lost.svg", "stays.svg", "twin.svg");
         var dir = Path.GetDirectoryName(Vm.Assets[0].FullPath)!;
         var moved = Directory.CreateDirectory(_app.DataRoot + "/moved/deep").FullName;
         File.Move(dir + "/lost.svg", moved + "/lost.svg");
+        // Moved inside the watched folder, twin.svg is indexed again under its new path.
+        File.Move(dir + "/twin.svg", Directory.CreateDirectory(dir + "/sub").FullName + "/twin.svg");
         await Until(() => !Vm.IsScanning);
         await Vm.AddAndScanFolderAsync(dir);
 
         Vm.SelectSidebarCommand.Execute(Vm.LibraryItems.First(i => i.Kind == SidebarFilterKind.Missing));
-        await Until(() => _main.Names() == "lost.svg" && Vm.Assets[0].IsMissing);
-        var lost = Vm.Assets[0];
+        await Until(() => _main.Names() == "lost.svg,twin.svg" && Vm.Assets.All(a => a.IsMissing));
+        var (lost, twin) = (Vm.Assets[0], Vm.Assets[1]);
         await Picking(Path.GetDirectoryName(moved)!).LocateCommand.ExecuteAsync(lost);
+        await Picking(dir).LocateCommand.ExecuteAsync(twin);
         // A rescan of its old folder, which still lists it, leaves the relinked file present.
         await Until(() => !Vm.IsScanning);
         await Vm.RescanAllCommand.ExecuteAsync(null);
         await Until(() => !Vm.IsScanning);
         var asset = (await _app.Get<IAssetRepository>().GetByIdAsync(lost.Id))!;
         Assert.Equal((moved + "/lost.svg", false), (asset.FullPath, asset.IsMissing));
+        var relinked = (await _app.Get<IAssetRepository>().GetByIdAsync(twin.Id))!;
+        Assert.Equal((dir + "/sub/twin.svg", false), (relinked.FullPath, relinked.IsMissing));
     });
 
     [Fact]

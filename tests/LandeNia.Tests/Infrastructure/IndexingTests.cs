@@ -43,6 +43,9 @@ public class IndexingTests
         await lib.Get<ITagRepository>().AddAsync(chair.Id, "Seating");
         Assert.Equal(chair.Id, Assert.Single(await assets.QueryAsync(new AssetQuery { TagName = "seating" })).Id);
         Assert.Equal(chair.Id, Assert.Single(await assets.QueryAsync(new AssetQuery { SearchText = "seat" })).Id);
+        Assert.Empty(await assets.QueryAsync(new AssetQuery { SearchText = "NOT" }));
+        var hourAgo = DateTimeOffset.UtcNow.AddHours(-1).ToOffset(TimeSpan.FromHours(2));
+        Assert.Single(await assets.QueryAsync(new AssetQuery { SearchText = "chair", ModifiedAfter = hourAgo }));
 
         // An offline root fails softly and marks nothing missing.
         var offline = await folders.AddAsync(library.Id, Path.Combine(lib.Root, "unplugged"));
