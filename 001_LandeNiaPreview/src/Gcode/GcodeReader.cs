@@ -39,6 +39,8 @@ public sealed class GcodeReader : IGcodeReader
                 switch (letter)
                 {
                     case 'G':
+                        // A decimal code such as G91.1 (arc-centre mode) is not the whole code it rounds to.
+                        if (value != Math.Floor(value)) break;
                         int gi = (int)Math.Round(value);
                         if (gi is 0 or 1 or 2 or 3) motion = gi;
                         else if (gi == 90) absolute = true;
@@ -67,8 +69,8 @@ public sealed class GcodeReader : IGcodeReader
 
             if (!started)
             {
-                model.Include(x, y);            // first move establishes the start point only
-                started = true;
+                // The first move with X or Y establishes the start point only; a Z-only move leaves it unset.
+                if (nx is not null || ny is not null) { model.Include(x, y); started = true; }
             }
             else if (motion is 2 or 3)
             {

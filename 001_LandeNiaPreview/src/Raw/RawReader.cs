@@ -210,11 +210,12 @@ public sealed class RawReader : IRawReader
         int bestOffset = -1, bestLength = 0;
         for (var i = 0; i + 1 < b.Length; i++)
         {
-            if (b[i] != 0xFF || b[i + 1] != 0xD8) continue;
+            // A JPEG start is always followed by another marker, which random data rarely gives.
+            if (b[i] != 0xFF || b[i + 1] != 0xD8 || i + 2 >= b.Length || b[i + 2] != 0xFF) continue;
             // A thumbnail embedded in the image opens and closes inside it, so markers are counted.
             for (int j = i + 2, depth = 1; j + 1 < b.Length; j++)
             {
-                if (b[j] == 0xFF && b[j + 1] == 0xD8) depth++;
+                if (b[j] == 0xFF && b[j + 1] == 0xD8 && j + 2 < b.Length && b[j + 2] == 0xFF) depth++;
                 if (b[j] != 0xFF || b[j + 1] != 0xD9 || --depth > 0) continue;
                 var length = j + 2 - i;
                 if (length > bestLength) { bestLength = length; bestOffset = i; }

@@ -58,6 +58,12 @@ public class PreviewEngineTests
         Assert.True(result.Success);
         var (w, h) = PreviewHost.InkBox(result.CachePath!);
         Assert.InRange(w / (double)h, 1.7, 2.3);   // a half circle over a 10 mm chord is 5 mm tall
+
+        // G91.1 sets only the arc-centre mode, and a Z-only first move sets no start point: a 10 × 20 path.
+        var header = await host.ThumbAsync(PreviewHost.AssetFor(host.Write("header.gcode",
+            "G90 G91.1 G21\nG0 Z5\nG0 X100 Y100\nG1 X110 Y100\nG1 X110 Y120\n")));
+        var (hw, hh) = PreviewHost.InkBox(header.CachePath!);
+        Assert.InRange(hw / (double)hh, 0.4, 0.65);
     }
 
     [Fact]
