@@ -47,7 +47,7 @@ public sealed class SettingsService : ISettingsService
         // adding more.
         cmd.CommandText = "INSERT INTO settings(key, value) VALUES ($k, $v) ON CONFLICT(key) DO UPDATE SET value = excluded.value;";
         cmd.Parameters.AddWithValue("$k", key);
-        cmd.Parameters.AddWithValue("$v", (object?)value ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$v", DbValue.OrNull(value));
         cmd.ExecuteNonQuery();
     }
 
@@ -63,7 +63,7 @@ public sealed class SettingsService : ISettingsService
             cmd.CommandText = "SELECT key, value FROM settings;";
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
-                _cache[reader.GetString(0)] = reader.IsDBNull(1) ? null : reader.GetString(1);
+                _cache[reader.GetString(0)] = DbValue.ReadStr(reader, 1);
             _loaded = true;
         }
     }
