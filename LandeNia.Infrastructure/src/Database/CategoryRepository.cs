@@ -1,4 +1,3 @@
-using System.Data;
 using LandeNia.Core.Interfaces;
 using LandeNia.Core.Models;
 using Microsoft.Data.Sqlite;
@@ -51,7 +50,7 @@ public sealed class CategoryRepository : ICategoryRepository
         cmd.Parameters.AddWithValue("$c", now);
         // last_insert_rowid() runs in the same batch on the same connection, so it returns the id
         // of the row just inserted.
-        return Task.FromResult(new CategoryInfo(Convert.ToInt64(cmd.ExecuteScalar()!), trimmed, 0, null));
+        return Task.FromResult(new CategoryInfo(Convert.ToInt64(cmd.ExecuteScalar()), trimmed, 0, null));
     }
 
     /// <summary>
@@ -101,7 +100,7 @@ public sealed class CategoryRepository : ICategoryRepository
         using var connection = _factory.Create();
         using var cmd = connection.CreateCommand();
         cmd.CommandText = "UPDATE categories SET cover_asset_id = $a, updated_at = $now WHERE id = $c;";
-        cmd.Parameters.AddWithValue("$a", (object?)assetId ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$a", DbValue.OrNull(assetId));
         cmd.Parameters.AddWithValue("$now", DbValue.Text(DateTimeOffset.Now));
         cmd.Parameters.AddWithValue("$c", categoryId);
         cmd.ExecuteNonQuery();

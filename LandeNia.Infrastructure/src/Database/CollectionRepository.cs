@@ -1,4 +1,3 @@
-using System.Data;
 using LandeNia.Core.Interfaces;
 using LandeNia.Core.Models;
 using Microsoft.Data.Sqlite;
@@ -49,7 +48,7 @@ public sealed class CollectionRepository : ICollectionRepository
         cmd.Parameters.AddWithValue("$n", name);
         cmd.Parameters.AddWithValue("$c", now);
         // The id comes from last_insert_rowid() in the same batch.
-        var id = Convert.ToInt64(cmd.ExecuteScalar()!);
+        var id = Convert.ToInt64(cmd.ExecuteScalar());
         return Task.FromResult(new CollectionInfo(id, name, 0));
     }
 

@@ -1,6 +1,5 @@
 using LandeNia.Core.Interfaces;
 using LandeNia.Core.Models;
-using LandeNia.Infrastructure.Database;
 
 namespace LandeNia.Infrastructure.Database;
 
@@ -41,9 +40,9 @@ public sealed class LibraryRepository : ILibraryRepository
         insert.Parameters.AddWithValue("$n", DefaultName);
         // Both timestamps come from the same value, so a new library starts with created_at equal
         // to updated_at.
-        insert.Parameters.AddWithValue("$c", DbValue.Text(now)!);
-        insert.Parameters.AddWithValue("$u", DbValue.Text(now)!);
-        var id = Convert.ToInt64(insert.ExecuteScalar()!);
+        insert.Parameters.AddWithValue("$c", DbValue.Text(now));
+        insert.Parameters.AddWithValue("$u", DbValue.Text(now));
+        var id = Convert.ToInt64(insert.ExecuteScalar());
 
         // The returned times keep full precision, matching the "O" text just stored.
         return Task.FromResult(new Library { Id = id, Name = DefaultName, CreatedAt = now, UpdatedAt = now });

@@ -39,14 +39,14 @@ public sealed class RecipeRepository : IRecipeRepository
                           "SELECT last_insert_rowid();";
         cmd.Parameters.AddWithValue("$a", recipe.AssetId);
         cmd.Parameters.AddWithValue("$n", recipe.Name.Trim());
-        cmd.Parameters.AddWithValue("$mat", DbValue.OrNull(Nz(recipe.Material)));
-        cmd.Parameters.AddWithValue("$mac", DbValue.OrNull(Nz(recipe.Machine)));
-        cmd.Parameters.AddWithValue("$t", DbValue.OrNull(Nz(recipe.Tool)));
+        cmd.Parameters.AddWithValue("$mat", DbValue.OrNull(TrimToNull(recipe.Material)));
+        cmd.Parameters.AddWithValue("$mac", DbValue.OrNull(TrimToNull(recipe.Machine)));
+        cmd.Parameters.AddWithValue("$t", DbValue.OrNull(TrimToNull(recipe.Tool)));
         cmd.Parameters.AddWithValue("$pw", recipe.Power);
         cmd.Parameters.AddWithValue("$sp", recipe.Speed);
         cmd.Parameters.AddWithValue("$pa", recipe.Passes);
-        cmd.Parameters.AddWithValue("$no", DbValue.OrNull(Nz(recipe.Notes)));
-        cmd.Parameters.AddWithValue("$ph", DbValue.OrNull(Nz(recipe.PhotoPath)));
+        cmd.Parameters.AddWithValue("$no", DbValue.OrNull(TrimToNull(recipe.Notes)));
+        cmd.Parameters.AddWithValue("$ph", DbValue.OrNull(TrimToNull(recipe.PhotoPath)));
         cmd.Parameters.AddWithValue("$c", now);
 
         var id = Convert.ToInt64(cmd.ExecuteScalar());
@@ -64,7 +64,7 @@ public sealed class RecipeRepository : IRecipeRepository
         return Task.CompletedTask;
     }
 
-    private static string? Nz(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    private static string? TrimToNull(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     private static RecipeInfo Map(SqliteDataReader r)
     {
