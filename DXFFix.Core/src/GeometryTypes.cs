@@ -49,12 +49,10 @@ internal static class SpatialKey
     {
         var a = Cell(s.A, tol);
         var b = Cell(s.B, tol);
-        var c1 = (a.Item1, a.Item2);
-        var c2 = (b.Item1, b.Item2);
         // Cells are ordered by X cell and then by Y cell, so swapping A and B gives the same key.
-        return Less(c1, c2) ? (c1.Item1, c1.Item2, c2.Item1, c2.Item2) : (c2.Item1, c2.Item2, c1.Item1, c1.Item2);
+        return Less(a, b) ? (a.Item1, a.Item2, b.Item1, b.Item2) : (b.Item1, b.Item2, a.Item1, a.Item2);
     }
 
-    private static bool Less((long a1, long a2) a, (long a1, long a2) b)
-        => a.a1 == b.a1 ? a.a2 < b.a2 : a.a1 < b.a1;
+    private static bool Less((long X, long Y) a, (long X, long Y) b)
+        => a.X == b.X ? a.Y < b.Y : a.X < b.X;
 }

@@ -4,7 +4,8 @@ using System.Linq;
 namespace DXFFix.Core.Diagnostics;
 
 /// <summary>
-/// Verdict reads the worst severity, so the order of Findings does not matter.
+/// Severity of a finding, least severe first. Verdict reads the worst severity, so the order of
+/// Findings does not matter.
 /// </summary>
 public enum Severity { Ok, Info, Warning, Error }
 
@@ -30,7 +31,7 @@ public sealed record Finding(CheckId Check, Severity Severity, string Message, i
     FindingKind Kind = FindingKind.Unknown);
 
 /// <summary>
-/// Rapport de diagnostic — sortie structurée du vertical-slice DXF.
+/// Rapport de diagnostic — sortie structurée de l'analyse DXF.
 /// Porté depuis <c>DiagnosticReport</c> de <c>models.py</c>.
 /// </summary>
 public sealed class DiagnosticReport

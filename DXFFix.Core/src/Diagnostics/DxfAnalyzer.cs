@@ -6,7 +6,7 @@ using DXFFix.Core.Dxf;
 namespace DXFFix.Core.Diagnostics;
 
 /// <summary>
-/// Diagnostique un DXF (F2) : contours ouverts, écarts refermables,
+/// Diagnostique un DXF : contours ouverts, écarts refermables,
 /// doublons/inutiles, unités. Porte <c>open_contours</c>, <c>duplicates</c>,
 /// <c>units</c> de <c>cli.py</c>.
 /// </summary>
@@ -34,7 +34,7 @@ public sealed class DxfAnalyzer
     }
 
     /// <summary>
-    /// F2 — primitives « à corriger » (micro/dégénérés + doublons), pour stubbing/rendu.
+    /// Primitives « à corriger » (micro/dégénérés + doublons), pour le rendu.
     /// </summary>
     public IReadOnlyList<Primitive> ProblemPrimitives(DxfDocument doc, Tolerances? tolerances = null)
     {

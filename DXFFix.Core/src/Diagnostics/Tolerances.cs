@@ -9,13 +9,13 @@ public sealed class Tolerances
     /// <summary>Rayon de recherche des extrémités voisines.</summary>
     public double Snap { get; init; } = 0.0001;
 
-    /// <summary>Écart max considéré comme refermable (F2).</summary>
+    /// <summary>Écart max considéré comme refermable.</summary>
     public double Gap { get; init; } = 0.05;
 
     /// <summary>En-deçà, tracé minuscule / longueur nulle.</summary>
     public double Micro { get; init; } = 0.001;
 
-    /// <summary>Tolérance géométrique de correspondance pour le join (T09b).</summary>
+    /// <summary>Tolérance géométrique de correspondance des doublons.</summary>
     public double MatchTol { get; init; } = 0.4;
 
     /// <summary>

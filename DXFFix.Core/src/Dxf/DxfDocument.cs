@@ -143,17 +143,17 @@ public sealed class DxfDocument
 
         var primitives = new List<Primitive>();
         var regions = new List<IReadOnlyList<IReadOnlyList<Pt>>>();
-        // Bounds start inverted and only become meaningful once Include has run; `has` records
+        // Bounds start inverted and only become meaningful once Include has run; `hasBounds` records
         // that.
         double minX = double.MaxValue;
         double minY = double.MaxValue;
         double maxX = double.MinValue;
         double maxY = double.MinValue;
-        var has = false;
+        var hasBounds = false;
 
         void Include(Pt t)
         {
-            has = true;
+            hasBounds = true;
             if (t.X < minX)
             {
                 minX = t.X;
@@ -278,9 +278,9 @@ public sealed class DxfDocument
         }
 
         // Without any sampled point the bounds are zero and HasBounds is false.
-        var min = has ? new Pt(minX, minY) : default;
-        var max = has ? new Pt(maxX, maxY) : default;
-        return new DxfDocument(file, path, primitives, regions, rawUnits, isUnitless, min, max, has, count);
+        var min = hasBounds ? new Pt(minX, minY) : default;
+        var max = hasBounds ? new Pt(maxX, maxY) : default;
+        return new DxfDocument(file, path, primitives, regions, rawUnits, isUnitless, min, max, hasBounds, count);
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public static class DxfExploder
         return result;
     }
 
-    /// <summary>Descompone <b>in situ</b> las <c>INSERT</c> de top-level en el archivo dado. Primitivo público.</summary>
+    /// <summary>Descompone <b>in situ</b> las <c>INSERT</c> de top-level en el archivo dado.</summary>
     public static ExplodeResult ExplodeInto(DxfFile file)
     {
         var blocks = new Dictionary<string, DxfBlock>(StringComparer.OrdinalIgnoreCase);

@@ -33,7 +33,7 @@ internal static class EntityTransformer
             case DxfArc arc:
                 // DxfArc derives from DxfCircle, so this case must come before the circle case or
                 // arcs would become full circles.
-                return Style(new DxfArc(P(((DxfCircle)arc).Center), ((DxfCircle)arc).Radius * s,
+                return Style(new DxfArc(P(arc.Center), arc.Radius * s,
                     mirrored ? theta - arc.EndAngle : arc.StartAngle + theta, mirrored ? theta - arc.StartAngle : arc.EndAngle + theta), arc);
             case DxfCircle cir:
                 return Style(new DxfCircle(P(cir.Center), cir.Radius * s), cir);
