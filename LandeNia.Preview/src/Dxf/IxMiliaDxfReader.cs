@@ -72,7 +72,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
 
             case DxfArc arc:
                 Emit(model, Arc(arc.Center.X, arc.Center.Y, arc.Radius,
-                    Deg(arc.StartAngle), Sweep(arc.StartAngle, arc.EndAngle)), closed: false, t);
+                    ToRadians(arc.StartAngle), Sweep(arc.StartAngle, arc.EndAngle)), closed: false, t);
                 break;
 
             case DxfCircle circle:
@@ -145,7 +145,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
                         // A clockwise edge gives its angles mirrored: negated, they sweep clockwise.
                         var turn = arc.IsCounterClockwise ? 1 : -1;
                         loop.AddRange(Arc(arc.Center.X, arc.Center.Y, arc.Radius,
-                            turn * Deg(arc.StartAngle), turn * Sweep(arc.StartAngle, arc.EndAngle)));
+                            turn * ToRadians(arc.StartAngle), turn * Sweep(arc.StartAngle, arc.EndAngle)));
                         break;
                     case DxfHatch.EllipticArcBoundaryPathEdge e:
                         loop.AddRange(EllipticArcEdge(e));
@@ -171,7 +171,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
         var cos = Math.Cos(rotation);
         var sin = Math.Sin(rotation);
         var turn = e.IsCounterClockwise ? 1 : -1;
-        var start = turn * Deg(e.StartAngle);
+        var start = turn * ToRadians(e.StartAngle);
         var sweep = turn * Sweep(e.StartAngle, e.EndAngle);
         var segments = Math.Max(8, (int)Math.Ceiling(Math.Abs(sweep) / CurveTolerance));
 
@@ -195,7 +195,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
 
         // row-major composition: placement * rotation * scale, then block-local origin offset.
         var t = Transform2D.Translate(insert.Location.X, insert.Location.Y)
-            .Compose(Transform2D.Rotate(Deg(insert.Rotation)))
+            .Compose(Transform2D.Rotate(ToRadians(insert.Rotation)))
             .Compose(Transform2D.Scale(sx, sy))
             .Compose(Transform2D.Translate(-block.BasePoint.X, -block.BasePoint.Y));
 
@@ -206,7 +206,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
             for (var c = 0; c < cols; c++)
             {
                 // The array runs along the insert's rotated axes.
-                var step = Transform2D.Rotate(Deg(insert.Rotation)).Apply(new Pt(c * insert.ColumnSpacing, r * insert.RowSpacing));
+                var step = Transform2D.Rotate(ToRadians(insert.Rotation)).Apply(new Pt(c * insert.ColumnSpacing, r * insert.RowSpacing));
                 var offset = Transform2D.Translate(step.X, step.Y);
                 var instance = parent.Compose(offset).Compose(t);
 
@@ -228,7 +228,7 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
 
     private static Pt P(DxfPoint p) => new(p.X, p.Y);
 
-    private static double Deg(double degrees) => degrees * Math.PI / 180.0;
+    private static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
 
     /// DXF arcs sweep counter-clockwise from start to end, wrapping past 360.
     private static double Sweep(double startDeg, double endDeg)
@@ -313,13 +313,13 @@ public sealed class IxMiliaDxfReader(ILogger<IxMiliaDxfReader> logger) : IDxfRea
 
         var includedAngle = 4.0 * Math.Atan(bulge);
         var radius = chord / (2.0 * Math.Sin(includedAngle / 2.0));
-        var sagitta = includedAngle / 2.0;
+        var halfAngle = includedAngle / 2.0;
 
         // Perpendicular offset from the chord midpoint to the arc centre.
         var nx = -dy / chord;
         var ny = dx / chord;
-        var cx = (p1.X + p2.X) / 2.0 + nx * (radius * Math.Cos(sagitta));
-        var cy = (p1.Y + p2.Y) / 2.0 + ny * (radius * Math.Cos(sagitta));
+        var cx = (p1.X + p2.X) / 2.0 + nx * (radius * Math.Cos(halfAngle));
+        var cy = (p1.Y + p2.Y) / 2.0 + ny * (radius * Math.Cos(halfAngle));
 
         var startAng = Math.Atan2(p1.Y - cy, p1.X - cx);
         var r = Math.Abs(radius);

@@ -3,8 +3,8 @@ using System.Linq;
 namespace LandeNia.Preview.Embroidery;
 
 /// <summary>
-/// A machine embroidery file flattened to the sequence of needle points, with the
-/// required jump (travel) and thread-colour-change flags the formats carry.
+/// One needle point: its position, whether it is a jump (travel) move, and its thread colour
+/// index.
 /// </summary>
 public readonly record struct StitchPoint(double X, double Y, bool Jump, int Color);
 

@@ -47,12 +47,12 @@ public sealed class EmbroideryReader : IEmbroideryReader
             int b0 = b[p], b1 = b[p + 1], b2 = b[p + 2];
             if (b2 == 0xF3) break;                      // end-of-design
             var (dx, dy) = DecodeDst(b0, b1, b2);
-            bool color0 = (b2 & 0xC3) == 0xC3;          // colour-change code
+            bool colorChange = (b2 & 0xC3) == 0xC3;          // colour-change code
             bool jump = (b2 & 0x83) == 0x83;            // move (no stitch this step)
             x += dx;
             y += dy;
-            if (color0) { color++; model.ColorCount = color + 1; }
-            model.Add(x, y, jump || color0, color);
+            if (colorChange) { color++; model.ColorCount = color + 1; }
+            model.Add(x, y, jump || colorChange, color);
             if (model.Stitches.Count >= MaxStitches) break;
         }
     }

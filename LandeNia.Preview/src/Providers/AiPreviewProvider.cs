@@ -26,6 +26,6 @@ public sealed class AiPreviewProvider : IPreviewProvider
         => Task.Run(() =>
         {
             var result = PdfPreviewProvider.RenderFirstPage(filePath, request, _logger);
-            return result.Success ? result : PreviewResult.Failed("ai_no_pdf_stream", null);
+            return result.Success ? result : PreviewResult.Failed("ai_no_pdf_stream");
         }, ct);
 }

@@ -57,9 +57,9 @@ public sealed class DxfMetadataProvider : IMetadataProvider
                     isHealthy = !report.Findings.Any(f => f.Kind is FindingKind.DuplicatePaths
                         or FindingKind.MicroPaths);
                 }
-                catch (Exception healthCheck)
+                catch (Exception healthEx)
                 {
-                    _logger.LogDebug(healthCheck, "DXF health check failed for {Path}", filePath);
+                    _logger.LogDebug(healthEx, "DXF health check failed for {Path}", filePath);
                 }
 
                 return new AssetMetadataResult(
@@ -76,7 +76,7 @@ public sealed class DxfMetadataProvider : IMetadataProvider
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "DXF metadata failed for {Path}", filePath);
-                return new AssetMetadataResult(null, null, null, null, null, null, null, null, null, null);
+                return new AssetMetadataResult();
             }
         }, ct);
 

@@ -41,7 +41,7 @@ public sealed class GcodePreviewProvider : IPreviewProvider
                 double rangeX = Math.Max(model.Width, 1e-9);
                 double rangeY = Math.Max(model.Height, 1e-9);
 
-                (int Width, int Height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
+                var (width, height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
                     request.BackgroundHex ?? "#00000000",
                     (float)rangeX, (float)rangeY,
                     (canvas, dest) =>
@@ -68,7 +68,7 @@ public sealed class GcodePreviewProvider : IPreviewProvider
                         canvas.DrawPath(travelPath, travel);
                         canvas.DrawPath(cutPath, cut);
                     });
-                return PreviewResult.Ok(request.OutputPath, Width, Height);
+                return PreviewResult.Ok(request.OutputPath, width, height);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)

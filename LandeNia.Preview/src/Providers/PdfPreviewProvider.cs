@@ -31,18 +31,18 @@ public sealed class PdfPreviewProvider : IPreviewProvider
         try
         {
             var data = File.ReadAllBytes(filePath);
-            // Render slightly larger than the target so the downscale in the
+            // Render at twice the target width so the downscale in the
             // shared thumbnailer stays crisp.
             var options = new RenderOptions(Dpi: PreviewDpi, Width: request.Size * 2, WithAspectRatio: true, BackgroundColor: SKColors.White);
             using var bitmap = PDFtoImage.Conversion.ToImage(data, options: options);
             if (bitmap is null)
                 return PreviewResult.Failed("pdf_render_failed");
             using var image = SKImage.FromBitmap(bitmap);
-            (int Width, int Height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
+            var (width, height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
                 request.BackgroundHex ?? "#FFFFFFFF",
                 bitmap.Width, bitmap.Height,
                 (canvas, dest) => canvas.DrawImage(image, dest, SkiaThumbnailer.Sampling));
-            return PreviewResult.Ok(request.OutputPath, Width, Height);
+            return PreviewResult.Ok(request.OutputPath, width, height);
         }
         catch (Exception ex)
         {

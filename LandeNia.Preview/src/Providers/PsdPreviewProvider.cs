@@ -43,11 +43,11 @@ public sealed class PsdPreviewProvider : IPreviewProvider
 
                 ct.ThrowIfCancellationRequested();
                 using var image = SKImage.FromBitmap(bitmap);
-                (int Width, int Height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
+                var (width, height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
                     request.BackgroundHex ?? "#FFFFFFFF",
                     bitmap.Width, bitmap.Height,
                     (canvas, dest) => canvas.DrawImage(image, dest, SkiaThumbnailer.Sampling));
-                return PreviewResult.Ok(request.OutputPath, Width, Height);
+                return PreviewResult.Ok(request.OutputPath, width, height);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)

@@ -37,7 +37,7 @@ public sealed class SvgPreviewProvider : IPreviewProvider
 
                 ct.ThrowIfCancellationRequested();
 
-                (int Width, int Height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
+                var (width, height) = SkiaThumbnailer.RenderSquarePng(request.Size, request.OutputPath,
                     request.BackgroundHex ?? "#00000000",
                     cull.Width, cull.Height,
                     (canvas, dest) =>
@@ -50,7 +50,7 @@ public sealed class SvgPreviewProvider : IPreviewProvider
                         canvas.DrawPicture(picture);
                         canvas.Restore();
                     });
-                return PreviewResult.Ok(request.OutputPath, Width, Height);
+                return PreviewResult.Ok(request.OutputPath, width, height);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace LandeNia.Preview.Providers;
 
-/// <summary>xTool Creative Studio: container kind, preview source, companion file.</summary>
+/// <summary>xTool Creative Space: container kind, preview source, companion file.</summary>
 public sealed class XcsMetadataProvider : IMetadataProvider
 {
     private static readonly string[] Extensions = { ".xcs" };

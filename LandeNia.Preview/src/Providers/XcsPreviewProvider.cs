@@ -8,7 +8,7 @@ namespace LandeNia.Preview.Providers;
 
 /// <summary>
 /// xTool Creative Space ships a PNG preview inside its manifest; fall back to
-/// a companion export (<c>Same.png</c>) when none is embedded.
+/// a companion export with the same base name (<c>name.png</c>) when none is embedded.
 /// </summary>
 public sealed class XcsPreviewProvider : IPreviewProvider
 {

@@ -93,11 +93,11 @@ public sealed class PsdCompositeReader : IPsdCompositeReader
             planes[ch] = new byte[outWidth * outHeight];
 
             // A plane's data starts where the packed rows of all earlier planes end.
-            var fileRow = dataStart;
-            for (var i = 0; i < ch * height; i++) fileRow += lengths[i];
+            var planeStart = dataStart;
+            for (var i = 0; i < ch * height; i++) planeStart += lengths[i];
 
             var wantedRow = 0;
-            var rowStart = fileRow;
+            var rowStart = planeStart;
             for (var row = 0; row < height && wantedRow < outHeight; row++)
             {
                 var packed = lengths[ch * height + row];
@@ -133,7 +133,7 @@ public sealed class PsdCompositeReader : IPsdCompositeReader
             planes[ch] = new byte[outWidth * outHeight];
             for (var row = 0; row < outHeight; row++)
             {
-                var fileRow = (int)Math.Min(height - 1, row * scale);
+                var fileRow = Math.Min(height - 1, row * scale);
                 var position = dataStart + ch * planeSize + (long)fileRow * width;
                 if (position + width > fs.Length) return null;
                 fs.Seek(position, SeekOrigin.Begin);

@@ -90,7 +90,7 @@ public sealed class RawReader : IRawReader
         var magic = ReadU16(b, 2, little);
         if (magic is not (42 or 0x4F52 or 0x5352 or 0x55)) return false;   // TIFF, ORF, RW2
 
-        int best = 0, bestOffset = 0;
+        int bestLength = 0, bestOffset = 0;
         var visited = new HashSet<uint>();
         var queue   = new Queue<uint>();
         queue.Enqueue(ReadU32(b, 4, little));
@@ -128,7 +128,7 @@ public sealed class RawReader : IRawReader
                     {
                         var offset = (int)ReadU32(b, valuePos, little);
                         var length = (int)count;
-                        Consider(Slice(b, offset, length), offset, length, ref bestOffset, ref best);
+                        Consider(Slice(b, offset, length), offset, length, ref bestOffset, ref bestLength);
                         break;
                     }
 
@@ -143,19 +143,19 @@ public sealed class RawReader : IRawReader
             }
 
             if (jpegOffset > 0 && jpegLength > 0)
-                Consider(Slice(b, jpegOffset, jpegLength), jpegOffset, jpegLength, ref bestOffset, ref best);
+                Consider(Slice(b, jpegOffset, jpegLength), jpegOffset, jpegLength, ref bestOffset, ref bestLength);
 
             queue.Enqueue(ReadU32(b, tableStart + entries * 12, little));
         }
 
-        if (best > 0) model.Preview = Slice(b, bestOffset, best);
+        if (bestLength > 0) model.Preview = Slice(b, bestOffset, bestLength);
         return model.Make is not null || model.Model is not null || model.Preview is not null;
     }
 
-    private static void Consider(byte[]? already, int offset, int length, ref int bestOffset, ref int bestLength)
+    private static void Consider(byte[]? candidate, int offset, int length, ref int bestOffset, ref int bestLength)
     {
         // A candidate that is no JPEG inside the buffer never displaces a valid one.
-        if (already is null || length <= bestLength || offset <= 0) return;
+        if (candidate is null || length <= bestLength || offset <= 0) return;
         bestOffset = offset;
         bestLength = length;
     }

@@ -32,8 +32,8 @@ internal static class ArchiveContentsRenderer
             float iconSize = size * 0.17f;
             DrawFolder(canvas, margin, margin, iconSize);
 
-            using var countFont = new SKFont(SKTypeface.Default, size * 0.115f, 1f, 0f) { Embolden = true };
-            using var nameFont = new SKFont(SKTypeface.Default, size * 0.100f, 1f, 0f);
+            using var titleFont = new SKFont(SKTypeface.Default, size * 0.115f, 1f, 0f) { Embolden = true };
+            using var countFont = new SKFont(SKTypeface.Default, size * 0.100f, 1f, 0f);
             using var entryFont = new SKFont(SKTypeface.Default, size * 0.088f, 1f, 0f);
             using var title = new SKPaint { IsAntialias = true, Color = Title };
             using var accent = new SKPaint { IsAntialias = true, Color = Accent };
@@ -43,12 +43,12 @@ internal static class ArchiveContentsRenderer
             // so what identifies the file goes there.
             canvas.DrawText(model.FileCount.ToString(CultureInfo.InvariantCulture),
                 size - margin, margin + iconSize * 0.55f, SKTextAlign.Right,
-                nameFont, accent);
+                countFont, accent);
 
             float titleLeft = margin + iconSize + size * 0.05f;
             float titleWidth = size - titleLeft - margin - size * 0.12f;
-            string shown = Ellipsise(archiveName, countFont, titleWidth);
-            canvas.DrawText(shown, titleLeft, margin + iconSize * 0.72f, SKTextAlign.Left, countFont, title);
+            string shown = Ellipsise(archiveName, titleFont, titleWidth);
+            canvas.DrawText(shown, titleLeft, margin + iconSize * 0.72f, SKTextAlign.Left, titleFont, title);
 
             float lineHeight = size * 0.110f;
             float y = margin + iconSize + size * 0.1f;

@@ -108,9 +108,9 @@ public sealed class StlReader : IStlReader
                 StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 4) continue;
 
-            if (!TryF(parts[1], out double x) ||
-                !TryF(parts[2], out double y) ||
-                !TryF(parts[3], out double z)) continue;
+            if (!TryDouble(parts[1], out double x) ||
+                !TryDouble(parts[2], out double y) ||
+                !TryDouble(parts[3], out double z)) continue;
 
             current.Add(new Vec3(x, y, z));
             if (current.Count == 3)
@@ -121,7 +121,7 @@ public sealed class StlReader : IStlReader
         }
     }
 
-    private static bool TryF(string s, out double v) =>
+    private static bool TryDouble(string s, out double v) =>
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 
     private static void Add(StlModel model, Vec3 a, Vec3 b, Vec3 c)
