@@ -17,7 +17,7 @@ public sealed partial class AppUpdateViewModel : ViewModelBase
     private readonly IUpdateService _update;
     private readonly AppUpdateInstaller _installer;
     private readonly UpdateManifest _manifest;
-    private CancellationTokenSource? _download;
+    private CancellationTokenSource? _downloadCts;
 
     public AppUpdateViewModel(IUpdateService update, AppUpdateInstaller installer, UpdateManifest manifest)
     {
@@ -51,12 +51,12 @@ public sealed partial class AppUpdateViewModel : ViewModelBase
     {
         IsDownloading = true;
         StatusText = L("UpdateWindowDownloading");
-        _download = new CancellationTokenSource();
-        var installed = await _installer.InstallAsync(_update, _manifest, _download.Token);
+        _downloadCts = new CancellationTokenSource();
+        var installed = await _installer.InstallAsync(_update, _manifest, _downloadCts.Token);
         IsDownloading = false;
         if (!installed)
             StatusText = L("UpdateWindowFailed");
     }
 
-    public void CancelDownload() => _download?.Cancel();
+    public void CancelDownload() => _downloadCts?.Cancel();
 }

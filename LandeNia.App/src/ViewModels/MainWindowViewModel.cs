@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// format.
     /// </summary>
     private readonly IReadOnlyList<IMetadataProvider> _metadataProviders;
-    private readonly Microsoft.Extensions.Logging.ILogger<MainWindowViewModel> _logger;
+    private readonly ILogger<MainWindowViewModel> _logger;
 
     /// <summary>
     /// Stays zero until InitializeAsync resolves the default library. RefreshAsync,
@@ -488,7 +488,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ThumbnailService thumbnails,
         MetadataBackfillService metadataBackfill,
         IEnumerable<IMetadataProvider> metadataProviders,
-        Microsoft.Extensions.Logging.ILogger<MainWindowViewModel> logger)
+        ILogger<MainWindowViewModel> logger)
     {
         _libraries = libraries;
         _folders = folders;
@@ -532,7 +532,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void RefreshLicenseCard()
     {
         OnPropertyChanged(nameof(LicenseTierLabel));
-        OnPropertyChanged("ShowUsageBar");
+        OnPropertyChanged(nameof(ShowUsageBar));
         OnPropertyChanged(nameof(UsageText));
         OnPropertyChanged(nameof(UsageFraction));
         OnPropertyChanged(nameof(ShowRevalidationBanner));
@@ -2133,7 +2133,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (item is not null) ApplySelection(item, ctrl: true, shift: false);
     }
 
-    // --- Existing per-asset commands ----------------------------------------
+    // --- Per-asset commands -------------------------------------------------
 
     [RelayCommand]
     private async Task OpenAssetAsync(AssetItemViewModel item)
@@ -2368,7 +2368,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var clipboard = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)
             ?.MainWindow?.Clipboard;
         if (clipboard is not null)
-            _ = ClipboardExtensions.SetTextAsync(clipboard, text);
+            _ = clipboard.SetTextAsync(text);
     }
 
     /// Forces a thumbnail to be regenerated: drops its cached render and queues it
@@ -2393,12 +2393,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         item ??= SelectedAsset;
         var wanted = item?.FullPath;
 
-        var dupGroup = LibraryItems.FirstOrDefault(i => i.Kind == SidebarFilterKind.Duplicates);
-        if (dupGroup is null) return;
+        var duplicatesItem = LibraryItems.FirstOrDefault(i => i.Kind == SidebarFilterKind.Duplicates);
+        if (duplicatesItem is null) return;
 
         // RefreshAsync is awaited here so the duplicate list is in place before the match search;
         // a real selection change also starts its own unawaited refresh.
-        SelectLibrary(dupGroup);
+        SelectLibrary(duplicatesItem);
         await RefreshAsync();
 
         // Without an asset, the call just opens the Duplicates view.

@@ -1,4 +1,4 @@
 namespace LandeNia.App.ViewModels;
 
-/// <summary>A "KEY value" row shown in the 04 specs panel.</summary>
+/// <summary>A "KEY value" row shown in the specs panel.</summary>
 public sealed record MetadataRow(string Key, string Value);

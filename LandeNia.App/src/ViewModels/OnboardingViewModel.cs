@@ -13,7 +13,7 @@ using LandeNia.Core.Interfaces;
 namespace LandeNia.App.ViewModels;
 
 /// <summary>
-/// First-run onboarding (07 · ONBOARDING): picks watched folders, then signals
+/// First-run onboarding: picks watched folders, then signals
 /// completion so the shell can move on to the workspace.
 /// </summary>
 public sealed partial class OnboardingViewModel : ViewModelBase

@@ -124,7 +124,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task CheckUpdateAsync()
+    private async Task CheckUpdateAsync()
     {
         UpdateStatus = L("Update_Checking");
         var result = await _update.CheckForUpdateAsync();
@@ -145,7 +145,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     /// <summary>Supported display themes.</summary>
     public string[] ThemeOptions { get; } = BuildThemeOptions();
 
-    private static string L(string key) => LandeNia.App.Localization.Localizer.Instance[key];
+    private static string L(string key) => Localizer.Instance[key];
 
     private static string[] BuildThemeOptions()
     {
@@ -153,10 +153,10 @@ public sealed partial class SettingsViewModel : ViewModelBase
         // first.
         var options = AppTheme.Keys.Select(k => L("Theme_" + k)).ToArray();
         // Annotate the default so the user knows what "System" resolves to on this machine.
-        var systemVariant = Avalonia.Application.Current?.PlatformSettings?.GetColorValues().ThemeVariant;
+        var systemVariant = Application.Current?.PlatformSettings?.GetColorValues().ThemeVariant;
         // Skipped when no application or platform settings are available, leaving the plain label.
         if (systemVariant is { } variant)
-            options[0] += " (" + L(variant == Avalonia.Platform.PlatformThemeVariant.Light ? "Theme_Light" : "Theme_Dark") + ")";
+            options[0] += " (" + L(variant == PlatformThemeVariant.Light ? "Theme_Light" : "Theme_Dark") + ")";
         return options;
     }
 
@@ -175,7 +175,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     public bool ThumbnailSizeChanged { get; private set; }
 
     /// <summary>Loads settings plus the watched-folder list and cache size.</summary>
-    public async System.Threading.Tasks.Task InitializeAsync()
+    public async Task InitializeAsync()
     {
         var library = await _libraries.GetOrCreateDefaultAsync();
         _libraryId = library.Id;
@@ -193,7 +193,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         UpdateCacheSize();
     }
 
-    private async System.Threading.Tasks.Task ReloadFoldersAsync()
+    private async Task ReloadFoldersAsync()
     {
         Folders.Clear();
         foreach (var f in await _folders.GetAllAsync(_libraryId))
@@ -201,7 +201,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task AddFolderAsync()
+    private async Task AddFolderAsync()
     {
         var path = await _folderPicker.PickFolderAsync();
         if (string.IsNullOrWhiteSpace(path)) return;
@@ -217,7 +217,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task RemoveFolderAsync(WatchedFolderRow row)
+    private async Task RemoveFolderAsync(WatchedFolderRow row)
     {
         if (row is null) return;
         await _folders.RemoveAsync(row.Id);
@@ -279,7 +279,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         var key = AppTheme.Keys[Math.Clamp(value, 0, AppTheme.Keys.Length - 1)];
         _settings.Theme = key;
         // Applies to every already-open window, including those already displayed.
-        if (Avalonia.Application.Current is { } app)
+        if (Application.Current is { } app)
             app.RequestedThemeVariant = AppTheme.Resolve(key);
     }
 
