@@ -4,8 +4,8 @@ using System.ComponentModel;
 namespace LandeNia.App.Localization;
 
 /// <summary>
-/// Resolves string keys for the active language. Bound through the indexer
-/// (<c>{Binding [header.add], Source={x:Static l:Localizer.Instance}}</c>); switching the language
+/// Resolves string keys for the active language. Bound through the indexer
+/// (<c>{Binding [AddFolder], Source={x:Static l:Localizer.Instance}}</c>); switching the language
 /// raises PropertyChanged for <see cref="Language"/> and the indexer, and the <see cref="LanguageChanged"/> event.
 /// </summary>
 public sealed class Localizer : INotifyPropertyChanged

@@ -14,7 +14,7 @@ public sealed class ExecutablePickerService : IExecutablePickerService
         // cancelled.
         if (window is null) return null;
 
-        var provider = ((TopLevel)window).StorageProvider;
+        var provider = window.StorageProvider;
 
         var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
         {

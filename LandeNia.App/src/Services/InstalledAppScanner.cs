@@ -149,11 +149,11 @@ public sealed class InstalledAppScanner : IInstalledAppScanner
     [SupportedOSPlatform("windows")]
     private static void ReadAppPaths(RegistryKey root, string subKey, Dictionary<string, string> found)
     {
-        using RegistryKey keys = root.OpenSubKey(subKey);
-        if (keys is null) return;
-        foreach (string exeName in keys.GetSubKeyNames())          // e.g. "Illustrator.exe"
+        using RegistryKey appPaths = root.OpenSubKey(subKey);
+        if (appPaths is null) return;
+        foreach (string exeName in appPaths.GetSubKeyNames())          // e.g. "Illustrator.exe"
         {
-            using RegistryKey sub = keys.OpenSubKey(exeName);
+            using RegistryKey sub = appPaths.OpenSubKey(exeName);
             // The key's default (unnamed) value holds the exe path.
             if (sub?.GetValue(null) is not string path) continue;
             // Registry paths may be quoted, e.g. "\"C:\\App\\app.exe\"" becomes C:\App\app.exe.

@@ -12,7 +12,7 @@ public sealed class ThumbnailPickerService : IThumbnailPickerService
             as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         if (window is null) return null;
 
-        var provider = ((TopLevel)window).StorageProvider;
+        var provider = window.StorageProvider;
 
         var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
         {

@@ -58,7 +58,7 @@ public sealed class ThumbnailService : IDisposable
     /// <summary>Queues a row for thumbnail loading. Safe to call repeatedly.</summary>
     public void Enqueue(AssetItemViewModel item) => _queue.Writer.TryWrite(item);
 
-    /// <summary>Drops a row's thumbnail and regenerates it from the source .</summary>
+    /// <summary>Drops a row's thumbnail and regenerates it from the source.</summary>
     public void Refresh(AssetItemViewModel item)
     {
         // Only the cache entry at the current size is dropped.
@@ -145,15 +145,15 @@ public sealed class ThumbnailService : IDisposable
     private async Task RememberFailureAsync(AssetItemViewModel item, string errorCode, CancellationToken ct)
     {
         // These two codes mean the file cannot have a preview, not that generation broke.
-        bool labelOnly = errorCode is "unsupported" or "no_embedded_preview";
-        ProcessingStatus status = labelOnly ? ProcessingStatus.Unsupported : ProcessingStatus.Failed;
+        bool unsupported = errorCode is "unsupported" or "no_embedded_preview";
+        ProcessingStatus status = unsupported ? ProcessingStatus.Unsupported : ProcessingStatus.Failed;
 
         item.Asset.PreviewStatus = status;
 
         try
         {
             // Errors are logged, not thrown, so one bad write does not stop the worker.
-            await _assets.SetPreviewFailedAsync(item.Id, labelOnly, ct);
+            await _assets.SetPreviewFailedAsync(item.Id, unsupported, ct);
         }
         catch (Exception ex)
         {
