@@ -13,11 +13,10 @@ public interface IDuplicateFinder
     /// <summary>
     /// Hashes only files that share a stored size with another asset (the cheap
     /// pre-filter) — everything unique by size is left untouched. Within each group
-    /// whose files do share a size, a quick pre-filter hash (size + first/last
+    /// whose files do share a size, a quick pre-filter hash (of the first
     /// 64 KiB) narrows the candidates first and the full-content hash runs only on
     /// files that still agree there; assets already carrying a cached hash are not
-    /// read again at all. The cached hash is only reused when its recorded size
-    /// still matches the asset's current stored size.
+    /// read again at all.
     /// </summary>
     Task<IReadOnlyList<DuplicateGroup>> FindAsync(long libraryId, CancellationToken cancellationToken = default);
 }

@@ -3,8 +3,8 @@ using LandeNia.Core.Models;
 namespace LandeNia.Core.Interfaces;
 
 /// <summary>
-/// Per-file-extension external apps ("Open with…") with exactly one default. Storage
-/// key <c>external_apps.&lt;extension&gt;</c>.
+/// Per-file-extension external apps ("Open with…") with exactly one default. Stored as one
+/// JSON value under the setting <c>open_with</c>.
 /// </summary>
 public interface IOpenWithService
 {

@@ -2,9 +2,8 @@ using LandeNia.Core.Models;
 
 namespace LandeNia.Core.Interfaces;
 
-/// <summary>Persistence for a file's related sidecar recipes — the smaller files
-/// (JPEGs, thumbnails, a second export format, alternative formats of the same design)
-/// that logically belong with it, recorded per source file.</summary>
+/// <summary>Persistence for the machine recipes (material, machine, tool, power, speed,
+/// passes, notes, photo) saved for an asset, recorded per source file.</summary>
 public interface IRecipeRepository
 {
     Task<IReadOnlyList<RecipeInfo>> GetForAssetAsync(long assetId, CancellationToken ct = default);

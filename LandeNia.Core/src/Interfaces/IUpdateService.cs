@@ -8,8 +8,8 @@ namespace LandeNia.Core.Interfaces;
 /// </summary>
 public interface IUpdateService
 {
-    /// <summary>Fetches the latest release manifest and verifies it — a failed download
-    /// or verification is reported via <see cref="UpdateCheckResult.Error"/>, never
+    /// <summary>Fetches the latest release manifest and compares its version — a failed
+    /// check is reported via <see cref="UpdateCheckResult.Error"/>, never
     /// thrown, so a periodic/unattended check cannot crash the app over a transient
     /// network problem.</summary>
     Task<UpdateCheckResult> CheckForUpdateAsync(CancellationToken cancellationToken = default);

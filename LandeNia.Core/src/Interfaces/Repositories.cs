@@ -82,7 +82,7 @@ public interface IAssetRepository
     Task<IReadOnlyList<Asset>> GetDuplicateCandidatesAsync(long libraryId, CancellationToken ct = default);
 
     /// <summary>Records one asset's computed SHA-256 fingerprints:
-    /// <paramref name="quickHash"/> covers only the file's size plus its first and last
+    /// <paramref name="quickHash"/> covers only the file's first
     /// 64 KiB (a cheap pre-filter); <paramref name="contentHash"/> covers the whole file.
     /// Both are stored together — either one being non-null/empty is enough to know the
     /// asset's content hash step ran.</summary>
