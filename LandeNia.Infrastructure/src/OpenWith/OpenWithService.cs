@@ -112,8 +112,8 @@ public sealed class OpenWithService : IOpenWithService
             if (_store.Defaults.TryGetValue(ext, out var def)
                 && string.Equals(def, appPath, StringComparison.OrdinalIgnoreCase))
             {
-                var first = _store.ByExt.GetValueOrDefault(ext);
-                if (first is { Count: > 0 }) _store.Defaults[ext] = first[0];
+                var remaining = _store.ByExt.GetValueOrDefault(ext);
+                if (remaining is { Count: > 0 }) _store.Defaults[ext] = remaining[0];
                 else _store.Defaults.Remove(ext);
             }
             Save();

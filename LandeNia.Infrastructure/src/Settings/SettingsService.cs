@@ -68,19 +68,19 @@ public sealed class SettingsService : ISettingsService
         }
     }
 
-    public string? Language { get => Get("language") ?? "en"; set => Set("language", value); }
-    public string? Theme { get => Get("theme") ?? "Light"; set => Set("theme", value); }
+    public string? Language { get => Get(SettingKeys.Language) ?? "en"; set => Set(SettingKeys.Language, value); }
+    public string? Theme { get => Get(SettingKeys.Theme) ?? "Light"; set => Set(SettingKeys.Theme, value); }
     /// <summary>
     /// A missing or non-numeric value falls back to 256: "abc" reads as 256, while "128" reads as
     /// 128.
     /// </summary>
-    public int ThumbnailSize { get => int.TryParse(Get("thumbnail_size"), out var n) ? n : 256; set => Set("thumbnail_size", value.ToString()); }
-    public string? ViewMode { get => Get("view_mode") ?? "Grid"; set => Set("view_mode", value); }
-    public string? SortField { get => Get("sort_field") ?? "Name"; set => Set("sort_field", value); }
+    public int ThumbnailSize { get => int.TryParse(Get(SettingKeys.ThumbnailSize), out var n) ? n : 256; set => Set(SettingKeys.ThumbnailSize, value.ToString()); }
+    public string? ViewMode { get => Get(SettingKeys.ViewMode) ?? "Grid"; set => Set(SettingKeys.ViewMode, value); }
+    public string? SortField { get => Get(SettingKeys.SortField) ?? "Name"; set => Set(SettingKeys.SortField, value); }
     /// <summary>
     /// The value is stored as "1" or "0". Any other stored text, and a missing key, reads as false.
     /// </summary>
-    public bool SortDescending { get => Get("sort_descending") == "1"; set => Set("sort_descending", value ? "1" : "0"); }
-    public bool OnboardingCompleted { get => Get("onboarding_completed") == "1"; set => Set("onboarding_completed", value ? "1" : "0"); }
-    public bool TipsSeen { get => Get("tips_seen") == "1"; set => Set("tips_seen", value ? "1" : "0"); }
+    public bool SortDescending { get => Get(SettingKeys.SortDescending) == "1"; set => Set(SettingKeys.SortDescending, value ? "1" : "0"); }
+    public bool OnboardingCompleted { get => Get(SettingKeys.OnboardingCompleted) == "1"; set => Set(SettingKeys.OnboardingCompleted, value ? "1" : "0"); }
+    public bool TipsSeen { get => Get(SettingKeys.TipsSeen) == "1"; set => Set(SettingKeys.TipsSeen, value ? "1" : "0"); }
 }

@@ -5,6 +5,7 @@
  * takes that manifest. Both methods log problems and report them through their return values
  * instead of throwing.
  */
+using LandeNia.Core;
 using LandeNia.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using System.Net.Http;
@@ -34,7 +35,7 @@ public sealed class UpdateService : IUpdateService
         _http = http;
         _logger = logger;
         _endpoint = endpoint ?? "https://updates.example/products/app/latest";
-        _currentVersion = currentVersion ?? "0.8.0";
+        _currentVersion = currentVersion ?? AppInfo.Version;
     }
 
     public async Task<UpdateCheckResult> CheckForUpdateAsync(CancellationToken cancellationToken = default)

@@ -29,7 +29,7 @@ public sealed class FolderWatcherService : IFolderWatcherService, IDisposable
     private static readonly TimeSpan Debounce = TimeSpan.FromMilliseconds(800);
 
     private readonly List<FileSystemWatcher> _watchers = new();
-    private readonly Dictionary<string, string> _rootByWatcher = new();
+    private readonly Dictionary<string, string> _watchedRoots = new();
     /// <summary>
     /// Comparison ignores case, so the same root queued with different casing collapses into one
     /// notification.
@@ -80,7 +80,7 @@ public sealed class FolderWatcherService : IFolderWatcherService, IDisposable
                 // reach them.
                 watcher.EnableRaisingEvents = true;
                 _watchers.Add(watcher);
-                _rootByWatcher[folder] = folder;
+                _watchedRoots[folder] = folder;
             }
             catch (Exception ex)
             {
@@ -144,7 +144,7 @@ public sealed class FolderWatcherService : IFolderWatcherService, IDisposable
         }
 
         _watchers.Clear();
-        _rootByWatcher.Clear();
+        _watchedRoots.Clear();
 
         using (_gate.EnterScope())
         {
