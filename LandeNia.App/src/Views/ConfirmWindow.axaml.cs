@@ -7,7 +7,7 @@ using Avalonia.Interactivity;
 
 namespace LandeNia.App.Views;
 
-// Custom confirm dialog for destructive prompts. Open it with an owner: `await new ConfirmWindow(…).ShowDialog<bool?>(this)`.
+// Custom confirm dialog for destructive prompts. Open it with an owner: `await new ConfirmWindow(…).ShowDialog<bool>(this)`.
 public partial class ConfirmWindow : Window
 {
     public ConfirmWindow()

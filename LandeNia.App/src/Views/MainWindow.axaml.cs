@@ -23,8 +23,6 @@ using LandeNia.App.ViewModels;
 using LandeNia.Core.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Path = Avalonia.Controls.Shapes.Path;
-using ShapePath = Avalonia.Controls.Shapes.Path;
-using Shapes = Avalonia.Controls.Shapes;
 
 namespace LandeNia.App.Views;
 
@@ -83,7 +81,7 @@ public partial class MainWindow : Window
     private void OnCategoryGridPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (!e.GetCurrentPoint(this).Properties.IsRightButtonPressed) return;
-        if (FindCardButton(e.Source as Avalonia.Visual) is not { } button) return;
+        if (FindCardButton(e.Source as Visual) is not { } button) return;
         var flyout = button.ContextFlyout;
         if (flyout == null) return;
         // Cards without a context flyout leave the event unhandled.
@@ -96,7 +94,7 @@ public partial class MainWindow : Window
     private static CategoryItemViewModel? CategoryTarget(object? sender) =>
         (sender as Control)?.DataContext as CategoryItemViewModel;
 
-    private async void OnNewCategoryClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnNewCategoryClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm) return;
 
@@ -108,7 +106,7 @@ public partial class MainWindow : Window
             await vm.CreateCategoryAsync(name);
     }
 
-    private async void OnAddToCategoryClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnAddToCategoryClick(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is not var (vm, asset)) return;
         // The number of targets picks the singular or plural title; the view model receives only
@@ -126,13 +124,13 @@ public partial class MainWindow : Window
             await vm.AddTargetsToCategoryAsync(asset, name);
     }
 
-    private void OnCategoryOpen(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnCategoryOpen(object? sender, RoutedEventArgs e)
     {
         if (DataContext is MainWindowViewModel vm && CategoryTarget(sender) is { } cat)
             vm.OpenCategoryCommand.Execute(cat);
     }
 
-    private async void OnCategoryRename(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnCategoryRename(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm
             || CategoryTarget(sender) is not { } cat) return;
@@ -144,7 +142,7 @@ public partial class MainWindow : Window
             await vm.RenameCategoryAsync(cat, name);
     }
 
-    private async void OnCategoryDelete(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnCategoryDelete(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm
             || CategoryTarget(sender) is not { } cat) return;
@@ -212,9 +210,9 @@ public partial class MainWindow : Window
         // Only left and right buttons take part; a middle-button press leaves the selection
         // unchanged.
         if (!point.Properties.IsLeftButtonPressed && !rightClick) return;
-        if (FindAsset(e.Source as Avalonia.Visual) is not { } item) return;
+        if (FindAsset(e.Source as Visual) is not { } item) return;
 
-        // Port behaviour: a right-click on a card that is already selected
+        // A right-click on a card that is already selected
         // keeps the selection and just opens its per-card menu.
         if (!rightClick || !item.IsSelected)
             vm.ApplySelection(item, e.KeyModifiers.HasFlag(KeyModifiers.Control),
@@ -233,7 +231,7 @@ public partial class MainWindow : Window
 
         // Open the hovered card's own flyout explicitly — mirrors
         // OnCategoryGridPointerPressed.
-        if (rightClick && FindCardButton(e.Source as Avalonia.Visual) is { } cardButton
+        if (rightClick && FindCardButton(e.Source as Visual) is { } cardButton
             && cardButton.ContextFlyout is { } cardFlyout)
         {
             cardFlyout.ShowAt(cardButton);
@@ -318,7 +316,7 @@ public partial class MainWindow : Window
         item.Asset.AssetType == AssetType.Dxf ||
         item.Asset.Extension.Equals(".dxf", StringComparison.OrdinalIgnoreCase);
 
-    private static Button? FindCardButton(Avalonia.Visual? source)
+    private static Button? FindCardButton(Visual? source)
     {
         for (var current = source; current != null; current = current.GetVisualParent())
         {
@@ -331,7 +329,7 @@ public partial class MainWindow : Window
         return null;
     }
 
-    private static AssetItemViewModel? FindAsset(Avalonia.Visual? source)
+    private static AssetItemViewModel? FindAsset(Visual? source)
     {
         for (var current = source; current != null; current = current.GetVisualParent())
         {
@@ -358,47 +356,47 @@ public partial class MainWindow : Window
         return item is null ? null : (vm, item);
     }
 
-    private void OnMenuOpen(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuOpen(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.OpenAssetCommand.Execute(i);
     }
 
-    private void OnMenuReveal(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuReveal(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.RevealCommand.Execute(i);
     }
 
-    private void OnMenuCopyPath(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuCopyPath(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.CopyPathCommand.Execute(i);
     }
 
-    private void OnMenuCopyFileName(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuCopyFileName(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.CopyFileNameCommand.Execute(i);
     }
 
-    private void OnMenuFavorite(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuFavorite(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.ToggleFavoriteCommand.Execute(i);
     }
 
-    private void OnMenuRefreshPreview(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuRefreshPreview(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.RefreshPreviewCommand.Execute(i);
     }
 
-    private void OnMenuFindDuplicates(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuFindDuplicates(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.FindDuplicatesCommand.Execute(i);
     }
 
-    private void OnSetThumbnailClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnSetThumbnailClick(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is var (vm, i)) vm.SetCustomThumbnailCommand.Execute(i);
     }
 
-    private async void OnAddTagClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnAddTagClick(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is not var (vm, asset)) return;
         // The target count decides between the single-file and multi-file titles.
@@ -413,7 +411,7 @@ public partial class MainWindow : Window
             await vm.AddTagToTargetsAsync(asset, name);
     }
 
-    private async void OnRemoveCardClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnRemoveCardClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm || sender is not Control control) return;
         // Same fallback as MenuTarget: the card's own asset first, otherwise the selected asset.
@@ -430,7 +428,7 @@ public partial class MainWindow : Window
         if (ok) await vm.RemoveTargetsAsync(item);
     }
 
-    private async void OnAddToCollectionClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnAddToCollectionClick(object? sender, RoutedEventArgs e)
     {
         if (MenuTarget(sender) is not var (vm, asset)) return;
         var selection = vm.TargetsFor(asset);
@@ -454,7 +452,7 @@ public partial class MainWindow : Window
             ? (vm, item) : null;
     }
 
-    private async void OnCollectionRename(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnCollectionRename(object? sender, RoutedEventArgs e)
     {
         if (CollectionMenuTarget(sender) is not var (vm, item)) return;
         var name = await NamePickerWindow
@@ -464,7 +462,7 @@ public partial class MainWindow : Window
             await vm.RenameCollectionAsync(item, name);
     }
 
-    private async void OnCollectionDelete(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnCollectionDelete(object? sender, RoutedEventArgs e)
     {
         if (CollectionMenuTarget(sender) is not var (vm, item)) return;
         var ok = await new ConfirmWindow(
@@ -501,7 +499,7 @@ public partial class MainWindow : Window
         await vm.ReloadAfterSettingsAsync();
     }
 
-    private async void OnHelpWelcome(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnHelpWelcome(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm) return;
         var wizard = new OnboardingWindow
@@ -618,8 +616,8 @@ public partial class MainWindow : Window
     {
         var button = new Button();
         button.Classes.Add("sidebarItem");
-        // A null transition argument leaves the "selected" class toggling without animation; the
-        // class follows the item's IsSelected.
+        // No anchor is needed: the binding resolves against the button's own DataContext, so the
+        // "selected" class follows the item's IsSelected.
         button.BindClass("selected", new Binding("IsSelected"), null!);
         // Each item's DataContext is its SidebarItemViewModel, so the command is looked up on the
         // AssetGrid element's DataContext.
@@ -633,7 +631,7 @@ public partial class MainWindow : Window
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
         };
 
-        var icon = new Avalonia.Controls.Shapes.Path
+        var icon = new Path
         {
             Width = 15,
             Height = 15,
@@ -644,10 +642,10 @@ public partial class MainWindow : Window
         Grid.SetColumn(icon, 0);
         // The item itself (its Kind and AssetType) passes through SidebarIconConverter.Instance to
         // become the path's geometry.
-        icon.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding() { Converter = SidebarIconConverter.Instance });
+        icon.Bind(Path.DataProperty, new Binding() { Converter = SidebarIconConverter.Instance });
         // GetResourceObservable keeps the fill following TextSecondary, so the icon recolours
         // whenever that resource changes, and picks it up once the row joins the tree.
-        icon.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, icon.GetResourceObservable("TextSecondary"));
+        icon.Bind(Shape.FillProperty, icon.GetResourceObservable("TextSecondary"));
         grid.Children.Add(icon);
 
         var label = new TextBlock
@@ -685,11 +683,11 @@ public partial class MainWindow : Window
         {
             ColumnDefinitions = new ColumnDefinitions
             {
-                new ColumnDefinition(new GridLength(0, GridUnitType.Auto)),
-                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
-                new ColumnDefinition(new GridLength(0, GridUnitType.Auto))
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Auto)
             },
-            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+            Background = Brushes.Transparent,
             ContextFlyout = CreateCollectionMenu()
         };
 
@@ -793,8 +791,8 @@ public partial class MainWindow : Window
     {
         var card = new Button
         {
-            Padding = new Thickness(0.0, 0.0, 0.0, 0.0),
-            BorderThickness = new Thickness(2.0, 2.0, 2.0, 2.0),
+            Padding = new Thickness(0),
+            BorderThickness = new Thickness(2),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Stretch
         };
@@ -824,7 +822,7 @@ public partial class MainWindow : Window
         // ClipToBounds keeps the thumbnail inside the rounded corners.
         var thumbBorder = new Border
         {
-            CornerRadius = new CornerRadius(6.0, 6.0, 6.0, 6.0),
+            CornerRadius = new CornerRadius(6),
             Margin = new Thickness(4.0, 4.0, 4.0, 0.0),
             ClipToBounds = true
         };
@@ -841,7 +839,7 @@ public partial class MainWindow : Window
         var thumbnail = new Image
         {
             Stretch = Stretch.Uniform,
-            Margin = new Thickness(6.0, 6.0, 6.0, 6.0)
+            Margin = new Thickness(6)
         };
         thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail"));
         // The thumbnail and the type glyph are bound to opposite null tests on Thumbnail, so
@@ -897,16 +895,16 @@ public partial class MainWindow : Window
         moreButton.Classes.Add("cardAction");
         SetLocalized(moreButton, ToolTip.TipProperty, "Action_More");
         moreButton.Flyout = BuildCardMoreMenu();
-        var moreIcon = new ShapePath
+        var moreIcon = new Path
         {
             Data = this.FindResource("IconMoreHorizontal") as Geometry,
             Stretch = Stretch.Uniform
         };
-        moreIcon.Bind(ShapePath.FillProperty, moreIcon.GetResourceObservable("CardOverlayIconBrush"));
+        moreIcon.Bind(Path.FillProperty, moreIcon.GetResourceObservable("CardOverlayIconBrush"));
         moreButton.Content = moreIcon;
         actions.Children.Add(moreButton);
 
-        var heart = new ShapePath
+        var heart = new Path
         {
             Data = this.FindResource("IconFavorite") as Geometry,
             Stretch = Stretch.Uniform,
@@ -916,13 +914,13 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top
         };
-        heart.Bind(ShapePath.FillProperty, heart.GetResourceObservable("HeartBrush"));
+        heart.Bind(Path.FillProperty, heart.GetResourceObservable("HeartBrush"));
         heart.Bind(Visual.IsVisibleProperty, new Binding("IsFavorite"));
         overlay.Children.Add(heart);
 
         var missingBadge = new Border
         {
-            CornerRadius = new CornerRadius(4.0, 4.0, 4.0, 4.0),
+            CornerRadius = new CornerRadius(4),
             Padding = new Thickness(5.0, 1.0, 5.0, 1.0),
             Margin = new Thickness(5.0, 0.0, 0.0, 5.0),
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -944,7 +942,7 @@ public partial class MainWindow : Window
         var dirtyBadge = new Border
         {
             Background = new ImmutableSolidColorBrush(0xFFF59E0Bu),
-            CornerRadius = new CornerRadius(9.0, 9.0, 9.0, 9.0),
+            CornerRadius = new CornerRadius(9),
             Padding = new Thickness(5.0, 1.0, 5.0, 1.0),
             Margin = new Thickness(5.0, 5.0, 0.0, 0.0),
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -979,10 +977,10 @@ public partial class MainWindow : Window
         nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("TextPrimary"));
         footer.Children.Add(nameText);
 
-        var authorText = new TextBlock { FontSize = 11.0 };
-        authorText.Bind(TextBlock.TextProperty, new Binding("SizeText"));
-        authorText.Bind(TextBlock.ForegroundProperty, authorText.GetResourceObservable("TextSecondary"));
-        footer.Children.Add(authorText);
+        var sizeText = new TextBlock { FontSize = 11.0 };
+        sizeText.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+        sizeText.Bind(TextBlock.ForegroundProperty, sizeText.GetResourceObservable("TextSecondary"));
+        footer.Children.Add(sizeText);
 
         return card;
     }
@@ -1053,7 +1051,7 @@ public partial class MainWindow : Window
         return item;
     }
 
-    #region 窗体关闭时清理资源
+    #region Cleanup on close
 
     protected override void OnClosed(EventArgs e)
     {
@@ -1068,9 +1066,10 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region 分类卡片
+    #region Category cards
 
-    // 分类网格中每个分类的卡片：缩略图（无图时显示文件夹图标）、名称与说明，以及右键菜单
+    // One card per category in the category grid: thumbnail (folder icon when none), name,
+    // description and a context menu.
     private Control BuildCategoryCard()
     {
         var card = new Button
@@ -1090,7 +1089,7 @@ public partial class MainWindow : Window
         // An empty Binding passes the card's category object itself as the command parameter.
         card.Bind(Button.CommandParameterProperty, new Binding());
 
-        // 右键菜单
+        // Context menu
         var openItem = new MenuItem();
         SetLocalizedHeader(openItem, "Category_Open");
         openItem.Click += OnCategoryOpen;
@@ -1113,7 +1112,7 @@ public partial class MainWindow : Window
         var grid = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
         card.Content = grid;
 
-        // 缩略图区域
+        // Thumbnail
         var thumbBorder = new Border
         {
             CornerRadius = new CornerRadius(6),
@@ -1134,7 +1133,7 @@ public partial class MainWindow : Window
         image.Bind(Visual.IsVisibleProperty, new Binding("Cover.Thumbnail") { Converter = ObjectConverters.IsNotNull });
         thumbPanel.Children.Add(image);
 
-        var folderIcon = new Shapes.Path
+        var folderIcon = new Path
         {
             Data = this.FindResource("IconFolder") as Geometry,
             Stretch = Stretch.Uniform,
@@ -1143,11 +1142,11 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindResource(folderIcon, Shapes.Shape.FillProperty, "BadgeTextBrush");
+        BindResource(folderIcon, Shape.FillProperty, "BadgeTextBrush");
         folderIcon.Bind(Visual.IsVisibleProperty, new Binding("Cover.Thumbnail") { Converter = ObjectConverters.IsNull });
         thumbPanel.Children.Add(folderIcon);
 
-        // 文本区域
+        // Name and description
         var textPanel = new StackPanel
         {
             Margin = new Thickness(10, 6, 10, 8),

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
 
 namespace LandeNia.App.Views;
 
@@ -10,15 +12,15 @@ public partial class PreviewWindow : Window
       InitializeComponent();
     }
 
-    public void Show(Avalonia.Media.IImage image, string caption)
+    public void SetImage(IImage image, string caption)
     {
-      Big.Source = image;
+      PreviewImage.Source = image;
       Title = caption;
     }
 
     private void OnBackdropPressed(object? sender, PointerPressedEventArgs e) => Close();
-    private void OnImagePressed(object? sender, PointerPressedEventArgs e) => Close(); // клик по картинке тоже закрывает
-    private void OnCloseClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Close();
+    private void OnImagePressed(object? sender, PointerPressedEventArgs e) => Close(); // a click on the image closes it too
+    private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();
 
     private void OnWindowKeyDown(object? sender, KeyEventArgs e)
     {

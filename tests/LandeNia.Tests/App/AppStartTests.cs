@@ -120,7 +120,7 @@ public sealed class AppStartTests
             }
 
             var preview = new PreviewWindow();
-            preview.Show(new Bitmap(AssetLoader.Open(new Uri("avares://LandeNia.App/Assets/logo.png"))), "logo.png");
+            preview.SetImage(new Bitmap(AssetLoader.Open(new Uri("avares://LandeNia.App/Assets/logo.png"))), "logo.png");
             preview.Show();
             Assert.Equal("logo.png", preview.Title);
             preview.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);

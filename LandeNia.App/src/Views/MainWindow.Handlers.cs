@@ -107,7 +107,7 @@ public partial class MainWindow
         }
         if (thumb is null) return;
         var win = new PreviewWindow();
-        win.Show(thumb, vm.SelectedAsset.FileName);
+        win.SetImage(thumb, vm.SelectedAsset.FileName);
         await win.ShowDialog(this);
         full?.Dispose();
     }
