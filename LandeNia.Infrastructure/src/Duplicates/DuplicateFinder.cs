@@ -6,10 +6,10 @@ using Microsoft.Extensions.Logging;
 namespace LandeNia.Infrastructure.Duplicates;
 
 /// <summary>
-/// Хеш-стадийный поиск дублей:
-/// 1) группировка по точному размеру (быстро, на метаданных);
-/// 2) группы из 2+ файлов — быстрый хеш первых 64 КБ (кэшируется в БД);
-/// 3) группы из 2+ по первой стадии — полный SHA-256 (кэшируется); группы по полному хешу и есть дубли.
+/// Staged hash search for duplicates:
+/// 1) group by exact size (fast, metadata only);
+/// 2) groups of 2+ files — quick hash of the first 64 KB (cached in the database);
+/// 3) groups of 2+ after the quick stage — full SHA-256 (cached); groups by full hash are the duplicates.
 /// </summary>
 public sealed class DuplicateFinder : IDuplicateFinder
 {
@@ -39,7 +39,7 @@ public sealed class DuplicateFinder : IDuplicateFinder
                 continue;
             }
 
-            // Стадия 2: быстрый хеш.
+            // Stage 2: quick hash.
             var byQuick = new Dictionary<string, List<Asset>>();
             foreach (var asset in bySize)
             {
@@ -57,7 +57,7 @@ public sealed class DuplicateFinder : IDuplicateFinder
                 list.Add(asset);
             }
 
-            // Стадия 3: полный хеш только для групп, переживших быструю стадию.
+            // Stage 3: full hash only for groups that survived the quick stage.
             foreach (var quickGroup in byQuick.Values.Where(g => g.Count > 1))
             {
                 // Full hashes are computed only for files whose size and quick hash both match
