@@ -146,11 +146,10 @@ public partial class MainWindow
         Grid.SetColumn(nameGrid, 1);
         columns.Children.Add(nameGrid);
 
-        // The geometry is looked up once when the row is built, not bound. A missing HeartIcon
-        // leaves Data null and draws nothing.
+        // The geometry is looked up once when the row is built, not bound.
         var heart = new Avalonia.Controls.Shapes.Path
         {
-            Data = this.FindResource("HeartIcon") as Geometry,
+            Data = this.FindResource("IconFavorite") as Geometry,
             Stretch = Stretch.Uniform,
             Width = 11,
             Height = 11,

@@ -43,8 +43,12 @@ public sealed class MainWindowBrowseTests(HeadlessApp app)
         var grid = window.FindControl<ItemsRepeater>("AssetGrid")!;
         int Shown(Control list, Func<Button, bool> test) => Buttons(list).Count(b => Vm.Assets.Contains(b.DataContext) && test(b));
 
+        A("tile.png").SetFavorite(true);
         Press(window, Key.D2);
-        await Until(() => Shown(window.FindControl<ItemsRepeater>("AssetList")!, b => b.Classes.Contains("row") && b.IsEffectivelyVisible) == 2);
+        var list = window.FindControl<ItemsRepeater>("AssetList")!;
+        await Until(() => Shown(list, b => b.Classes.Contains("row") && b.IsEffectivelyVisible) == 2);
+        Assert.Contains(Buttons(list).Where(b => b.DataContext == A("tile.png")).SelectMany(b => b.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>()),
+            heart => heart.IsEffectivelyVisible && heart.Data is not null);
         Press(window, Key.D3);
         await Until(() => Shown(grid, c => c.Classes.Contains("card") && c.Bounds.Width == 120) == 2);
         Press(window, Key.D1);
